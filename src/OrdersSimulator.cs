@@ -4,9 +4,9 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 
-using Aoc;
-using Aoc.Core;
-using Aoc.CoreClient;
+using Lanralin;
+using Lanralin.Core;
+using Lanralin.CoreClient;
 
 #endregion Using
 

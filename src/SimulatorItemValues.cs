@@ -3,9 +3,9 @@
 using System;
 using System.Collections.Generic;
 
-using Aoc;
-using Aoc.CoreClient;
-using Aoc.Core;
+using Lanralin;
+using Lanralin.CoreClient;
+using Lanralin.Core;
 
 #endregion Using
 

@@ -1,10 +1,10 @@
 using System;
 using System.Collections.Generic;
-using Aoc;
+using Lanralin;
 using Solvelin.Ace;
 using System.Drawing;
 using Solvelin.Ace.Util;
-using Aoc.Common.LocalizeManager;
+using Lanralin.Common.LocalizeManager;
 
 namespace Solvelin.Ace.UI
 {

@@ -95,7 +95,7 @@ namespace Solvelin.Ace.UI
         /// </summary>
         public string GetFormatString()
         {
-            if (m_Mode == DateTimeMode.None)
+            if (m_Mode == DateTimeMode.Unknown)
                 throw new System.ArgumentException();
             if (m_Mode == DateTimeMode.UserDefine)
                 return UserFormat;

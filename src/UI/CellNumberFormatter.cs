@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using System.Reflection;
+using Lanralin;
 
 namespace Solvelin.Ace.UI
 {

@@ -29,6 +29,7 @@ using System.Linq;
 using Lanralin.Core;
 using Lanralin.CoreClient;
 using Lanralin;
+using Mzi;
 using Solvelin.Ace.Util;
 
 using Timer = System.Windows.Forms.Timer;
@@ -274,7 +275,7 @@ namespace Solvelin.Ace.UI
                         si.BackColor = ds.BackColor;
                         si.ForeColor = ds.ForeColor;
                         si.Font = ds.Font;
-                        m_StyleHelper.DoSetCellsStyle(cr, si);
+                        m_StyleHelper.DoSetCellsStyle(cr, si, null);
                     }
 
                     if (doall)
@@ -343,7 +344,7 @@ namespace Solvelin.Ace.UI
                     newStyle.ResetBackColor();
                     newStyle.ResetForeColor();
                     newStyle.ResetFont();
-                    m_StyleHelper.DoSetCellsStyle(cellrange, newStyle);
+                    m_StyleHelper.DoSetCellsStyle(cellrange, newStyle, null);
                 }
                 DoCalculate(true);
             }
@@ -3272,7 +3273,7 @@ namespace Solvelin.Ace.UI
             si.BackColor = ds.BackColor;
             si.ForeColor = ds.ForeColor;
             si.Font = ds.Font;
-            m_StyleHelper.DoSetCellsStyle(range, si);
+            m_StyleHelper.DoSetCellsStyle(range, si, null);
         }
 
         private void SetCellAceStyle(string stylename, object val, Cell cell, bool valIsFormula = false)
@@ -3609,7 +3610,7 @@ namespace Solvelin.Ace.UI
                     default:
                         throw new Lanralin.E("Bad after export to excel action kind");
                 }
-                AceBase.DoAfterExportToSpread(this);
+                AceBase.Application.DoAfterExportToSpread(this);
             }
         }
 
@@ -3680,7 +3681,7 @@ namespace Solvelin.Ace.UI
                     }
                     else if (dataSheetMode == DataSheetMode.ConstAce)
                     {
-                        sCell.Formula = GetFieldCaptionFormula(fieldvalue);
+                        sCell.Formula = GetFieldCaptionFormula(fieldvalue, false);
                     }
                     else
                     {
@@ -4405,7 +4406,7 @@ namespace Solvelin.Ace.UI
 
                 if (addCaption)
                 {
-                    sheet.Cells[irow++, col].Formula = GetFieldCaptionFormula(name);
+                    sheet.Cells[irow++, col].Formula = GetFieldCaptionFormula(name, false);
                 }
 
                 Cell tCell = sheet.Cells[irow, col];
@@ -4439,7 +4440,7 @@ namespace Solvelin.Ace.UI
 
                 if (addCaption)
                 {
-                    sheet.Cells[irow++, col].Formula = GetFieldCaptionFormula(name);
+                    sheet.Cells[irow++, col].Formula = GetFieldCaptionFormula(name, false);
                 }
                 this.SetCellValue(irow, col, name);
             }

@@ -15,10 +15,11 @@ using FarPoint.Excel;
 using FarPoint.Win.Spread;
 using FarPoint.Win.Spread.Model;
 
-using Aoc;
-using Aoc.SpreadSheet;
+using Lanralin;
+using Lanralin.SpreadSheet;
 using Solvelin.Ace.Excel;
-using Aoc.CoreClient;
+using Lanralin.CoreClient;
+using Mzi;
 
 namespace Solvelin.Ace.UI
 {
@@ -48,9 +49,9 @@ namespace Solvelin.Ace.UI
     protected FRSpreadBase()
       : base()
     {
-      var core = Aoc.CoreClient.CoreClient.Instance;
+      var core = Lanralin.CoreClient.CoreClient.Instance;
 
-      m_FuncsExecuter = new SpreadFuncsExecuterClient(core, this, Aoc.CoreClient.CoreClient.Instance.SpreadNicDuration);
+      m_FuncsExecuter = new SpreadFuncsExecuterClient(core, this, Lanralin.CoreClient.CoreClient.Instance.SpreadNicDuration);
     }
 
     /// <summary>
@@ -61,7 +62,7 @@ namespace Solvelin.Ace.UI
     {
       m_ForceRecalcInterval = interval;
 
-      Aoc.Logger.WriteLine($"Set Spread Control interval  to {interval}");
+      Lanralin.Logger.WriteLine($"Set Spread Control interval  to {interval}");
 
 
       if (m_ForceRecalcInterval > 0)
@@ -468,7 +469,7 @@ namespace Solvelin.Ace.UI
       base.Dispose(disposing);
     }
 
-    protected void SetContext(Aoc.Core.Context context)
+    protected void SetContext(Lanralin.Core.Context context)
     {
       this.Context = context;
       DoCalculate(true);
@@ -903,7 +904,7 @@ namespace Solvelin.Ace.UI
       SpreadFuncsFactory.LoadCustomFunctions(sv.Models.Data as DefaultSheetDataModel, FuncsExecuter);
     }
 
-    public string GetAceStatFormula(Aoc.Core.ItemFooter footer, Aoc.Core.Cluster cluster, Aoc.Core.FieldInfo aceCol)
+    public string GetAceStatFormula(Lanralin.Core.ItemFooter footer, Lanralin.Core.Cluster cluster, Lanralin.Core.FieldInfo aceCol)
     {
       //footer at item scope
       if (footer == null || cluster == null || aceCol == null)
@@ -916,7 +917,7 @@ namespace Solvelin.Ace.UI
       string source = aceCol.Symbol;
       string func = "";
 
-      if (aceCol.AggFunc != Aoc.Core.AggFunc.None)
+      if (aceCol.AggFunc != Lanralin.Core.AggFunc.None)
         func = aceCol.AggFunc.ToString();
 
       string wfield = "";
@@ -973,7 +974,7 @@ namespace Solvelin.Ace.UI
 
     public static string EscapeFunctionParam(string paramString)
     {
-      return Aoc.SpreadSheet.Worksheet.EscapeFunctionParam(paramString);
+      return Lanralin.SpreadSheet.Worksheet.EscapeFunctionParam(paramString);
     }
 
 
@@ -1043,7 +1044,7 @@ namespace Solvelin.Ace.UI
 
       // Quick pre-check: text with no '<' and without the FieldInfo type name is treated as an
       // ordinary paste.
-      if (!data.Contains("<") && !data.Contains(typeof(Aoc.Core.FieldInfo).FullName))
+      if (!data.Contains("<") && !data.Contains(typeof(Lanralin.Core.FieldInfo).FullName))
         return 0;
 
       var t = data.Split(new string[] { m_ClipSeparator }, StringSplitOptions.RemoveEmptyEntries);
@@ -1052,16 +1053,16 @@ namespace Solvelin.Ace.UI
       try
       {
         if (t.Length < 2)
-          throw new Aoc.AceException("Paste data should contain two sections, separated by " + m_ClipSeparator);
+          throw new Lanralin.AceException("Paste data should contain two sections, separated by " + m_ClipSeparator);
         xmlDoc.LoadXml(t[0]);
       }
       catch (Exception x)
       {
-        Aoc.Logger.WriteException(x, "failed to paste column");
+        Lanralin.Logger.WriteException(x, "failed to paste column");
         return -1;
       }
       columnEl = xmlDoc.DocumentElement;
-      if (columnEl == null || columnEl.Name != typeof(Aoc.Core.FieldInfo).FullName)
+      if (columnEl == null || columnEl.Name != typeof(Lanralin.Core.FieldInfo).FullName)
         return -1;
 
       try
@@ -1073,7 +1074,7 @@ namespace Solvelin.Ace.UI
         return -1;
       }
       itemsEl = xmlDoc.DocumentElement;
-      if (itemsEl == null || itemsEl.Name != typeof(Aoc.Core.Cluster).FullName)
+      if (itemsEl == null || itemsEl.Name != typeof(Lanralin.Core.Cluster).FullName)
         return -1;
 
       return 1;

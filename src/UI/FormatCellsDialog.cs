@@ -4,10 +4,11 @@ using System.Drawing;
 using System.Windows.Forms;
 using FarPoint.Win.Spread;
 using FarPoint.Win.Spread.CellType;
-using Aoc;
+using Lanralin;
 using FarPoint.Win.Spread.Design;
 using System.Drawing.Design;
 using FarPoint.Win;
+using Mzi;
 
 namespace Solvelin.Ace.UI
 {

@@ -7,7 +7,7 @@ using System.Xml;
 using FarPoint.Win.Spread;
 using FarPoint.Win.Spread.CellType;
 using System.Reflection;
-using Aoc;
+using Lanralin;
 namespace Solvelin.Ace.UI
 {
     /// <summary>

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 using FarPoint.Win.Spread;
 using System.Reflection;
-using Aoc;
+using Lanralin;
 namespace Solvelin.Ace.UI
 {
     /// <summary>

@@ -1,15 +1,15 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Aoc;
-using Aoc.Core;
-using Aoc.Collections;
+using Lanralin;
+using Lanralin.Core;
+using Lanralin.Collections;
 using System.Windows.Forms;
-using Aoc.CoreClient;
-using Aoc.SpreadSheet;
-using Aoc.Mzi;
+using Lanralin.CoreClient;
+using Lanralin.SpreadSheet;
+using Lanralin.Mzi;
 using System.Collections.Concurrent;
-using Aoc.Misc.Utility;
+using Lanralin.Misc.Utility;
 using FarPoint.CalcEngine;
 
 namespace Solvelin.Ace.UI
@@ -370,7 +370,7 @@ namespace Solvelin.Ace.UI
                 return "DOrder!Err!No account";
 
             SpreadName = SpreadHolder.LoadedFileName;
-            UserName = Aoc.CoreClient.CoreClient.Instance.UserId;
+            UserName = Lanralin.CoreClient.CoreClient.Instance.UserId;
 
             if (string.IsNullOrEmpty(SpreadName))
                 return "DOrder!Err!Not loaded from file";
@@ -380,7 +380,7 @@ namespace Solvelin.Ace.UI
 
             if (m_DofiOrderManager == null)
             {
-                m_DofiOrderManager = new DofiOrderManager(m_SpreadCoreClient as Aoc.CoreClient.CoreClient, acc, UserName, SpreadName);
+                m_DofiOrderManager = new DofiOrderManager(m_SpreadCoreClient as Lanralin.CoreClient.CoreClient, acc, UserName, SpreadName);
                 m_DofiOrderManager.SpreadExecuter = this;
             }
             else
