@@ -96,7 +96,7 @@ namespace FarPoint.Win.Spread
 
     public delegate void EditorNotifyEventHandler(object sender, EditorNotifyEventArgs e);
 
-    public class FpSpread : System.Windows.Forms.Control
+    public partial class FpSpread : System.Windows.Forms.Control
     {
         public FpSpread() { }
         public SheetView ActiveSheet { get; set; }
@@ -118,11 +118,6 @@ namespace FarPoint.Win.Spread
         public ActionMap GetActionMap() { throw new NotImplementedException(); }
         public InputMap GetInputMap(InputMapMode mode) { throw new NotImplementedException(); }
         public CellRange GetCellFromPixel(int rowViewportIndex, int columnViewportIndex, int x, int y) { throw new NotImplementedException(); }
-        public bool Open(Stream stream) { throw new NotImplementedException(); }
-        public bool OpenExcel(string fileName, ExcelOpenFlags flags, ExcelWarningList warnings) { throw new NotImplementedException(); }
-        public void Save(Stream stream, bool dataOnly) { throw new NotImplementedException(); }
-        public void Save(string fileName, bool dataOnly) { throw new NotImplementedException(); }
-        public void SaveExcel(string fileName, ExcelSaveFlags flags) { throw new NotImplementedException(); }
     }
 
     public class InputMap
@@ -189,7 +184,7 @@ namespace FarPoint.Win.Spread
         public static readonly SheetStyleProperty VerticalAlignment;
     }
 
-    public class SheetView
+    public partial class SheetView
     {
         public Cell ActiveCell { get; set; }
         public int ActiveRowIndex { get; set; }
@@ -217,13 +212,11 @@ namespace FarPoint.Win.Spread
         public void AddColumns(int column, int count) { throw new NotImplementedException(); }
         public void Recalculate() { throw new NotImplementedException(); }
         public void RecalculateAll() { throw new NotImplementedException(); }
-        public void LoadFormulas(bool b) { throw new NotImplementedException(); }
         public void SetText(int row, int column, string value) { throw new NotImplementedException(); }
         public void SetValue(int row, int column, object value) { throw new NotImplementedException(); }
         public void SetFormula(int row, int column, string value) { throw new NotImplementedException(); }
         public int GetLastNonEmptyRow(NonEmptyItemFlag flags) { throw new NotImplementedException(); }
         public int GetLastNonEmptyColumn(NonEmptyItemFlag flags) { throw new NotImplementedException(); }
-        public void SaveTextFileRange(int row, int column, int rowCount, int columnCount, string fileName, TextFileFlags textFileFlags, IncludeHeaders includeHeaders, string rowDelimiter, string columnDelimiter, string cellDelimiter) { throw new NotImplementedException(); }
         public class DocumentModels
         {
             public ISheetDataModel Data { get; set; }

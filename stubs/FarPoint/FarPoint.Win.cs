@@ -28,10 +28,5 @@ namespace FarPoint.Win
         public object Context { get; set; }
     }
 
-    public static class Serializer
-    {
-        public static string GetObjectXml(object obj, string name) { throw new NotImplementedException(); }
-        public static object LoadObjectXml(Type type, string xml, string name) { throw new NotImplementedException(); }
-    }
 
 }

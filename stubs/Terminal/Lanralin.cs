@@ -5,6 +5,7 @@ using System.Drawing;
 using System.IO;
 using System.Windows.Forms;
 using System.Xml;
+using System.Diagnostics;
 using System.Globalization;
 using System.Runtime.Serialization;
 using System.ComponentModel;
@@ -55,8 +56,8 @@ namespace Lanralin
 
     public class AceException : System.Exception
     {
-        public AceException(string message) { }
-        public AceException(string format, params object[] args) { }
+        public AceException(string message) : base(message) { }
+        public AceException(string format, params object[] args) : base(string.Format(format, args)) { }
     }
 
     public class AceFile
@@ -197,12 +198,18 @@ namespace Lanralin
 
     public static class Logger
     {
-        public static string WriteException(Exception e) { throw new NotImplementedException(); }
-        public static void WriteException(Exception e, string message) { throw new NotImplementedException(); }
-        public static void WriteError(string format, params object[] args) { throw new NotImplementedException(); }
-        public static void WriteInfo(string format, params object[] args) { throw new NotImplementedException(); }
-        public static void WriteVerbose(string format, params object[] args) { throw new NotImplementedException(); }
-        public static void WriteLine(string message) { throw new NotImplementedException(); }
+        public static string WriteException(Exception e)
+        {
+            WriteLine("Exception: " + e);
+            return e.Message;
+        }
+        public static void WriteException(Exception e, string message) { WriteLine(message + ": " + e); }
+        public static void WriteError(string format, params object[] args) { WriteLine("Error: " + Format(format, args)); }
+        public static void WriteInfo(string format, params object[] args) { WriteLine(Format(format, args)); }
+        public static void WriteVerbose(string format, params object[] args) { if (Verbose) WriteLine(Format(format, args)); }
+        public static void WriteLine(string message) { Trace.WriteLine(DateTime.Now.ToString("HH:mm:ss.fff ") + message); }
+        public static bool Verbose { get; set; }
+        static string Format(string format, object[] args) { return args == null || args.Length == 0 ? format : string.Format(format, args); }
     }
 
     public class MakeMeResAttribute : System.Attribute
