@@ -34,6 +34,8 @@ namespace FarPoint.Win.Spread.Model
 
     public class DefaultSheetDataModel
     {
+        // Registers a function for the calc engine: called with the cell's R1C1 context ("r{row+1}c{col+1}") and the argument values.
+        public void AddCustomFunction(string name, Func<string, object[], object> function) { throw new NotImplementedException(); }
     }
 
     public class DefaultSheetStyleModel : FarPoint.Win.Spread.Model.ISheetStyleModel
