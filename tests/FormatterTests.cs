@@ -1,0 +1,37 @@
+using System.Globalization;
+using Solvelin.Ace.UI;
+using Xunit;
+
+namespace Solvelin.Ace.Tests
+{
+    public class FormatterTests
+    {
+        [Fact]
+        public void NumberFormatReadsBackItsOptions()
+        {
+            var nfi = CultureInfo.InvariantCulture.NumberFormat;
+            var nf = new CellNumberFormatter(nfi) { DecimalPlaces = 3, GroupThousands = false, ShowPlus = true };
+            Assert.Equal("+#0.000;-#0.000", nf.GetFormatString());
+            var back = CellNumberFormatter.Prase(nf.GetFormatString(), nfi);
+            Assert.Equal(3, back.DecimalPlaces);
+            Assert.False(back.GroupThousands);
+            Assert.IsType<CellPercentFormatter>(CellNumberFormatter.Prase("#,##0.0%", nfi));
+            Assert.Equal(1, CellNumberFormatter.Prase("#,##0.0%", nfi).DecimalPlaces);
+            Assert.Equal(4, CellNumberFormatter.Prase("N4", nfi).DecimalPlaces);
+            Assert.Null(CellNumberFormatter.Prase("X2", nfi));
+        }
+
+        [Fact]
+        public void DateTimeFormatReadsBackTableAndUserFormats()
+        {
+            foreach (var fmt in CellDateTimeFormatter.GetAvailableFormatString("תאריך"))
+                Assert.Equal(fmt, CellDateTimeFormatter.Parse(fmt).GetFormatString());
+            var time = CellDateTimeFormatter.Parse(" H:mm ");
+            Assert.Equal(DateTimeMode.OnlyTime, time.Mode);
+            var user = CellDateTimeFormatter.Parse("yyyy-MM-dd");
+            Assert.Equal(DateTimeMode.UserDefine, user.Mode);
+            Assert.Equal("yyyy-MM-dd", user.GetFormatString());
+            Assert.Throws<System.ArgumentException>(() => new CellDateTimeFormatter().GetFormatString());
+        }
+    }
+}
