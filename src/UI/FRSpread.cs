@@ -69,8 +69,9 @@ namespace Solvelin.Ace.UI
             ActiveStatus = true;
             if (!string.IsNullOrEmpty(fileName))
             {
-                LoadFromFile(fileName);
-                OnSkinChanged();
+                // The control is built on first activation, which loads LoadedFileName (MyLoadFromElement).
+                XmlElement = new XmlDocument().CreateElement("Control");
+                XmlElement.SetAttribute("LoadedFileName", fileName);
             }
         }
 
@@ -384,7 +385,7 @@ namespace Solvelin.Ace.UI
                 ms = new MemoryStream();
                 SaveSettingToBuf(ref ms);
                 Debug.Assert(ms.CanRead);
-                byte[] buf = ms.GetBuffer();
+                byte[] buf = ms.ToArray();
                 string txt = new System.Text.UTF8Encoding().GetString(buf);
                 int i = txt.LastIndexOf("?>");
                 if (i > 0)

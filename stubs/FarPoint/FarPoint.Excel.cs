@@ -1,22 +1,6 @@
+// Stand-in for FarPoint Spread: flags and warning list of the Excel import and export (FpSpread.OpenExcel/SaveExcel).
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Drawing;
-using System.IO;
-using System.Windows.Forms;
-using System.Xml;
-using System.Globalization;
-using System.Runtime.Serialization;
-using System.ComponentModel;
-using System.Linq;
-using System.Text;
-using FarPoint.CalcEngine;
-using FarPoint.Win;
-using FarPoint.Win.Spread;
-using FarPoint.Win.Spread.CellType;
-using FarPoint.Win.Spread.Design;
-using FarPoint.Win.Spread.Model;
-using FarPoint.Win.Spread.UndoRedo;
 
 namespace FarPoint.Excel
 {
@@ -26,15 +10,15 @@ namespace FarPoint.Excel
         DefaultValues = 1, UseOoxmlReader = 2
     }
 
+    // SaveAsViewed, Exchangeable and ProtectCells change nothing here; UseOOXMLFormat writes xlsx instead of xls.
     [Flags]
     public enum ExcelSaveFlags
     {
         SaveAsViewed = 1, Exchangeable = 2, ProtectCells = 4, UseOOXMLFormat = 8
     }
 
-    public class ExcelWarningList
+    public class ExcelWarningList : List<string>
     {
         public ExcelWarningList() { }
     }
-
 }

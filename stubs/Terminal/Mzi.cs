@@ -1,59 +1,166 @@
+// Stand-in for the host terminal's window framework: skins (draw styles per category) and the application object.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Drawing;
-using System.IO;
 using System.Windows.Forms;
-using System.Xml;
-using System.Globalization;
-using System.Runtime.Serialization;
-using System.ComponentModel;
-using System.Linq;
-using System.Text;
-using FarPoint.CalcEngine;
-using FarPoint.Excel;
-using FarPoint.Win;
-using FarPoint.Win.Spread;
-using FarPoint.Win.Spread.CellType;
-using FarPoint.Win.Spread.Design;
-using FarPoint.Win.Spread.Model;
-using FarPoint.Win.Spread.UndoRedo;
 using Lanralin;
-using Lanralin.Collections;
-using Lanralin.Core;
-using Lanralin.CoreClient;
-using Lanralin.MIS;
-using Lanralin.Misc;
-using Lanralin.Misc.Utility;
-using Lanralin.SpreadSheet;
-using AceBase;
-using Solvelin.Ace;
-using Solvelin.Ace.Excel;
-using Solvelin.Ace.Util;
 
 namespace Mzi
 {
+    public delegate void SkinEventHandler(object sender, EventArgs e);
+
     public class DrawStyle
     {
-        public Color BackColor { get; set; }
-        public Color ForeColor { get; set; }
-        public Font Font { get; set; }
-        public static void ApplyDrawStyle(Control control, DrawStyle ds) { throw new NotImplementedException(); }
+        public DrawStyle(Color foreColor, Color backColor, Font font)
+        {
+            ForeColor = foreColor;
+            BackColor = backColor;
+            Font = font;
+        }
+
+        public Color BackColor { get; private set; }
+        public Color ForeColor { get; private set; }
+        public Font Font { get; private set; }
+
+        public static void ApplyDrawStyle(Control control, DrawStyle ds)
+        {
+            if (control == null || ds == null)
+            {
+                return;
+            }
+            control.BackColor = ds.BackColor;
+            control.ForeColor = ds.ForeColor;
+            control.Font = ds.Font;
+        }
+    }
+
+    /// <summary>
+    /// A skin: a draw style per category (a control part, a dialog's type name, a cell style name
+    /// such as "Good"); a category it lacks gets the skin's default.
+    /// </summary>
+    public class Skin
+    {
+        Dictionary<string, DrawStyle> m_Styles = new Dictionary<string, DrawStyle>(StringComparer.OrdinalIgnoreCase);
+
+        public Skin(string name, DrawStyle defaultStyle)
+        {
+            Name = name;
+            Default = defaultStyle;
+        }
+
+        public string Name { get; private set; }
+        public DrawStyle Default { get; private set; }
+
+        public Skin Add(string category, Color fore, Color back, FontStyle fontStyle = FontStyle.Regular)
+        {
+            m_Styles[category] = new DrawStyle(fore, back, new Font(Default.Font, fontStyle));
+            return this;
+        }
+
+        public DrawStyle Get(string category)
+        {
+            DrawStyle ds;
+            if (category != null && m_Styles.TryGetValue(category, out ds))
+            {
+                return ds;
+            }
+            return Default;
+        }
     }
 
     public class MziApplication
     {
+        Skin m_CurrentSkin;
+
+        public MziApplication()
+        {
+            Font font = new Font(FontFamily.GenericSansSerif, 9f);
+            Skins = new List<Skin>
+            {
+                new Skin("Light", new DrawStyle(Color.Black, Color.White, font))
+                    .Add("Protected", Color.Black, Color.FromArgb(240, 240, 232))
+                    .Add("FormulaEditor", Color.Black, Color.FromArgb(250, 250, 240))
+                    .Add("ArticleTitleLink", Color.Blue, Color.White)
+                    .Add("MessageBox", Color.Black, Color.FromArgb(236, 236, 236))
+                    .Add("Good", Color.DarkGreen, Color.FromArgb(220, 245, 220))
+                    .Add("Better", Color.Green, Color.White, FontStyle.Bold)
+                    .Add("Bad", Color.DarkRed, Color.FromArgb(250, 220, 220))
+                    .Add("Worse", Color.Red, Color.White, FontStyle.Bold)
+                    .Add("Exact", Color.Black, Color.White),
+                new Skin("Dark", new DrawStyle(Color.Gainsboro, Color.FromArgb(32, 32, 36), font))
+                    .Add("Protected", Color.Gainsboro, Color.FromArgb(44, 40, 36))
+                    .Add("FormulaEditor", Color.White, Color.FromArgb(48, 48, 54))
+                    .Add("ArticleTitleLink", Color.SkyBlue, Color.FromArgb(32, 32, 36))
+                    .Add("MessageBox", Color.White, Color.FromArgb(48, 48, 54))
+                    .Add("Good", Color.LightGreen, Color.FromArgb(24, 56, 24))
+                    .Add("Better", Color.Lime, Color.FromArgb(32, 32, 36), FontStyle.Bold)
+                    .Add("Bad", Color.LightPink, Color.FromArgb(64, 24, 24))
+                    .Add("Worse", Color.Red, Color.FromArgb(32, 32, 36), FontStyle.Bold)
+                    .Add("Exact", Color.Gainsboro, Color.FromArgb(32, 32, 36)),
+            };
+            m_CurrentSkin = Skins[0];
+        }
+
         public event SkinEventHandler CurrentSkinChanged;
-        public DrawStyle GetDrawStyle(string category) { throw new NotImplementedException(); }
-        public XMziBar AceBar { get; set; }
-        public void ErrorMessage(string message, string caption, string text) { throw new NotImplementedException(); }
+
+        public List<Skin> Skins { get; private set; }
+
+        public Skin CurrentSkin
+        {
+            get { return m_CurrentSkin; }
+            set
+            {
+                if (value == null || value == m_CurrentSkin) return;
+                m_CurrentSkin = value;
+                CurrentSkinChanged?.Invoke(this, EventArgs.Empty);
+            }
+        }
+
+        public DrawStyle GetDrawStyle(string category)
+        {
+            return m_CurrentSkin.Get(category);
+        }
+
+        /// <summary>The main window; null while none is open.</summary>
+        public XMziBar AceBar { get; internal set; }
+
+        /// <summary>Reports an error to the user without stopping: logged, and so shown in the main window's status line.</summary>
+        public void ErrorMessage(string message, string caption, string text)
+        {
+            Logger.WriteError("{0}: {1} {2}", caption, text, message);
+        }
+
+        /// <summary>Runs a on the main window's thread (at once when there is no window or no other thread).</summary>
+        public void Invoke(Action a)
+        {
+            XMziBar bar = AceBar;
+            if (bar != null && bar.IsHandleCreated && bar.InvokeRequired)
+            {
+                bar.Invoke(a);
+                return;
+            }
+            a();
+        }
+
+        public void BeginInvoke(Action a)
+        {
+            XMziBar bar = AceBar;
+            if (bar != null && bar.IsHandleCreated)
+            {
+                bar.BeginInvoke(a);
+                return;
+            }
+            a();
+        }
     }
 
     public static class MziGui
     {
-        public static MziApplication Application { get; set; }
+        static MziApplication s_Application = new MziApplication();
+
+        public static MziApplication Application
+        {
+            get { return s_Application; }
+        }
     }
-
-    public delegate void SkinEventHandler(object sender, EventArgs e);
-
 }

@@ -1,42 +1,63 @@
+// Stand-in for the host terminal's image loader.
 using System;
-using System.Collections;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.Windows.Forms;
-using System.Xml;
-using System.Globalization;
-using System.Runtime.Serialization;
-using System.ComponentModel;
 using System.Linq;
-using System.Text;
-using FarPoint.CalcEngine;
-using FarPoint.Excel;
-using FarPoint.Win;
-using FarPoint.Win.Spread;
-using FarPoint.Win.Spread.CellType;
-using FarPoint.Win.Spread.Design;
-using FarPoint.Win.Spread.Model;
-using FarPoint.Win.Spread.UndoRedo;
-using Lanralin;
-using Lanralin.Collections;
-using Lanralin.Core;
-using Lanralin.CoreClient;
-using Lanralin.MIS;
-using Lanralin.Misc;
-using Lanralin.Misc.Utility;
-using Lanralin.SpreadSheet;
-using AceBase;
-using Mzi;
-using Solvelin.Ace;
-using Solvelin.Ace.Excel;
+using System.Reflection;
 
 namespace Solvelin.Ace.Util
 {
+    /// <summary>
+    /// Loads an image named "Resource.Name.png;Assembly": the assembly's manifest resource when that
+    /// assembly is loaded and has it, else the file Resources/Name.png beside the program; null when
+    /// neither is there.
+    /// </summary>
     public static class ImageLoader
     {
-        public static Image Load(string resource) { throw new NotImplementedException(); }
-        public static Image Load(string resource, bool b) { throw new NotImplementedException(); }
-    }
+        public static Image Load(string resource)
+        {
+            return Load(resource, false);
+        }
 
+        public static Image Load(string resource, bool b)
+        {
+            if (string.IsNullOrEmpty(resource))
+            {
+                return null;
+            }
+            string[] parts = resource.Split(';');
+            string name = parts[0];
+            string asmName = parts.Length > 1 ? parts[1] : null;
+            try
+            {
+                Assembly asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == asmName);
+                Stream stream = asm == null || asm.IsDynamic ? null : asm.GetManifestResourceStream(name);
+                if (stream != null)
+                {
+                    using (stream)
+                    using (Image img = Image.FromStream(stream))
+                    {
+                        return new Bitmap(img);
+                    }
+                }
+                string file = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Resources", ShortName(name));
+                if (File.Exists(file))
+                {
+                    return new Bitmap(file);
+                }
+            }
+            catch (Exception e)
+            {
+                Lanralin.Logger.WriteException(e, "Cannot load image " + resource);
+            }
+            return null;
+        }
+
+        // "A.B.Resources.name.png" gives "name.png".
+        static string ShortName(string name)
+        {
+            string[] p = name.Split('.');
+            return p.Length < 2 ? name : p[p.Length - 2] + "." + p[p.Length - 1];
+        }
+    }
 }
