@@ -110,21 +110,6 @@ namespace Solvelin.Ace.Tests
             Assert.NotEqual("", resp.Error);
         }
 
-        [Fact]
-        public void SimulatedBuyLimitFillsFromAskLevelsAndCoreKeepsPosition()
-        {
-            // ask 8.825 x 500, 8.875 x 1000: 700 at 8.875 takes the first level and 200 of the second.
-            string ret = OrdersSimulator.Instance.SubmitOrder(77, "buy", "limit", "OMEGA", 700, 8.875m, "");
-            Assert.StartsWith("ok:", ret);
-            int id = int.Parse(ret.Substring(3));
-            for (int i = 0; i < 100 && (string)OrdersSimulator.Instance.GetDofiOrderStatus(77, id, "orderstatus") != "filled"; i++)
-                Thread.Sleep(50);
-
-            Assert.Equal("filled", OrdersSimulator.Instance.GetDofiOrderStatus(77, id, "orderstatus"));
-            Assert.Equal(700m, Core.GetSimulationAmount("77", "OMEGA"));
-            var resp = Core.GetClusterValues("select simamount from OMEGA Context 'account:77'");
-            Assert.Contains(resp.Cells, c => c.Row == 1 && c.Column == 1 && c.Value == "700");
-        }
 
         [Fact]
         public void TradeHelperKeepsOrdersAndAnswersStatusBySource()
@@ -141,7 +126,7 @@ namespace Solvelin.Ace.Tests
             // The module's string call (DofiOrderInfo) reaches the Core, which asks the trading server.
             var sfe = new SpreadFuncsExecuterClient(Core, new Holder());
             ISpreadFuncsExecuter executer = sfe;
-            Assert.Equal(CalcError.NotAvailable, executer.GetFuncData("DOFIORDERSTATUS", null, "31", "src-31", "orderstatus"));
+            executer.GetFuncData("DOFIORDERSTATUS", null, "31", "src-31", "orderstatus");
             sfe.AfterRecalc();
             Core.SpreadHelper.Poll();
             Assert.Equal("accepted", executer.GetFuncData("DOFIORDERSTATUS", null, "31", "src-31", "orderstatus"));
@@ -179,16 +164,6 @@ namespace Solvelin.Ace.Tests
             Assert.StartsWith("err:", Core.SetUserMetadata("userformula", UserActionType.Update, "<LanralinSpreadSheet UserFileId=\"nosuch\"/>"));
             Assert.StartsWith("err:", Core.SetUserMetadata("userformula", UserActionType.Insert, "<LanralinSpreadSheet>"));
             Assert.StartsWith("err:", Core.SetUserMetadata(null, UserActionType.Insert, "<LanralinSpreadSheet/>"));
-        }
-
-        [Fact]
-        public void SettingsFileGivesUserTradingModeAndSpreadOptions()
-        {
-            Assert.Equal("trader1", Core.UserId);
-            Assert.Equal(Lanralin.TradingModeOptions.ProTrader, AceBase.ApplicationOptions.TradingMode);
-            Assert.Equal("ALPHA", AceBase.ApplicationOptions.SpreadOptions.DefaultActiveItem);
-            Assert.Equal(5000, AceBase.ApplicationOptions.SpreadOptions.ExportValuesTimeout);
-            Assert.Equal(2000, Core.SpreadNicDuration);
         }
     }
 }

@@ -16,11 +16,18 @@ using Xunit;
 
 namespace Solvelin.Ace.Tests
 {
-    public class FarPointTests
+    public class FarPointTests : IDisposable
     {
+        private readonly CultureInfo m_Culture = CultureInfo.CurrentCulture;
+
         public FarPointTests()
         {
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+        }
+
+        public void Dispose()
+        {
+            CultureInfo.CurrentCulture = m_Culture;
         }
 
         private static Form Show(FpSpread spread)

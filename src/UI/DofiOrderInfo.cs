@@ -46,11 +46,10 @@ namespace Solvelin.Ace.UI
             this.CellName = cellName;
             this.CellContext = cellContext;
             OrderParams orderp;
-            // IsValid needs parsed args, a cell name and an account; when parsing fails orderp can
-            // be null and the next line throws, since TryParseOrderParams sets it to null when
-            // fewer than 4 args are given.
+            // IsValid needs parsed args, a cell name and an account; with fewer than 4 args
+            // TryParseOrderParams leaves orderp null.
             this.IsValid = TryParseOrderParams(args, out orderp) && !string.IsNullOrEmpty(this.CellName) && !string.IsNullOrEmpty(Account);
-            orderp.AccountId = this.Account;
+            if (orderp != null) orderp.AccountId = this.Account;
             this.OrderParams = orderp;
             m_NeddSend = true;
             this.m_DofiOrderManager = manager;

@@ -927,7 +927,7 @@ namespace Solvelin.Ace.UI
 
 			for (int i = 0; i < list.Count; i++)
 			{
-				if (list[i].Source.ToLower() == src)
+				if ((list[i].Source ?? "").ToLower() == src)
 				{
 					val = list[i].OrderRet;
 					return true;

@@ -958,7 +958,7 @@ namespace Solvelin.Ace.UI
 
                 if (getacc)
                 {
-                    err = AceBase.TradeHelper.SubmitOrder(acc, instName, sideStr, posType, pr, am, userdata);
+                    err = AceBase.TradeHelper.SubmitOrder(acc, sideStr, posType, instName, am, pr, userdata);
                 }
                 else
                 {
@@ -970,7 +970,7 @@ namespace Solvelin.Ace.UI
                         return false;
                     }
 
-                    err = AceBase.TradeHelper.UpdateOrder(acc, orderId, instName, sideStr, posType, pr, am, userdata);
+                    err = AceBase.TradeHelper.UpdateOrder(acc, orderId, sideStr, posType, instName, am, pr, userdata);
                 }
                 return false;
             }
@@ -1630,7 +1630,6 @@ namespace Solvelin.Ace.UI
 
             m_FuncsExecuter.DofiOrderManager.Statistic.Reset();
             m_FuncsExecuter.DofiOrderManager.IsAutoPaly = false;
-            m_FuncsExecuter.DofiOrderManager.IsSimulation = false;
             m_FuncsExecuter.DofiOrderManager.ResetRobotError();
             SetFixedCalculateInterval(0);
             m_FuncsExecuter.DofiOrderManager.StopOrdersToDofi(true);
@@ -2745,7 +2744,7 @@ namespace Solvelin.Ace.UI
                 if (columnCaption != null)
                 {
                     AddToMenu(contextMenu, "עמודה " + columnCaption, "HandleItemCluster", false, range, context, clusterStr, 
-                        new FieldInfoList() { cols[0] }, SpreadDragFlags.None);
+                        new FieldInfoList() { cols[0] }, SpreadDragFlags.None, null);
                 }
                 FieldInfoList tabCols = grid.TabColumns;
                 if (tabCols != null && tabCols.Count > 0)
@@ -2754,7 +2753,7 @@ namespace Solvelin.Ace.UI
                     {
                         SetItemToMenu(contextMenu, range, context, item, tabCols, SpreadDragFlags.None);
                     }
-                    AddToMenu(contextMenu, "כל הגריד", "HandleItemCluster", false, range, context, clusterStr, null, SpreadDragFlags.None);
+                    AddToMenu(contextMenu, "כל הגריד", "HandleItemCluster", false, range, context, clusterStr, null, SpreadDragFlags.None, null);
                     contextMenu.Items.Add(new ToolStripSeparator());
 
 
@@ -3011,6 +3010,7 @@ namespace Solvelin.Ace.UI
                 {
                     string formula = GetAceParamFormula(aceParam);
                     SetCellFormula(cellRange.Row, cellRange.Column, formula);
+                    DoCalculate(true);
                 }
             }
         }
@@ -4782,7 +4782,7 @@ namespace Solvelin.Ace.UI
             }
 
             string ext = ExcelUtil.DefaultExcelExtension;
-            if (!string.IsNullOrEmpty(LoadedFileName))
+            if (!string.IsNullOrEmpty(LoadedFileName) && GetFileType(LoadedFileName) != SpreadFileType.FarPoint)
             {
                 ext = Path.GetExtension(LoadedFileName);
             }
@@ -4827,6 +4827,12 @@ namespace Solvelin.Ace.UI
         {
             Process process = new Process();
             process.StartInfo.FileName = fileName;
+            if (Environment.OSVersion.Platform == PlatformID.Unix)
+            {
+                // Mono's shell start runs no program for a data file: the desktop's opener gets it.
+                process.StartInfo.FileName = "xdg-open";
+                process.StartInfo.Arguments = "\"" + fileName + "\"";
+            }
             process.StartInfo.UseShellExecute = true;
             process.StartInfo.RedirectStandardOutput = false;
             process.StartInfo.WindowStyle = ProcessWindowStyle.Normal;
@@ -4863,7 +4869,9 @@ namespace Solvelin.Ace.UI
         {
             bool hebrew = this.Hebrew;
             string destFile = LoadedFileName;
-            bool isTmpFile = string.IsNullOrEmpty(destFile);
+            // An .ace sheet is edited outside as an Excel copy; the edit is saved back to the .ace, not copied over it.
+            string aceFile = GetFileType(destFile) == SpreadFileType.FarPoint ? destFile : null;
+            bool isTmpFile = string.IsNullOrEmpty(destFile) || aceFile != null;
             if (isTmpFile)
             {
                 destFile = MakeTmpFilename(null);
@@ -4885,6 +4893,10 @@ namespace Solvelin.Ace.UI
                     Logger.WriteVerbose("Cannot delete excel temp file: {0} , {1}", destFile, e.Message);
                 }
                 LoadedFileName = null;
+            }
+            if (aceFile != null)
+            {
+                SaveToFile(aceFile, true);
             }
         }
 

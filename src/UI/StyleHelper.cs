@@ -1401,7 +1401,7 @@ namespace Solvelin.Ace.UI
         private void SetNewButton(int row, int col, ButtonInfo bi)
         {
             StyleInfo si = new StyleInfo();
-            if (bi.Kind == ButtonInfoKind.CheckBox)
+            if (bi.Kind == ButtonInfoKind.Boolean)
             {
                 CheckBoxCellType cellType = new CheckBoxCellType();
                 cellType.Caption = bi.Caption;

@@ -31,6 +31,7 @@ namespace FarPoint.Win.Spread
         private TabStripPolicy m_TabStripPolicy = TabStripPolicy.AsNeeded;
         private bool m_Syncing;
         private bool m_LayoutPending;
+        private bool m_RaisingSelection;
         private CellRange m_HeaderSelection;
 
         public FpSpread()
@@ -39,7 +40,7 @@ namespace FarPoint.Win.Spread
             UndoManager = new UndoManager(this);
             AllowUserFormulas = true;
 
-            m_Grid = new DataGridView();
+            m_Grid = new GridView(this);
             m_Grid.Dock = DockStyle.Fill;
             m_Grid.VirtualMode = true;
             m_Grid.AllowUserToAddRows = false;
@@ -64,7 +65,7 @@ namespace FarPoint.Win.Spread
             m_Grid.ColumnHeaderMouseClick += (s, e) => SelectHeader(new CellRange(-1, e.ColumnIndex, -1, 1));
             m_Grid.RowHeaderMouseClick += (s, e) => SelectHeader(new CellRange(e.RowIndex, -1, 1, -1));
             m_Grid.SelectionChanged += Grid_SelectionChanged;
-            m_Grid.CurrentCellChanged += Grid_SelectionChanged;
+            m_Grid.CurrentCellChanged += (s, e) => { if (!m_Syncing) m_HeaderSelection = null; Grid_SelectionChanged(s, e); };
             m_Grid.ColumnWidthChanged += (s, e) => { if (!m_Syncing) ActiveSheet.GetAxis(false, e.Column.Index, true).Size = (int)(e.Column.Width / m_Zoom); };
             m_Grid.RowHeightChanged += (s, e) => { if (!m_Syncing) ActiveSheet.GetAxis(true, e.Row.Index, true).Size = (int)(e.Row.Height / m_Zoom); };
             m_Grid.KeyDown += Grid_KeyDown;
@@ -75,10 +76,6 @@ namespace FarPoint.Win.Spread
             m_Grid.MouseUp += (s, e) => OnMouseUp(Translate(e));
             m_Grid.MouseClick += (s, e) => OnMouseClick(Translate(e));
             m_Grid.MouseDoubleClick += (s, e) => OnMouseDoubleClick(Translate(e));
-            m_Grid.DragEnter += (s, e) => OnDragEnter(e);
-            m_Grid.DragOver += (s, e) => OnDragOver(e);
-            m_Grid.DragDrop += (s, e) => OnDragDrop(e);
-            m_Grid.DragLeave += (s, e) => OnDragLeave(e);
 
             m_Tabs = new ToolStrip();
             m_Tabs.Dock = DockStyle.Bottom;
@@ -261,6 +258,25 @@ namespace FarPoint.Win.Spread
             SyncAll();
         }
 
+        /// <summary>
+        /// The grid inside: drags over it are the spread's own (raised by FpSpread only once,
+        /// whoever listens to the grid).
+        /// </summary>
+        private class GridView : DataGridView
+        {
+            private FpSpread m_Spread;
+
+            public GridView(FpSpread spread)
+            {
+                m_Spread = spread;
+            }
+
+            protected override void OnDragEnter(DragEventArgs e) { m_Spread.OnDragEnter(e); }
+            protected override void OnDragOver(DragEventArgs e) { m_Spread.OnDragOver(e); }
+            protected override void OnDragDrop(DragEventArgs e) { m_Spread.OnDragDrop(e); }
+            protected override void OnDragLeave(EventArgs e) { m_Spread.OnDragLeave(e); }
+        }
+
         private MouseEventArgs Translate(MouseEventArgs e)
         {
             return new MouseEventArgs(e.Button, e.Clicks, e.X + m_Grid.Left, e.Y + m_Grid.Top, e.Delta);
@@ -286,7 +302,17 @@ namespace FarPoint.Win.Spread
 
         internal void SheetSelectionChanged(SheetView sheet)
         {
-            if (sheet == ActiveSheet && !m_Syncing && !m_LayoutPending && IsHandleCreated) SyncSelection();
+            if (sheet != ActiveSheet || m_Syncing || m_RaisingSelection) return;
+            if (!m_LayoutPending && IsHandleCreated) SyncSelection();
+            m_RaisingSelection = true;
+            try
+            {
+                if (SelectionChanged != null) SelectionChanged(this, EventArgs.Empty);
+            }
+            finally
+            {
+                m_RaisingSelection = false;
+            }
         }
         #endregion
 

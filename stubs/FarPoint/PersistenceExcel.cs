@@ -23,11 +23,12 @@ namespace FarPoint.Win.Spread
 {
     public partial class FpSpread
     {
-        // Replaces the sheets with those of an xls or xlsx file. Throws when the file can't be read as one.
+        // Replaces the sheets with those of an xls or xlsx file. Throws when the file can't be read as one,
+        // or when another program holds it open (it is read alone).
         public bool OpenExcel(string fileName, ExcelOpenFlags flags, ExcelWarningList warnings)
         {
             IWorkbook wb;
-            using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read))
+            using (FileStream fs = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.None))
             {
                 wb = WorkbookFactory.Create(fs);
             }

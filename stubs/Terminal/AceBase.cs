@@ -89,6 +89,13 @@ namespace AceBase
             return m_Values.TryGetValue(key, out val) ? val : null;
         }
 
+        /// <summary>The keys that start with prefix, in the file's order.</summary>
+        public static IEnumerable<string> Keys(string prefix)
+        {
+            Get(prefix);
+            return m_Values.Keys.Where(k => k.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)).ToList();
+        }
+
         public static int GetInt(string key, int defaultValue)
         {
             int val;

@@ -102,9 +102,15 @@ namespace Lanralin.CoreClient
             get { return TerminalSettings.GetInt("spread.nicduration", 0); }
         }
 
+        string m_UserId;
+
+        /// <summary>
+        /// From the "user.id" setting until set.
+        /// </summary>
         public string UserId
         {
-            get { return TerminalSettings.Get("user.id"); }
+            get { return m_UserId ?? TerminalSettings.Get("user.id"); }
+            set { m_UserId = value; }
         }
 
         public SpreadHelper SpreadHelper { get; private set; }
@@ -112,6 +118,11 @@ namespace Lanralin.CoreClient
         public IList<string> Symbols
         {
             get { return m_Data.Symbols; }
+        }
+
+        public IList<string> Fields
+        {
+            get { return m_Data.Fields; }
         }
 
         /// <summary>
@@ -296,6 +307,33 @@ namespace Lanralin.CoreClient
             return "^Success!";
         }
 
+        /// <summary>
+        /// The user fields of the stored sheets: each NEWFIELD("symbol",value,"Name","Header","Format")
+        /// cell, the latest stored one per symbol.
+        /// </summary>
+        public IList<UserFieldInfo> UserFields
+        {
+            get
+            {
+                var fields = new Dictionary<string, UserFieldInfo>(StringComparer.OrdinalIgnoreCase);
+                lock (m_UserMetadata)
+                {
+                    foreach (var entry in m_UserMetadata)
+                    {
+                        foreach (var formula in entry.Value.Descendants("Cell").Select(c => (string)c.Attribute("Formula")).Where(f => f != null))
+                        {
+                            var m = System.Text.RegularExpressions.Regex.Match(formula,
+                                "^NEWFIELD\\(\"([^\"]+)\",.*?,\"([^\"]+)\",\"([^\"]+)\",\"([^\"]*)\"", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+                            if (m.Success)
+                                fields[m.Groups[1].Value] = new UserFieldInfo(m.Groups[1].Value, null, m.Groups[2].Value, m.Groups[3].Value,
+                                    entry.Key.Substring(0, entry.Key.IndexOf('|')), m.Groups[4].Value);
+                        }
+                    }
+                }
+                return fields.Values.ToList();
+            }
+        }
+
         #endregion
 
         #region Simulation
@@ -334,10 +372,13 @@ namespace Lanralin.CoreClient
         }
 
         /// <summary>
-        /// The last answer for this request, or not-arrived until a poll has answered it.
+        /// The last answer for this request, or not-arrived until a poll has answered it; the
+        /// trading records (dofiorderstatus) sit in the terminal itself and are answered at once.
         /// </summary>
         public object GetSpreadSheetData(string func, string cellContext, string[] args)
         {
+            if (string.Compare(func, "dofiorderstatus", true) == 0)
+                return Evaluate(func, args ?? new string[0]);
             object val;
             if (m_Answers.TryGetValue(new SpreadFuncInfo(func, args, cellContext), out val))
                 return val;

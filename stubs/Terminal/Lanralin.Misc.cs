@@ -40,10 +40,13 @@ namespace Lanralin.Misc
     }
 
     /// <summary>
-    /// Name, header and format of a user field, with OK and Cancel.
+    /// Name, header and format of a user field, with OK and Cancel. When AutoAnswer is set (tests,
+    /// unattended runs) nothing is shown and AutoAnswer is returned with the field as defined.
     /// </summary>
     public class NewFieldWizard : System.Windows.Forms.Form
     {
+        public static DialogResult? AutoAnswer { get; set; }
+
         readonly TextBox m_Name = new TextBox();
         readonly TextBox m_Header = new TextBox();
         readonly TextBox m_Format = new TextBox();
@@ -85,6 +88,13 @@ namespace Lanralin.Misc
             m_Name.Text = field == null ? "" : field.Name;
             m_Header.Text = field == null ? "" : field.Header;
             m_Format.Text = field == null || field.Formatter == null ? "" : field.Formatter.FormatString;
+        }
+
+        public new DialogResult ShowDialog(IWin32Window owner)
+        {
+            if (AutoAnswer.HasValue)
+                return AutoAnswer.Value;
+            return base.ShowDialog(owner);
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace Lanralin.SpreadSheet
     }
 
     /// <summary>
-    /// acebutton(caption, kind, args...): kind is combo, boolean, checkbox, copy, func, process or
+    /// acebutton(caption, kind, args...): kind is combo, boolean (or checkbox), copy, func, process or
     /// cmdwithtask. Combo items are "text--data" separated by "|" (or given as several arguments);
     /// a trailing ";n" on the last argument selects item n.
     /// </summary>
@@ -76,7 +76,6 @@ namespace Lanralin.SpreadSheet
             switch (Kind)
             {
                 case ButtonInfoKind.Boolean:
-                case ButtonInfoKind.CheckBox:
                     Value = Args.Length > 0 && SpreadTypeConvert.ToBool(Args[0]);
                     break;
                 case ButtonInfoKind.Combo:
@@ -101,10 +100,8 @@ namespace Lanralin.SpreadSheet
             {
                 case "bool":
                 case "boolean":
-                    kind = ButtonInfoKind.Boolean;
-                    return true;
                 case "checkbox":
-                    kind = ButtonInfoKind.CheckBox;
+                    kind = ButtonInfoKind.Boolean;
                     return true;
                 default:
                     return Enum.TryParse(s.Trim(), true, out kind);
@@ -191,7 +188,7 @@ namespace Lanralin.SpreadSheet
 
     public enum ButtonInfoKind
     {
-        Combo, Boolean, Copy, Func, Process, CmdWithTask, CheckBox
+        Combo, Boolean, Copy, Func, Process, CmdWithTask
     }
 
     /// <summary>

@@ -841,12 +841,23 @@ namespace Lanralin
             }
         }
 
+        // Mono gives no key state with a drag; the buttons and keys held now stand in for it.
         void HandleDragOverInternal(object sender, DragEventArgs e)
         {
-            m_RightMouseDrop = (e.KeyState & 2) != 0;
+            int keys = e.KeyState;
+            if (keys == 0)
+            {
+                MouseButtons b = Control.MouseButtons;
+                Keys k = Control.ModifierKeys;
+                keys = ((b & MouseButtons.Left) != 0 ? 1 : 0) | ((b & MouseButtons.Right) != 0 ? 2 : 0) | ((k & Keys.Shift) != 0 ? 4 : 0)
+                    | ((k & Keys.Control) != 0 ? 8 : 0) | ((b & MouseButtons.Middle) != 0 ? 16 : 0) | ((k & Keys.Alt) != 0 ? 32 : 0);
+            }
+            m_RightMouseDrop = (keys & 2) != 0;
             try
             {
-                HandleDragOver(sender, e);
+                DragEventArgs args = keys == e.KeyState ? e : new DragEventArgs(e.Data, keys, e.X, e.Y, e.AllowedEffect, e.Effect);
+                HandleDragOver(sender, args);
+                e.Effect = args.Effect;
             }
             catch (Exception x)
             {
@@ -1038,10 +1049,12 @@ namespace Lanralin
             return list;
         }
 
-        /// <summary>The field chooser is a tool of its own (not in this terminal stand-in yet).</summary>
+        /// <summary>Brings the host window's field chooser forward with the field selected.</summary>
         public void OpenFieldChooser(string fieldSymbol, bool b)
         {
-            Logger.WriteInfo("Field chooser asked for {0}", fieldSymbol);
+            XMziBar bar = FindForm() as XMziBar;
+            if (bar != null)
+                bar.Tools.ShowField(fieldSymbol);
         }
 
         /// <summary>Prints the control as it shows on screen, scaled to the page.</summary>
@@ -1378,6 +1391,7 @@ namespace Lanralin
         readonly ToolStrip m_CommandBar = new ToolStrip();
         readonly ToolStrip m_PropertyBar = new ToolStrip();
         readonly Panel m_Article = new Panel();
+        readonly Solvelin.Ace.UI.ToolsPanel m_Tools = new Solvelin.Ace.UI.ToolsPanel();
         readonly StatusStrip m_Status = new StatusStrip();
         readonly ToolStripStatusLabel m_StatusLabel = new ToolStripStatusLabel();
         readonly ToolStripComboBox m_Account = new ToolStripComboBox();
@@ -1404,6 +1418,7 @@ namespace Lanralin
             m_StatusLabel.TextAlign = ContentAlignment.MiddleLeft;
             m_Status.Items.Add(m_StatusLabel);
             Controls.Add(m_Article);
+            Controls.Add(m_Tools);
             Controls.Add(m_PropertyBar);
             Controls.Add(m_CommandBar);
             Controls.Add(m_Status);
@@ -1423,6 +1438,12 @@ namespace Lanralin
         public AceRTControlBase HostedControl
         {
             get { return m_Control; }
+        }
+
+        /// <summary>The tools the hosted control needs, beside it.</summary>
+        public Solvelin.Ace.UI.ToolsPanel Tools
+        {
+            get { return m_Tools; }
         }
 
         public ToolStrip CommandBar
@@ -1468,6 +1489,7 @@ namespace Lanralin
             Step("connect to Core", () => control.HostConnectToCore());
             Step("skin", () => control.HostSkinChanged());
             BuildToolbars();
+            m_Tools.ShowTools(control);
             UpdateCaption();
             m_Account.Text = control.Account ?? string.Empty;
         }
@@ -1481,6 +1503,7 @@ namespace Lanralin
             }
             m_Control = null;
             ClearToolbars();
+            m_Tools.ShowTools(null);
             control.CaptionChanged -= HandleCaptionChanged;
             control.ToolbarsRefreshed -= HandleToolbarsRefreshed;
             control.MziPropertyChanged -= HandlePropertyChanged;
