@@ -70,17 +70,13 @@ namespace Solvelin.Ace.Tests
         static void Drive(Action command, params Action<Form>[] steps)
         {
             var done = new HashSet<Form>();
-            int step = 0, ticks = 0;
+            int step = 0;
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
                 Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(o => o.Visible && !(o is XMziBar) && !done.Contains(o));
                 if (f == null)
-                {
-                    if (++ticks > 100)
-                        timer.Stop();
                     return;
-                }
                 done.Add(f);
                 if (step < steps.Length)
                     steps[step++](f);

@@ -204,6 +204,8 @@ namespace Solvelin.Ace.Tests
             m_Bar.AddControl(other);
             Assert.True(other.LoadFromFile(file));
             Func<int, string> row = r => string.Join(",", Enumerable.Range(0, 3).Select(c => other.FpSpread.ActiveSheet.Cells[r, c].Text));
+            // The dropped formulas show the Core's values once its poll has answered.
+            PumpUntil(() => row(3) + "|" + row(4) == "ALPHA,101.5,100.75|BETA,45.2,45.1");
             Assert.Equal("ALPHA,101.5,100.75|BETA,45.2,45.1", row(3) + "|" + row(4));
         }
 

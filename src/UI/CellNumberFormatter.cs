@@ -274,17 +274,18 @@ namespace Solvelin.Ace.UI
         private static CellNumberFormatter FromCustomFormat(string fmt, System.Globalization.NumberFormatInfo ni)
         {
             CellNumberFormatter cf = null;
-            // Only the positive section is read; negative and zero sections are ignored.
+            // The positive section gives the options; the negative one only its parentheses.
             string[] fs = fmt.Split(';');
             if (fs == null || fs.Length == 0)
                 return null;
             fmt = fs[0];
             // A trailing % with any backslashes before it marks a percent; the backslashes are
             // dropped so the counting below sees a plain "%".
-            System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(fmt, @"^(?<f>.+)(?<n>\\*)%$");
+            System.Text.RegularExpressions.Match m = System.Text.RegularExpressions.Regex.Match(fmt, @"^(?<f>.+?)(?<n>\\*)%$");
             if (m.Success)
             {
                 cf = new CellPercentFormatter(ni);
+                ((CellPercentFormatter)cf).MultiplyBy100 = m.Groups["n"].Length == 0;
                 fmt = m.Groups["f"].Value + "%";
 
             }
@@ -293,6 +294,9 @@ namespace Solvelin.Ace.UI
                 cf = new CellNumberFormatter(ni);
             }
             cf.GroupThousands = fmt.Contains(",");
+            cf.ShowPlus = fmt.StartsWith("+");
+            cf.TruncateZeroes = fmt.Contains(".#");
+            cf.UseParenthesisForNegative = fs.Length > 1 && fs[1].StartsWith("(");
             int z = fmt.IndexOf('.');
             if (z < 0)
             {
@@ -372,12 +376,7 @@ namespace Solvelin.Ace.UI
             string fmt = base.GetFormatString();
             if (string.IsNullOrEmpty(fmt))
                 return null;
-            if (!MultiplyBy100)
             {
-                fmt = fmt.Replace("%", @"\%");
-            }
-            else
-            {                
                 string[] ss = fmt.Split(';');
                 if (ss.Length > 0)
                 {
@@ -395,6 +394,11 @@ namespace Solvelin.Ace.UI
                     }
                     fmt = sb.ToString();
                 }
+            }
+            // Without scaling the % is escaped, so it shows as a plain character.
+            if (!MultiplyBy100)
+            {
+                fmt = fmt.Replace("%", @"\%");
             }
             return fmt;
         }

@@ -453,6 +453,10 @@ namespace Solvelin.Ace.UI
 
                     cellType.FormatString = s2;
                     break;
+                case "טקסט":
+                    cellType.DataFmtType = CellDataType.String;
+                    cellType.FormatString = "@";
+                    break;
                 default:
                     cellType.DataFmtType = CellDataType.Unknown;
                     cellType.FormatString = null;
