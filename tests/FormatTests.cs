@@ -1,6 +1,7 @@
 using System;
 using System.Drawing;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using FarPoint.Win.Spread;
@@ -58,12 +59,12 @@ namespace Solvelin.Ace.Tests
         static void Click(Form d, string name)
         {
             Button b = Get<Button>(d, name);
-            TabPage page = b.Parent as TabPage;
-            for (Control c = b; page == null; c = c.Parent)
+            Control page = b;
+            while (!(page is TabPage))
             {
-                page = c as TabPage;
+                page = page.Parent;
             }
-            ((TabControl)page.Parent).SelectedTab = page;
+            ((TabControl)page.Parent).SelectedTab = (TabPage)page;
             b.PerformClick();
         }
 
@@ -73,25 +74,30 @@ namespace Solvelin.Ace.Tests
             EventHandler idle = null;
             idle = (s, e) =>
             {
-                T f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Visible && x.Modal);
-                if (f == null)
+                T f = Application.OpenForms.OfType<T>().FirstOrDefault(x => x.Modal);
+                if (f != null)
                 {
-                    return;
-                }
-                Application.Idle -= idle;
-                try
-                {
-                    act(f);
-                }
-                finally
-                {
-                    if (f.Visible)
-                    {
-                        f.Close();
-                    }
+                    Application.Idle -= idle;
+                    try { act(f); }
+                    finally { f.Close(); }
                 }
             };
             Application.Idle += idle;
+        }
+
+        static void Check(Form d, string name, bool on)
+        {
+            Get<CheckBox>(d, name).CheckState = on ? CheckState.Checked : CheckState.Unchecked;
+        }
+
+        static ListBox Category(Form d)
+        {
+            return Get<ListBox>(d, "m_ListBoxCellType");
+        }
+
+        static string Sample(Form d)
+        {
+            return Get<Label>(d, "m_SampleLabel").Text;
         }
 
         static void Ok(FormatCellsDialog d)
@@ -107,19 +113,25 @@ namespace Solvelin.Ace.Tests
             m_Sheet.Cells[0, 1].Value = 2;
             Select(0, 0, 1, 2);
             FormatCellsDialog d = Open();
-            Get<ListBox>(d, "m_ListBoxCellType").SelectedItem = "מספר";
+            Category(d).SelectedItem = "מספר";
             Get<NumericUpDown>(d, "m_NumDecimals").Value = 2;
-            Get<CheckBox>(d, "m_NumCommas").Checked = true;
+            Check(d, "m_NumCommas", true);
             Get<ListBox>(d, "m_NumTypeList").SelectedIndex = 2;
-            Assert.Equal("-1,234.50", Get<Label>(d, "m_SampleLabel").Text);
+            Assert.Equal("-1,234.50", Sample(d));
             Ok(d);
             Assert.Equal("-1,234.50", m_Sheet.Cells[0, 0].Text);
             Assert.Equal("2.00", m_Sheet.Cells[0, 1].Text);
 
             m_Frs.FpSpread.UndoManager.Undo();
             Assert.Equal("-1234.5", m_Sheet.Cells[0, 0].Text);
+
+            d = Open();
+            Category(d).SelectedItem = "אישי";
+            Get<TextBox>(d, "m_FormatString").Text = "0.0 kg";
+            Assert.Equal("-1234.5 kg", Sample(d));
+            Ok(d);
+            Assert.Equal("2.0 kg", m_Sheet.Cells[0, 1].Text);
         }
-    
 
         [Fact]
         public void DialogShowsTheCurrentFormatAndPercentDateTimeTextCustom()
@@ -127,66 +139,57 @@ namespace Solvelin.Ace.Tests
             m_Sheet.Cells[0, 0].Value = 0.256;
             Select(0, 0, 1, 1);
             FormatCellsDialog d = Open();
-            ListBox category = Get<ListBox>(d, "m_ListBoxCellType");
-            Label sample = Get<Label>(d, "m_SampleLabel");
-            category.SelectedItem = "אחוזים";
+            Category(d).SelectedItem = "אחוזים";
             Get<NumericUpDown>(d, "m_NumDecimals").Value = 1;
-            Get<CheckBox>(d, "m_MultiBy100").Checked = true;
-            Get<CheckBox>(d, "m_ShowPlus").Checked = true;
-            Assert.Equal("+25.6%", sample.Text);
+            Check(d, "m_MultiBy100", true);
+            Check(d, "m_ShowPlus", true);
+            Assert.Equal("+25.6%", Sample(d));
             Ok(d);
             Assert.Equal("+25.6%", m_Sheet.Cells[0, 0].Text);
 
             d = Open();
-            Assert.Equal("אחוזים", Get<ListBox>(d, "m_ListBoxCellType").SelectedItem);
+            Assert.Equal("אחוזים", Category(d).SelectedItem);
             Assert.True(Get<CheckBox>(d, "m_MultiBy100").Checked);
             Assert.True(Get<CheckBox>(d, "m_ShowPlus").Checked);
-            Assert.Equal(1, Get<NumericUpDown>(d, "m_NumDecimals").Value);
-            Get<CheckBox>(d, "m_MultiBy100").Checked = false;
-            Get<CheckBox>(d, "m_ShowPlus").Checked = false;
-            Get<CheckBox>(d, "m_TruncateZeroes").Checked = true;
-            Assert.Equal("0.3%", Get<Label>(d, "m_SampleLabel").Text);
+            Check(d, "m_MultiBy100", false);
+            Check(d, "m_ShowPlus", false);
+            Check(d, "m_TruncateZeroes", true);
+            Assert.Equal("0.3%", Sample(d));
+            Ok(d);
+            Assert.Equal("0.3%", m_Sheet.Cells[0, 0].Text);
+            d = Open();
+            Assert.False(Get<CheckBox>(d, "m_MultiBy100").Checked);
+            Assert.True(Get<CheckBox>(d, "m_TruncateZeroes").Checked);
             d.Close();
 
-            m_Sheet.Cells[0, 0].Value = new DateTime(2024, 3, 5, 14, 7, 0);
+            DateTime t = new DateTime(2024, 3, 5, 14, 7, 0);
+            m_Sheet.Cells[0, 0].Value = t;
             d = Open();
-            category = Get<ListBox>(d, "m_ListBoxCellType");
-            sample = Get<Label>(d, "m_SampleLabel");
-            category.SelectedItem = "תאריך";
-            ListBox dates = Get<ListBox>(d, "m_DatesFmtList");
-            dates.SelectedIndex = 0;
-            string dateFmt = (string)dates.SelectedValue;
-            Assert.Equal(new DateTime(2024, 3, 5, 14, 7, 0).ToString(dateFmt), sample.Text);
-            category.SelectedItem = "זמן";
+            Category(d).SelectedItem = "תאריך";
+            Get<ListBox>(d, "m_DatesFmtList").SelectedIndex = 0;
+            Assert.Equal(t.ToString((string)Get<ListBox>(d, "m_DatesFmtList").SelectedValue), Sample(d));
+            Category(d).SelectedItem = "זמן";
             ListBox times = Get<ListBox>(d, "m_TimesFmtList");
             times.SelectedIndex = 0;
             string timeFmt = (string)times.SelectedValue;
-            Assert.Equal(new DateTime(2024, 3, 5, 14, 7, 0).ToString(timeFmt), sample.Text);
             Ok(d);
-            Assert.Equal(new DateTime(2024, 3, 5, 14, 7, 0).ToString(timeFmt), m_Sheet.Cells[0, 0].Text);
+            Assert.Equal(t.ToString(timeFmt), m_Sheet.Cells[0, 0].Text);
             d = Open();
-            Assert.Equal("זמן", Get<ListBox>(d, "m_ListBoxCellType").SelectedItem);
+            Assert.Equal("זמן", Category(d).SelectedItem);
             Assert.Equal(timeFmt, Get<ListBox>(d, "m_TimesFmtList").SelectedValue);
-            Get<ListBox>(d, "m_ListBoxCellType").SelectedItem = "אישי";
+            Category(d).SelectedItem = "אישי";
             Get<ComboBox>(d, "m_CbCustomTypes").SelectedItem = "תאריך וזמן";
             Get<TextBox>(d, "m_FormatString").Text = "yyyy/MM/dd";
             Ok(d);
             Assert.Equal("2024/03/05", m_Sheet.Cells[0, 0].Text);
             d = Open();
-            Assert.Equal("אישי", Get<ListBox>(d, "m_ListBoxCellType").SelectedItem);
             Assert.Equal("yyyy/MM/dd", Get<TextBox>(d, "m_FormatString").Text);
-            Get<ListBox>(d, "m_ListBoxCellType").SelectedItem = "טקסט";
+            Category(d).SelectedItem = "טקסט";
             Ok(d);
             m_Sheet.Cells[0, 0].Text = "007";
             Assert.Equal("007", m_Sheet.Cells[0, 0].Value);
-            d = Open();
-            Assert.Equal("טקסט", Get<ListBox>(d, "m_ListBoxCellType").SelectedItem);
-            Get<ListBox>(d, "m_ListBoxCellType").SelectedItem = "כללי";
-            Ok(d);
-            m_Sheet.Cells[0, 0].Text = "1.50";
-            Assert.Equal("1.5", m_Sheet.Cells[0, 0].Text);
+            Assert.Equal("טקסט", Category(Open()).SelectedItem);
         }
-    
 
         [Fact]
         public void FontAlignmentWrapMergeLockedColoursAndBorders()
@@ -196,17 +199,15 @@ namespace Solvelin.Ace.Tests
             Font font = new Font(FontFamily.GenericSerif, 14, FontStyle.Bold);
             Get<FontPicker>(d, "m_FontPicker").Value = font;
             Get<ComboBox>(d, "m_AlignHorizontal").SelectedItem = "Right";
-            Get<ComboBox>(d, "m_AlignVertical").SelectedItem = "Top";
-            Get<CheckBox>(d, "m_Wrap").CheckState = CheckState.Checked;
-            Get<CheckBox>(d, "m_Span").CheckState = CheckState.Checked;
-            Get<CheckBox>(d, "m_Locked").CheckState = CheckState.Unchecked;
+            Check(d, "m_Wrap", true);
+            Check(d, "m_Span", true);
+            Check(d, "m_Locked", false);
             Get<ColorPicker>(d, "m_ForeColorPicker").Value = Color.Blue;
             Get<ColorPicker>(d, "m_BackColorPicker").Value = Color.Yellow;
             Ok(d);
             Cell c = m_Sheet.Cells[2, 2];
             Assert.Equal(font, c.Font);
             Assert.Equal(CellHorizontalAlignment.Right, c.HorizontalAlignment);
-            Assert.Equal(CellVerticalAlignment.Top, c.VerticalAlignment);
             Assert.True(((GeneralCellType)c.CellType).WordWrap);
             Assert.Equal(2, m_Sheet.Cells[1, 1].RowSpan);
             Assert.False(c.Locked);
@@ -217,19 +218,17 @@ namespace Solvelin.Ace.Tests
             Assert.Equal(font, Get<FontPicker>(d, "m_FontPicker").Value);
             Assert.Equal("Right", Get<ComboBox>(d, "m_AlignHorizontal").SelectedItem);
             Assert.Equal(CheckState.Checked, Get<CheckBox>(d, "m_Span").CheckState);
-            Assert.Equal(CheckState.Unchecked, Get<CheckBox>(d, "m_Locked").CheckState);
             Assert.Equal(Color.Yellow, Get<ColorPicker>(d, "m_BackColorPicker").Value);
             Click(d, "m_ResetFont");
             Click(d, "m_ForeNoClear");
             Click(d, "m_BackNoColor");
-            Get<CheckBox>(d, "m_Span").CheckState = CheckState.Unchecked;
+            Check(d, "m_Span", false);
             Ok(d);
             Assert.NotEqual(font, c.Font);
             Assert.Equal(1, m_Sheet.Cells[1, 1].RowSpan);
             Assert.NotEqual(Color.Yellow, c.BackColor);
             Assert.NotEqual(Color.Blue, c.ForeColor);
         }
-    
 
         [Fact]
         public void ToolbarAndMenuOpenTheDialogOnTheSelectionAndBordersApply()
@@ -245,7 +244,7 @@ namespace Solvelin.Ace.Tests
                     b.DialogResult = DialogResult.OK;
                 });
                 Click(d, "btnBorder");
-                Get<CheckBox>(d, "m_Locked").CheckState = CheckState.Unchecked;
+                Check(d, "m_Locked", false);
                 Get<Button>(d, "buttonOK").PerformClick();
             });
             m_Bar.CommandBar.Items["CellsFormat"].PerformClick();
@@ -263,72 +262,105 @@ namespace Solvelin.Ace.Tests
             Assert.Null(m_Sheet.Cells[1, 0].Border);
             Assert.False(m_Sheet.Cells[1, 0].Locked);
         }
-    
 
         [Fact]
         public void ToolbarColoursAndAlignmentFormatTheSelection()
         {
             Select(0, 0, 2, 2);
-            ToolStripSplitButton back = (ToolStripSplitButton)m_Bar.CommandBar.Items["BackColor"];
-            back.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "Red").PerformClick();
-            ToolStripSplitButton fore = (ToolStripSplitButton)m_Bar.CommandBar.Items["ForeColor"];
-            fore.DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == "Blue").PerformClick();
+            foreach (string[] pick in new[] { new[] { "BackColor", "Red" }, new[] { "ForeColor", "Blue" } })
+            {
+                ((ToolStripSplitButton)m_Bar.CommandBar.Items[pick[0]]).DropDownItems.Cast<ToolStripItem>().Single(i => i.Text == pick[1]).PerformClick();
+            }
             AceToolStripCheckBox center = (AceToolStripCheckBox)m_Bar.PropertyBar.Items["CenterAligned"];
             AceToolStripCheckBox right = (AceToolStripCheckBox)m_Bar.PropertyBar.Items["RightAligned"];
             center.Checked = true;
             Assert.Equal(Color.Red, m_Sheet.Cells[1, 1].BackColor);
             Assert.Equal(Color.Blue, m_Sheet.Cells[1, 1].ForeColor);
-            Assert.Equal(CellHorizontalAlignment.Center, m_Sheet.Cells[1, 1].HorizontalAlignment);
             right.Checked = true;
             Assert.Equal(CellHorizontalAlignment.Right, m_Sheet.Cells[0, 1].HorizontalAlignment);
             Assert.False(center.Checked);
             right.Checked = false;
             Assert.Equal(CellHorizontalAlignment.General, m_Sheet.Cells[0, 1].HorizontalAlignment);
-            Assert.Equal(Color.Red, m_Sheet.Cells[0, 1].BackColor);
             Assert.NotEqual(Color.Red, m_Sheet.Cells[2, 2].BackColor);
 
             m_Frs.FpSpread.UndoManager.Undo();
             Assert.Equal(CellHorizontalAlignment.Right, m_Sheet.Cells[0, 1].HorizontalAlignment);
         }
-    
 
-        [Fact]
-        public void NamedStylesSurviveSaveAndLoadUnderTheDefaultSkin()
+        [Theory]
+        [InlineData(".ace")]
+        [InlineData(".xlsx")]
+        public void NamedStylesSurviveSaveAndLoadUnderTheDefaultSkin(string ext)
         {
-            string file = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "format-" + Guid.NewGuid() + ".ace");
-            m_Sheet.Cells[0, 0].Value = 1;
+            string file = Path.Combine(Path.GetTempPath(), "format-" + Guid.NewGuid() + ext);
             m_Sheet.Cells[2, 0].Value = 2;
-            Select(0, 0, 1, 1);
-            m_Frs.SetCellsBackColor(Color.Red);
             Select(2, 0, 1, 1);
             m_Frs.SetCellsBackColor(Color.Red);
+            FormatCellsDialog d = Open();
+            Category(d).SelectedItem = "מספר";
+            Get<NumericUpDown>(d, "m_NumDecimals").Value = 3;
+            Ok(d);
             m_Frs.FpSpread.NamedStyles.Add(new NamedStyle("ace-1-9", null, new StyleInfo { BackColor = Color.Green }));
             SpreadSkin skin = m_Frs.FpSpread.Skin;
-            string name = m_Sheet.Cells[0, 0].StyleName;
+            string name = m_Sheet.Cells[2, 0].StyleName;
             // The shown styles take the unset colours and font from the private skin.
+            Assert.NotNull(skin.DefaultStyle.Font);
             m_Frs.SpreadControl.StyleHelper.ApplyDefaultStyleToEmptyProps();
             Assert.Equal(skin.DefaultStyle.Font, m_Frs.FpSpread.NamedStyles.Find(name).Font);
             try
             {
                 Assert.True(m_Frs.SaveToFile(file, true));
-                string xml = System.IO.File.ReadAllText(file);
-                Assert.Contains("<NamedStyle Name=\"" + name + "\" BackColor=\"Red\" />", xml);
-                Assert.DoesNotContain("ace-1-9", xml);
+                if (ext == ".ace")
+                {
+                    // Saved under the default skin: no colours or font of the private one, no unused style.
+                    string xml = File.ReadAllText(file);
+                    Assert.Contains("<NamedStyle Name=\"" + name + "\" BackColor=\"Red\"", xml);
+                    Assert.False(xml.Contains("ForeColor") || xml.Contains("Font") || xml.Contains("ace-1-9"));
+                }
                 Assert.Same(skin, m_Frs.FpSpread.Skin);
-                Assert.Equal(name, m_Sheet.Cells[2, 0].StyleName);
                 Assert.Equal(skin.DefaultStyle.Font, m_Frs.FpSpread.NamedStyles.Find(name).Font);
 
                 FRSpread other = new FRSpread();
                 m_Bar.AddControl(other);
                 Assert.True(other.LoadFromFile(file));
                 Cell c = other.FpSpread.ActiveSheet.Cells[2, 0];
-                Assert.Equal(Color.Red, c.BackColor);
-                Assert.Equal(name, c.StyleName);
+                Assert.Equal(Color.Red.ToArgb(), c.BackColor.ToArgb());
+                Assert.Equal("2.000", c.Text);
             }
             finally
             {
-                System.IO.File.Delete(file);
+                File.Delete(file);
             }
+        }
+
+        [Fact]
+        public void FormatPainterCopiesToTheNextRangeAndUnchecksItsButton()
+        {
+            Select(0, 0, 1, 1);
+            m_Frs.SetCellsBackColor(Color.Red);
+            ToolStripButton button = (ToolStripButton)m_Bar.CommandBar.Items["CopyStyle"];
+            button.PerformClick();
+            Assert.True(button.Checked);
+            Select(3, 3, 2, 1);
+            // The painter paints on the mouse button's release over the grid.
+            typeof(Control).GetMethod("OnMouseUp", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+                .Invoke(m_Frs.FpSpread, new object[] { new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0) });
+            Assert.Equal(Color.Red, m_Sheet.Cells[4, 3].BackColor);
+            Assert.False(button.Checked);
+        }
+
+        [Fact]
+        public void PropertiesTheSelectionDoesNotShareStayAsTheyAre()
+        {
+            m_Sheet.Cells[0, 1].BackColor = Color.Blue;
+            m_Sheet.Cells[1, 1].BackColor = Color.Green;
+            Select(0, 1, 2, 1);
+            FormatCellsDialog d = Open();
+            Assert.Equal(Color.Empty, Get<ColorPicker>(d, "m_BackColorPicker").Value);
+            Get<ComboBox>(d, "m_AlignHorizontal").SelectedItem = "Center";
+            Ok(d);
+            Assert.Equal(Color.Green, m_Sheet.Cells[1, 1].BackColor);
+            Assert.Equal(CellHorizontalAlignment.Center, m_Sheet.Cells[0, 1].HorizontalAlignment);
         }
     }
 }

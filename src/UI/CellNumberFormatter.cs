@@ -376,7 +376,13 @@ namespace Solvelin.Ace.UI
             string fmt = base.GetFormatString();
             if (string.IsNullOrEmpty(fmt))
                 return null;
+            if (!MultiplyBy100)
             {
+                // The base format has no %, so an escaped one is added to each section.
+                fmt = System.Text.RegularExpressions.Regex.Replace(fmt, "[^;]+", @"$0\%");
+            }
+            else
+            {                
                 string[] ss = fmt.Split(';');
                 if (ss.Length > 0)
                 {
@@ -394,11 +400,6 @@ namespace Solvelin.Ace.UI
                     }
                     fmt = sb.ToString();
                 }
-            }
-            // Without scaling the % is escaped, so it shows as a plain character.
-            if (!MultiplyBy100)
-            {
-                fmt = fmt.Replace("%", @"\%");
             }
             return fmt;
         }

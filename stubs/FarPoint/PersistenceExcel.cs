@@ -180,11 +180,13 @@ namespace FarPoint.Win.Spread
                 bool font = si != null && si.IsFontSet() && si.Font != null;
                 bool hal = si != null && si.IsHorizontalAlignmentSet();
                 bool val = si != null && si.IsVerticalAlignmentSet();
-                if (!back && !fore && !font && !hal && !val && !date)
+                FarPoint.Win.Spread.CellType.GeneralCellType gt = si != null ? si.CellType as FarPoint.Win.Spread.CellType.GeneralCellType : null;
+                string fmt = gt != null && !string.IsNullOrEmpty(gt.FormatString) ? gt.FormatString : null;
+                if (!back && !fore && !font && !hal && !val && !date && fmt == null)
                     return null;
                 string key = string.Join("|", back ? si.BackColor.ToArgb().ToString() : "", fore ? si.ForeColor.ToArgb().ToString() : "",
                     font ? SpreadXml.FontName(si.Font) + "/" + si.Font.SizeInPoints + "/" + si.Font.Style : "",
-                    hal ? si.HorizontalAlignment.ToString() : "", val ? si.VerticalAlignment.ToString() : "", date ? "d" : "");
+                    hal ? si.HorizontalAlignment.ToString() : "", val ? si.VerticalAlignment.ToString() : "", date ? "d" : "", fmt);
                 ICellStyle cs;
                 if (m_Styles.TryGetValue(key, out cs))
                     return cs;
@@ -224,8 +226,8 @@ namespace FarPoint.Win.Spread
                     cs.Alignment = ToExcel(si.HorizontalAlignment);
                 if (val)
                     cs.VerticalAlignment = ToExcel(si.VerticalAlignment);
-                if (date)
-                    cs.DataFormat = m_Wb.CreateDataFormat().GetFormat("yyyy-mm-dd hh:mm:ss");
+                if (date || fmt != null)
+                    cs.DataFormat = m_Wb.CreateDataFormat().GetFormat(fmt ?? "yyyy-mm-dd hh:mm:ss");
                 m_Styles[key] = cs;
                 return cs;
             }
@@ -399,6 +401,13 @@ namespace FarPoint.Win.Spread
             else if (cs.VerticalAlignment == NPOI.SS.UserModel.VerticalAlignment.Center)
                 si.VerticalAlignment = CellVerticalAlignment.Center;
             any = any || si.IsHorizontalAlignmentSet() || si.IsVerticalAlignmentSet();
+            // A number format is kept as the cell type's format; date formats are left to the values.
+            string fmt = cs.GetDataFormatString();
+            if (cs.DataFormat != 0 && !string.IsNullOrEmpty(fmt) && !DateUtil.IsADateFormat(cs.DataFormat, fmt))
+            {
+                si.CellType = new FarPoint.Win.Spread.CellType.GeneralCellType { FormatString = fmt };
+                any = true;
+            }
             return any ? si : null;
         }
 
