@@ -74,7 +74,7 @@ namespace Solvelin.Ace.Tests
             var timer = new System.Windows.Forms.Timer { Interval = 50 };
             timer.Tick += (s, e) =>
             {
-                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(o => o.Visible && !(o is XMziBar) && !done.Contains(o));
+                Form f = Application.OpenForms.Cast<Form>().FirstOrDefault(o => o.Visible && o.Modal && !done.Contains(o));
                 if (f == null)
                     return;
                 done.Add(f);
