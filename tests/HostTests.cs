@@ -143,6 +143,8 @@ namespace Solvelin.Ace.Tests
                 {
                     FRSpread sp = new FRSpread();
                     bar.AddControl(sp);
+                    bar.Show();
+                    Assert.Equal("ALPHA", sp.GetActiveItem().Symbol);
                     foreach (string id in new[] { "SheetSave", "SheetLoad", "NewFile", "CellsFormat", "ForeColor", "Hebrew", "SheetProtected" })
                     {
                         Assert.NotNull(bar.CommandBar.Items[id]);

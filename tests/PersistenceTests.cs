@@ -52,6 +52,7 @@ namespace Solvelin.Ace.Tests
             s1.SetFormula(1, 0, "A1*4");
             s1.SetFormula(1, 1, "ace(\"A\",\"bid\")");
             s1.SetFormula(1, 2, "Data!A1+1");
+            s1.SetFormula(1, 3, "ace(ALPHA,\"bid\")");
             ((DefaultSheetStyleModel)s1.Models.Style).SetDirectName(0, 0, "Hot");
             StyleInfo direct = new StyleInfo();
             direct.ForeColor = Color.Red;
@@ -74,6 +75,7 @@ namespace Solvelin.Ace.Tests
             Assert.Equal("some text", s1.GetValue(0, 1));
             Assert.Equal("A1*4", s1.GetFormula(1, 0));
             Assert.Equal("ace(\"A\",\"bid\")", s1.GetFormula(1, 1));
+            Assert.Equal("ace(ALPHA,\"bid\")", s1.GetFormula(1, 3));
             AddAce(s1);
             s1.SetValue(0, 0, 3.0);
             foreach (SheetView s in spread.Sheets)

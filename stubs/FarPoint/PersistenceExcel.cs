@@ -83,7 +83,9 @@ namespace FarPoint.Win.Spread
         }
 
         static readonly Regex FunctionName = new Regex(@"(?<![\w.$!])([A-Za-z_][A-Za-z0-9_.]*)\s*\(");
-        static readonly Regex StringLiteral = new Regex("\"([^\"]|\"\")*\"");
+        static readonly Regex StringLiteral = new Regex("\"([^\"]|\"\")*\"|'([^']|'')*'");
+        // A bare word that is no call, cell reference, sheet prefix or boolean: the calc engine reads it as its text.
+        static readonly Regex BareName = new Regex(@"(?<![\w.$!:])(?![A-Za-z]{1,3}\d+(?![\w.]))(?!(?i:TRUE|FALSE)(?![\w.]))([A-Za-z_][A-Za-z0-9_.]*)(?![\w.!:($]|\s*\()");
 
         // NPOI parses each formula it is given and refuses names it doesn't know, so the names of the
         // functions that are neither built in nor in its analysis tool pack are registered as user functions.
@@ -108,6 +110,16 @@ namespace FarPoint.Win.Spread
                                 && AnalysisToolPak.instance.FindFunction(name) == null
                                 && !names.Exists(n => string.Equals(n, name, StringComparison.OrdinalIgnoreCase)))
                                 names.Add(name);
+                        }
+                        // NPOI refuses a name the workbook doesn't define: the word is defined as its own text.
+                        foreach (System.Text.RegularExpressions.Match m in BareName.Matches(StringLiteral.Replace(f, "\"\"")))
+                        {
+                            if (wb.GetName(m.Value) == null)
+                            {
+                                IName name = wb.CreateName();
+                                name.NameName = m.Value;
+                                name.RefersToFormula = "\"" + m.Value + "\"";
+                            }
                         }
                     }
                 }

@@ -1512,6 +1512,17 @@ namespace Lanralin
             control.Dispose();
         }
 
+        // The control built before the window shows is activated again once it is shown.
+        protected override void OnShown(EventArgs e)
+        {
+            base.OnShown(e);
+            AceRTControlBase control = m_Control;
+            if (control != null)
+            {
+                Step("activate", () => control.HostActivate(false));
+            }
+        }
+
         // A minimized window hides the control: it is deactivated, and activated again when shown.
         protected override void OnResize(EventArgs e)
         {
