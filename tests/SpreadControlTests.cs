@@ -236,6 +236,16 @@ namespace Solvelin.Ace.Tests
             Assert.True(m_Ctrl.ActiveSheet.Protect);
         }
 
+        // J52: printing recalculates first; with no printer here the terminal reports the failure.
+        [Fact]
+        public void PrintRecalculatesTheSheet()
+        {
+            m_Sheet.AutoCalculation = false;
+            m_Sheet.Cells[0, 0].Formula = "2*3";
+            m_Frs.Print();
+            Assert.Equal(6, Convert.ToInt32(m_Sheet.Cells[0, 0].Value));
+        }
+
         [Fact]
         public void SaveSpreadAsXmlEndsWithTheXml()
         {
