@@ -236,6 +236,21 @@ namespace Solvelin.Ace.Tests
             Assert.True(m_Ctrl.ActiveSheet.Protect);
         }
 
+        // J54: the workbook API that other modules call.
+        [Fact]
+        public void WorkbookApiSetsAndReadsCells()
+        {
+            string sheet = m_Sheet.SheetName;
+            m_Frs.SetCellFormula(new Lanralin.SpreadSheet.CellLocation(0, 1), "ace(\"ALPHA\",\"last\")");
+            m_Frs.SetCellValue(sheet, "B2", "x");
+            m_Frs.SetCellValue(sheet, 2, 1, "y");
+            Assert.Equal("", m_Sheet.Cells[2, 1].Formula ?? "");
+            Assert.Equal("y", m_Frs.GetCellValue(sheet, 2, 1));
+            Assert.Equal("B4", m_Frs.GetCellName(m_Frs.GetCellBelow(new Lanralin.SpreadSheet.CellLocation(0, 1))));
+            Assert.Equal(new[] { new Lanralin.SpreadSheet.CellLocation(0, 1) }, m_Frs.ActiveSheetData.SearchForFunctions("ace"));
+            Assert.Single(m_Frs.Sheets);
+        }
+
         // J52: printing recalculates first; with no printer here the terminal reports the failure.
         [Fact]
         public void PrintRecalculatesTheSheet()
