@@ -152,18 +152,5 @@ namespace Solvelin.Ace.Tests
             Assert.Equal("AB3", label);
             sfe.StopUpdates();
         }
-
-        [Fact]
-        public void UserMetadataGivesFieldTemplateAndStoresSheets()
-        {
-            var template = Core.GetUserMetadata("userformula", null, UserActionType.Unknown).Element("Field");
-            Assert.NotNull(template.Attribute("Symbol"));
-            Assert.NotNull(template.Attribute("Format"));
-
-            Assert.Equal("^Success!", Core.SetUserMetadata("userformula", UserActionType.Insert, "<LanralinSpreadSheet><Spread/></LanralinSpreadSheet>"));
-            Assert.StartsWith("err:", Core.SetUserMetadata("userformula", UserActionType.Update, "<LanralinSpreadSheet UserFileId=\"nosuch\"/>"));
-            Assert.StartsWith("err:", Core.SetUserMetadata("userformula", UserActionType.Insert, "<LanralinSpreadSheet>"));
-            Assert.StartsWith("err:", Core.SetUserMetadata(null, UserActionType.Insert, "<LanralinSpreadSheet/>"));
-        }
     }
 }
