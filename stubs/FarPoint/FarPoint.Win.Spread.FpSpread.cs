@@ -94,7 +94,6 @@ namespace FarPoint.Win.Spread
         public event EventHandler EditModeOff;
         /// <summary>A user changed cells.</summary>
         public event ChangeEventHandler Change;
-        public event CellClickEventHandler CellClick;
         public event EventHandler SelectionChanged;
         public event EventHandler ActiveSheetChanged;
 
@@ -545,12 +544,11 @@ namespace FarPoint.Win.Spread
             if (EditModeOff != null) EditModeOff(this, EventArgs.Empty);
         }
 
-        // Buttons, checkboxes and combos act on a click; any click raises CellClick.
+        // Buttons, checkboxes and combos act on a left click.
         private void Grid_CellMouseClick(object sender, DataGridViewCellMouseEventArgs e)
         {
             SheetView sheet = ActiveSheet;
             if (sheet == null || e.RowIndex < 0 || e.ColumnIndex < 0) return;
-            if (CellClick != null) CellClick(this, new CellClickEventArgs(sheet, e.RowIndex, e.ColumnIndex, e.Button, e.X, e.Y));
             if (e.Button != MouseButtons.Left) return;
             ClickCell(e.RowIndex, e.ColumnIndex);
         }

@@ -568,28 +568,6 @@ namespace FarPoint.Win.Spread
     }
 
     public delegate void ChangeEventHandler(object sender, ChangeEventArgs e);
-
-    public class CellClickEventArgs : EventArgs
-    {
-        public CellClickEventArgs(SheetView sheet, int row, int column, MouseButtons button, int x, int y)
-        {
-            Sheet = sheet;
-            Row = row;
-            Column = column;
-            Button = button;
-            X = x;
-            Y = y;
-        }
-
-        public SheetView Sheet { get; private set; }
-        public int Row { get; private set; }
-        public int Column { get; private set; }
-        public MouseButtons Button { get; private set; }
-        public int X { get; private set; }
-        public int Y { get; private set; }
-    }
-
-    public delegate void CellClickEventHandler(object sender, CellClickEventArgs e);
 }
 
 namespace FarPoint.Win
