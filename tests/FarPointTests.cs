@@ -163,6 +163,20 @@ namespace Solvelin.Ace.Tests
                 grid.EndEdit();
                 Assert.Equal("", sheet.Cells[2, 1].Formula);
                 Assert.Equal(1500.5, sheet.Cells[2, 1].Value);
+
+                // Escape drops the typing and ends the edit as a commit does.
+                events.Clear();
+                grid.BeginEdit(true);
+                grid.EditingControl.Text = "9";
+                grid.GetType().GetMethod("ProcessDataGridViewKey", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(grid, new object[] { new KeyEventArgs(Keys.Escape) });
+                Assert.Equal(new[] { "on", "off" }, events);
+                Assert.False(grid.IsCurrentCellInEditMode);
+                Assert.Equal(1500.5, sheet.Cells[2, 1].Value);
+
+                grid.BeginEdit(true);
+                grid.EditingControl.Text = "2024-03-15";
+                grid.EndEdit();
+                Assert.Equal(new DateTime(2024, 3, 15), sheet.Cells[2, 1].Value);
             }
         }
 

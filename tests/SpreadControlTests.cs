@@ -187,6 +187,16 @@ namespace Solvelin.Ace.Tests
             ((Button)editor.Parent.Controls["m_AcceptButton"]).PerformClick();
             Assert.Equal("B2*3", m_Sheet.Cells[1, 1].Formula);
             Assert.Equal(new CellRange(1, 1, 1, 1), updated);
+
+            // A value shows and commits as it is, not as formatted.
+            m_Sheet.Cells[1, 1].Formula = null;
+            m_Sheet.Cells[1, 1].CellType = new FarPoint.Win.Spread.CellType.GeneralCellType { FormatString = "0.00;(0.00)" };
+            m_Sheet.Cells[1, 1].Value = -5.125;
+            grid.CurrentCell = grid[2, 2];
+            grid.CurrentCell = grid[1, 1];
+            Assert.Equal("-5.125", editor.Text);
+            ((Button)editor.Parent.Controls["m_AcceptButton"]).PerformClick();
+            Assert.Equal(-5.125, m_Sheet.Cells[1, 1].Value);
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.Runtime.Serialization.Formatters.Binary;
 using System.Windows.Forms;
 
 using FarPoint.Win.Spread;
+using FarPoint.Win.Spread.CellType;
 using FarPoint.Win.Spread.Model;
 
 using Lanralin;
@@ -70,6 +71,7 @@ namespace Solvelin.Ace.UI
             m_FpSpread.SelectionChanged += new EventHandler(FpSpread_SelectionChanged);
             m_FpSpread.ActiveSheetChanged += new EventHandler(FpSpread_ActiveSheetChanged);
             m_FpSpread.EditModeOff += new EventHandler(FpSpread_EditModeOff);
+            m_FpSpread.ContentChanged += new EventHandler(FpSpread_ContentChanged);
             m_FpSpread.MouseUp += new MouseEventHandler(FpSpread_MouseUp);
 
             m_FormulaEditor.KeyDown += new KeyEventHandler(FormulaEditor_KeyDown);
@@ -283,7 +285,7 @@ namespace Solvelin.Ace.UI
             {
                 m_CellNameLabel.Text = cell.Column.Label + cell.Row.Label;
                 string formula = cell.Formula;
-                m_FormulaEditor.Text = string.IsNullOrEmpty(formula) ? cell.Text : "=" + formula;
+                m_FormulaEditor.Text = string.IsNullOrEmpty(formula) ? GeneralCellType.FormatGeneral(cell.Value) : "=" + formula;
             }
             ActiveCellLockingChanged();
         }
@@ -720,6 +722,16 @@ namespace Solvelin.Ace.UI
         private void FpSpread_EditModeOff(object sender, EventArgs e)
         {
             UpdateFormulaBar();
+        }
+
+        // A drop, an undo or a recalculation may change the active cell; what the user is typing
+        // in the bar stays.
+        private void FpSpread_ContentChanged(object sender, EventArgs e)
+        {
+            if (!m_FormulaEditor.Focused)
+            {
+                UpdateFormulaBar();
+            }
         }
 
         private void FpSpread_ActiveSheetChanged(object sender, EventArgs e)

@@ -19,7 +19,7 @@ namespace FarPoint.Win.Spread
         private const int DefaultColumnWidth = 64;
         private const int DefaultRowHeight = 20;
 
-        private DataGridView m_Grid;
+        private GridView m_Grid;
         private ToolStrip m_Tabs;
         private SheetViewCollection m_Sheets;
         private NamedStyleCollection m_NamedStyles = new NamedStyleCollection();
@@ -33,6 +33,8 @@ namespace FarPoint.Win.Spread
         private bool m_LayoutPending;
         private bool m_RaisingSelection;
         private CellRange m_HeaderSelection;
+        private bool m_CancellingEdit;
+        private bool m_ContentPending;
 
         public FpSpread()
         {
@@ -62,8 +64,7 @@ namespace FarPoint.Win.Spread
             m_Grid.CellPainting += Grid_CellPainting;
             m_Grid.CellMouseClick += Grid_CellMouseClick;
             m_Grid.CellMouseDown += (s, e) => { if (e.RowIndex >= 0 && e.ColumnIndex >= 0) m_HeaderSelection = null; };
-            m_Grid.ColumnHeaderMouseClick += (s, e) => SelectHeader(new CellRange(-1, e.ColumnIndex, -1, 1));
-            m_Grid.RowHeaderMouseClick += (s, e) => SelectHeader(new CellRange(e.RowIndex, -1, 1, -1));
+            m_Grid.ColumnHeaderMouseClick += (s, e) => { if (e.Button == MouseButtons.Left) SelectHeader(new CellRange(-1, e.ColumnIndex, -1, 1)); };
             m_Grid.SelectionChanged += Grid_SelectionChanged;
             m_Grid.CurrentCellChanged += (s, e) => { if (!m_Syncing) m_HeaderSelection = null; Grid_SelectionChanged(s, e); };
             m_Grid.ColumnWidthChanged += (s, e) => { if (!m_Syncing) ActiveSheet.GetAxis(false, e.Column.Index, true).Size = (int)(e.Column.Width / m_Zoom); };
@@ -73,7 +74,7 @@ namespace FarPoint.Win.Spread
             m_Grid.KeyPress += (s, e) => OnKeyPress(e);
             m_Grid.PreviewKeyDown += (s, e) => OnPreviewKeyDown(e);
             m_Grid.MouseDown += (s, e) => OnMouseDown(Translate(e));
-            m_Grid.MouseUp += (s, e) => OnMouseUp(Translate(e));
+            m_Grid.MouseUp += (s, e) => { SelectRowHeader(e); OnMouseUp(Translate(e)); };
             m_Grid.MouseClick += (s, e) => OnMouseClick(Translate(e));
             m_Grid.MouseDoubleClick += (s, e) => OnMouseDoubleClick(Translate(e));
 
@@ -96,6 +97,8 @@ namespace FarPoint.Win.Spread
         public event ChangeEventHandler Change;
         public event EventHandler SelectionChanged;
         public event EventHandler ActiveSheetChanged;
+        /// <summary>Cells of the active sheet changed, by anyone (raised once the current message is done).</summary>
+        public event EventHandler ContentChanged;
 
         internal void RaiseChange(SheetView sheet, CellRange range)
         {
@@ -265,9 +268,41 @@ namespace FarPoint.Win.Spread
         {
             private FpSpread m_Spread;
 
+            /// <summary>Set while a key or click is handled that must not start the cell editor.</summary>
+            internal bool NoEdit;
+
             public GridView(FpSpread spread)
             {
                 m_Spread = spread;
+            }
+
+            // Only a key going down (not Shift) or a printable character starts the editor, and
+            // not with Ctrl or Alt held: shortcuts, control characters and key releases run as keys.
+            protected override bool ProcessKeyEventArgs(ref Message m)
+            {
+                int key = (int)m.WParam;
+                NoEdit = (ModifierKeys & (Keys.Control | Keys.Alt)) != 0 || !(m.Msg == 0x100 && key != (int)Keys.ShiftKey || m.Msg == 0x102 && key >= 32);
+                try { return base.ProcessKeyEventArgs(ref m); }
+                finally { NoEdit = false; }
+            }
+
+            // Escape drops what the editor holds and ends the edit as a commit does.
+            protected override bool ProcessDataGridViewKey(KeyEventArgs e)
+            {
+                if (e.KeyCode != Keys.Escape || !IsCurrentCellInEditMode) return base.ProcessDataGridViewKey(e);
+                m_Spread.m_CancellingEdit = true;
+                try { EndEdit(); }
+                finally { m_Spread.m_CancellingEdit = false; }
+                Focus();
+                return true;
+            }
+
+            // Only a left click may start the editor.
+            protected override void OnMouseDown(MouseEventArgs e)
+            {
+                NoEdit = e.Button != MouseButtons.Left;
+                try { base.OnMouseDown(e); }
+                finally { NoEdit = false; }
             }
 
             protected override void OnDragEnter(DragEventArgs e) { m_Spread.OnDragEnter(e); }
@@ -296,7 +331,11 @@ namespace FarPoint.Win.Spread
 
         internal void SheetContentChanged(SheetView sheet)
         {
-            if (sheet == ActiveSheet) m_Grid.Invalidate();
+            if (sheet != ActiveSheet) return;
+            m_Grid.Invalidate();
+            if (m_ContentPending || ContentChanged == null || !IsHandleCreated) return;
+            m_ContentPending = true;
+            BeginInvoke(new MethodInvoker(() => { m_ContentPending = false; ContentChanged(this, EventArgs.Empty); }));
         }
 
         internal void SheetSelectionChanged(SheetView sheet)
@@ -346,6 +385,7 @@ namespace FarPoint.Win.Spread
             try
             {
                 if (m_Grid.IsCurrentCellInEditMode) m_Grid.EndEdit();
+                m_Grid.CurrentCell = null;
                 m_Grid.RowCount = 0;
                 if (sheet == null)
                 {
@@ -443,6 +483,13 @@ namespace FarPoint.Win.Spread
             if (SelectionChanged != null) SelectionChanged(this, EventArgs.Empty);
         }
 
+        // A left click on a row header selects the row.
+        private void SelectRowHeader(MouseEventArgs e)
+        {
+            DataGridView.HitTestInfo hit = m_Grid.HitTest(e.X, e.Y);
+            if (e.Button == MouseButtons.Left && hit.Type == DataGridViewHitTestType.RowHeader) SelectHeader(new CellRange(hit.RowIndex, -1, 1, -1));
+        }
+
         // The grid's selection becomes the sheet's: one range when it is a rectangle, else runs per row.
         private void Grid_SelectionChanged(object sender, EventArgs e)
         {
@@ -511,7 +558,7 @@ namespace FarPoint.Win.Spread
         {
             SheetView sheet = ActiveSheet;
             StyleInfo si = sheet.GetCompositeInfo(e.RowIndex, e.ColumnIndex);
-            if (si.CellType is ButtonCellType || si.CellType is CheckBoxCellType || si.CellType is ComboBoxCellType || !CanEdit(sheet, e.RowIndex, e.ColumnIndex, si))
+            if (m_Grid.NoEdit || si.CellType is ButtonCellType || si.CellType is CheckBoxCellType || si.CellType is ComboBoxCellType || !CanEdit(sheet, e.RowIndex, e.ColumnIndex, si))
             {
                 e.Cancel = true;
                 return;
@@ -533,7 +580,7 @@ namespace FarPoint.Win.Spread
         private void Grid_CellValuePushed(object sender, DataGridViewCellValueEventArgs e)
         {
             SheetView sheet = ActiveSheet;
-            if (sheet == null) return;
+            if (sheet == null || m_CancellingEdit) return;
             string text = e.Value == null ? null : e.Value.ToString();
             sheet.SetUserInput(e.RowIndex, e.ColumnIndex, text, AllowUserFormulas);
             RaiseChange(sheet, new CellRange(e.RowIndex, e.ColumnIndex, 1, 1));

@@ -308,7 +308,7 @@ namespace FarPoint.Win.Spread
             if (string.Equals(t, "TRUE", StringComparison.OrdinalIgnoreCase)) return true;
             if (string.Equals(t, "FALSE", StringComparison.OrdinalIgnoreCase)) return false;
             DateTime dt;
-            if (((g != null && g.IsDateFormat) || cellType is DateTimeCellType) && DateTime.TryParse(t, out dt))
+            if ((cellType == null || g != null || cellType is DateTimeCellType) && DateTime.TryParse(t, out dt))
                 return dt;
             return s;
         }

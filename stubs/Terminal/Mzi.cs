@@ -31,6 +31,10 @@ namespace Mzi
             control.BackColor = ds.BackColor;
             control.ForeColor = ds.ForeColor;
             control.Font = ds.Font;
+            foreach (Control child in control.Controls)
+            {
+                ApplyDrawStyle(child, ds);
+            }
         }
     }
 
