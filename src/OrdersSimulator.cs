@@ -776,8 +776,8 @@ namespace Solvelin.Ace
 					}
 				case "orderinstructions": return order.Instructions;
                 case "orderisactive": return IsActiveOrder(order);
-                // Returns "J" only for the exact lower-case instruction "jumbo".
-                case "orderisjumbo": return (!string.IsNullOrEmpty(order.Instructions) && order.Instructions == m_JumboInstructionString) ? m_JumboString : null;
+                // Returns "J" when one of the ";"-separated instructions is "jumbo" (any case), as OrderParams.IsJumbo reads them.
+                case "orderisjumbo": return (!string.IsNullOrEmpty(order.Instructions) && Array.Exists(order.Instructions.Split(';'), s => string.Compare(s.Trim(), m_JumboInstructionString, true) == 0)) ? m_JumboString : null;
 			}
 			return null;
 		}

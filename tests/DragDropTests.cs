@@ -250,6 +250,20 @@ namespace Solvelin.Ace.Tests
             AssertUndoRedo(0, 1);
         }
 
+        // J47 live: the item chooser's flow box drags SIGMA's bond flow; its ACEFLOWF cells show the Core's
+        // flow, and a row past the flow shows #N/A.
+        [Fact]
+        public void J47_BondFlowFromTheItemChooserShowsTheCoreFlow()
+        {
+            ItemChooser items = Tool<ItemChooser>();
+            items.Controls.OfType<CheckBox>().Single().Checked = true;
+            Drop(items.GetDragData(5), Plain);
+            Sheet.Cells[6, 1].Formula = "ACEFLOWF(SIGMA, 5, B1)";
+            Recalc();
+            Assert.Equal(new object[] { "Interest", "ACEFLOWF(SIGMA, 2, B1)", "2026-12-31", 1.875, 26.875, "#N/A" },
+                new[] { V(0, 1), F(3, 1), V(3, 0), V(3, 1), V(3, 3), Sheet.GetText(6, 1) });
+        }
+
         class Source : AceRTControlBase
         {
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.Drawing;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -150,6 +151,22 @@ namespace Solvelin.Ace.Tests
             Assert.True(other.LoadFromFile(file));
             Assert.Equal("A3*2", other.FpSpread.ActiveSheet.Cells[2, 1].Formula);
             Assert.Equal(14, Convert.ToDouble(other.FpSpread.ActiveSheet.Cells[2, 1].Value));
+        }
+
+        // J26: a back colour set on the empty cells K2:L3 is saved in the Excel file and comes back with it.
+        [Theory]
+        [InlineData("c.xls")]
+        [InlineData("c.xlsx")]
+        public void SaveAsKeepsTheColourOfEmptyCells(string name)
+        {
+            string file = Path.Combine(m_Dir, name);
+            Sheet.AddSelection(1, 10, 2, 2);
+            m_Frs.SetCellsBackColor(Color.Yellow);
+            Assert.True(m_Frs.SaveToFile(file, true));
+            FRSpread other = new FRSpread();
+            m_Bar.AddControl(other);
+            Assert.True(other.LoadFromFile(file));
+            Assert.Equal(Color.Yellow.ToArgb(), other.FpSpread.ActiveSheet.Cells[2, 11].BackColor.ToArgb());
         }
 
         void SetChanged()

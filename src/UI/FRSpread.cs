@@ -743,7 +743,7 @@ namespace Solvelin.Ace.UI
             }
             catch (Exception exc)
             {
-                MessageBox.Show("שגיאה בהרצת תוכנית", exc.Message);
+                MessageBox.Show(exc.Message, "שגיאה בהרצת תוכנית");
                 e.Result = bi;
             }
         }

@@ -1,4 +1,4 @@
-// Stand-in for the host terminal: the Core server client, simulated in-process from marketdata.csv.
+// Stand-in for the host terminal: the Core server client, simulated in-process from marketdata.csv and bondflows.csv.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -81,6 +81,7 @@ namespace Lanralin.CoreClient
         static readonly Lazy<CoreClient> m_Instance = new Lazy<CoreClient>(() => new CoreClient());
 
         readonly MarketData m_Data;
+        readonly MarketData m_Flows;
         readonly ConcurrentDictionary<SpreadFuncInfo, object> m_Answers = new ConcurrentDictionary<SpreadFuncInfo, object>();
         readonly Dictionary<string, decimal> m_SimPositions = new Dictionary<string, decimal>(StringComparer.OrdinalIgnoreCase);
         readonly Dictionary<string, XElement> m_UserMetadata = new Dictionary<string, XElement>();
@@ -89,6 +90,7 @@ namespace Lanralin.CoreClient
         CoreClient()
         {
             m_Data = new MarketData(Path.Combine(TerminalSettings.Folder, "marketdata.csv"));
+            m_Flows = new MarketData(Path.Combine(TerminalSettings.Folder, "bondflows.csv"));
             SpreadHelper = new SpreadHelper(Answer, TerminalSettings.GetInt("spread.pollinterval", 500));
         }
 
@@ -238,6 +240,27 @@ namespace Lanralin.CoreClient
                 return null;
             Type type = m_Data.IsNumeric(name) ? typeof(double) : typeof(string);
             return new FieldInfo(name, name, m_Data.Caption(name), type, type == typeof(double) ? "0.####" : null);
+        }
+
+        /// <summary>
+        /// The item's bond cash flow as a bond's flow is dragged: a field per BondIntegrateFlowRec
+        /// property and a payment per line of bondflows.csv (none for an item without a flow).
+        /// </summary>
+        public BondFlowDragData GetBondFlow(string symbol)
+        {
+            var rows = m_Flows.FindAll(symbol);
+            var flow = new BondFlowDragData { ItemCluster = CreateCluster(symbol, null) };
+            var properties = typeof(BondIntegrateFlowRec).GetProperties();
+            foreach (var p in properties)
+                flow.FieldsDetailsList.Add(new FieldDetails { Id = p.Name, Caption = m_Flows.Caption(p.Name), DataType = p.PropertyType == typeof(DateTime) ? "date" : "double" });
+            foreach (var row in rows)
+            {
+                var rec = new BondIntegrateFlowRec();
+                foreach (var p in properties)
+                    p.SetValue(rec, Convert.ChangeType(row[p.Name], p.PropertyType, CultureInfo.InvariantCulture));
+                flow.Flow.Add(rec);
+            }
+            return flow;
         }
 
         public ItemInfo GetItemInfo(string symbol, string s)
@@ -462,6 +485,17 @@ namespace Lanralin.CoreClient
                             return GetAccount(ctx) ?? "";
                         return ctx.Symbol;
                     }
+                case "aceflowf":
+                    {
+                        if (args.Length != 3)
+                            return NA;
+                        var flow = m_Flows.FindAll(args[0]);
+                        int i = ToIndex(args[1]);
+                        string val;
+                        if (i < 1 || i > flow.Count || !flow[i - 1].TryGetValue(args[2], out val))
+                            return NA;
+                        return ToValue(val);
+                    }
                 case "dofiorderstatus":
                     {
                         if (args.Length != 3)
@@ -604,6 +638,7 @@ namespace Lanralin.CoreClient
     /// <summary>
     /// marketdata.csv: a header line of field names (symbol first), an optional "#caption" line
     /// with each field's caption, then one line per item. Other lines starting with # are comments.
+    /// bondflows.csv is read the same way, with a line per payment of an item's flow.
     /// </summary>
     class MarketData
     {
@@ -654,6 +689,18 @@ namespace Lanralin.CoreClient
             {
                 return m_Rows.FirstOrDefault(r => string.Compare(r["symbol"], symbolOrId.Trim(), true) == 0) ??
                     m_Rows.FirstOrDefault(r => r.ContainsKey("id") && r["id"] == symbolOrId.Trim());
+            }
+        }
+
+        /// <summary>
+        /// The lines of the item's symbol, in the file's order.
+        /// </summary>
+        public List<Dictionary<string, string>> FindAll(string symbol)
+        {
+            Refresh();
+            lock (this)
+            {
+                return m_Rows.Where(r => string.Compare(r["symbol"], symbol.Trim(), true) == 0).ToList();
             }
         }
 

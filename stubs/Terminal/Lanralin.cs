@@ -1491,7 +1491,6 @@ namespace Lanralin
             BuildToolbars();
             m_Tools.ShowTools(control);
             UpdateCaption();
-            m_Account.Text = control.Account ?? string.Empty;
         }
 
         public void RemoveControl()
@@ -2119,6 +2118,7 @@ namespace Lanralin
                 Logger.WriteException(e, "Cannot read the caption");
             }
             Text = string.IsNullOrEmpty(caption) ? "Terminal" : "Terminal - " + caption;
+            m_Account.Text = m_Control == null ? string.Empty : m_Control.Account ?? string.Empty;
         }
 
         /// <summary>A caption without its link markup (&lt;btn ...&gt;text&lt;/btn&gt; shows as text).</summary>

@@ -66,16 +66,19 @@ namespace Solvelin.Ace.UI
 
     /// <summary>
     /// The market's items; a row drags its Item and its one-item cluster string (as the item tree
-    /// does), and the Context of the account typed above the list, if any.
+    /// does), and the Context of the account typed above the list, if any. With the flow box
+    /// ticked, a row drags the item's bond cash flow instead (as a bond's flow window does).
     /// </summary>
     public class ItemChooser : ChooserTool
     {
         readonly TextBox m_Account = new TextBox();
+        readonly CheckBox m_Flow = new CheckBox { Text = "תזרים", Dock = DockStyle.Top };
 
         public ItemChooser()
             : base(new ListBox())
         {
             m_Account.Dock = DockStyle.Top;
+            Controls.Add(m_Flow);
             Controls.Add(m_Account);
             Controls.Add(new Label { Text = "חשבון:", Dock = DockStyle.Top, Height = 18 });
             foreach (string symbol in Core.Symbols)
@@ -99,6 +102,11 @@ namespace Solvelin.Ace.UI
         public override DataObject GetDragData(int row)
         {
             DataObject data = new DataObject();
+            if (m_Flow.Checked)
+            {
+                data.SetData(typeof(Lanralin.SpreadSheet.BondFlowDragData), Core.GetBondFlow(((Item)m_List.Items[row]).Symbol));
+                return data;
+            }
             data.SetData(typeof(Item), m_List.Items[row]);
             data.SetData("Cluster", ((Item)m_List.Items[row]).Symbol);
             if (!string.IsNullOrEmpty(Account.Trim()))
