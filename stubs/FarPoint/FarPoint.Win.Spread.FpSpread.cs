@@ -33,7 +33,6 @@ namespace FarPoint.Win.Spread
         private bool m_LayoutPending;
         private bool m_RaisingSelection;
         private CellRange m_HeaderSelection;
-        private bool m_CancellingEdit;
         private bool m_ContentPending;
 
         public FpSpread()
@@ -74,7 +73,7 @@ namespace FarPoint.Win.Spread
             m_Grid.KeyPress += (s, e) => OnKeyPress(e);
             m_Grid.PreviewKeyDown += (s, e) => OnPreviewKeyDown(e);
             m_Grid.MouseDown += (s, e) => OnMouseDown(Translate(e));
-            m_Grid.MouseUp += (s, e) => { SelectRowHeader(e); OnMouseUp(Translate(e)); };
+            m_Grid.MouseUp += (s, e) => { MouseEventArgs t = Translate(e); SelectRowHeader(t); OnMouseUp(t); };
             m_Grid.MouseClick += (s, e) => OnMouseClick(Translate(e));
             m_Grid.MouseDoubleClick += (s, e) => OnMouseDoubleClick(Translate(e));
 
@@ -270,6 +269,8 @@ namespace FarPoint.Win.Spread
 
             /// <summary>Set while a key or click is handled that must not start the cell editor.</summary>
             internal bool NoEdit;
+            /// <summary>Set while Escape ends an edit: the editor's text is not stored.</summary>
+            internal bool CancellingEdit;
 
             public GridView(FpSpread spread)
             {
@@ -290,9 +291,9 @@ namespace FarPoint.Win.Spread
             protected override bool ProcessDataGridViewKey(KeyEventArgs e)
             {
                 if (e.KeyCode != Keys.Escape || !IsCurrentCellInEditMode) return base.ProcessDataGridViewKey(e);
-                m_Spread.m_CancellingEdit = true;
+                CancellingEdit = true;
                 try { EndEdit(); }
-                finally { m_Spread.m_CancellingEdit = false; }
+                finally { CancellingEdit = false; }
                 Focus();
                 return true;
             }
@@ -486,8 +487,8 @@ namespace FarPoint.Win.Spread
         // A left click on a row header selects the row.
         private void SelectRowHeader(MouseEventArgs e)
         {
-            DataGridView.HitTestInfo hit = m_Grid.HitTest(e.X, e.Y);
-            if (e.Button == MouseButtons.Left && hit.Type == DataGridViewHitTestType.RowHeader) SelectHeader(new CellRange(hit.RowIndex, -1, 1, -1));
+            CellRange hit = e.Button == MouseButtons.Left ? GetCellFromPixel(0, 0, e.X, e.Y) : null;
+            if (hit != null && hit.Column < 0) SelectHeader(hit);
         }
 
         // The grid's selection becomes the sheet's: one range when it is a rectangle, else runs per row.
@@ -574,13 +575,13 @@ namespace FarPoint.Win.Spread
             if (sheet == null || cell == null) return;
             string f = sheet.GetFormula(cell.RowIndex, cell.ColumnIndex);
             object v = sheet.DataModel.GetValue(cell.RowIndex, cell.ColumnIndex);
-            e.Control.Text = !string.IsNullOrEmpty(f) ? "=" + f : v is string ? (string)v : GeneralCellType.FormatGeneral(v);
+            e.Control.Text = !string.IsNullOrEmpty(f) ? "=" + f : GeneralCellType.FormatGeneral(v);
         }
 
         private void Grid_CellValuePushed(object sender, DataGridViewCellValueEventArgs e)
         {
             SheetView sheet = ActiveSheet;
-            if (sheet == null || m_CancellingEdit) return;
+            if (sheet == null || m_Grid.CancellingEdit) return;
             string text = e.Value == null ? null : e.Value.ToString();
             sheet.SetUserInput(e.RowIndex, e.ColumnIndex, text, AllowUserFormulas);
             RaiseChange(sheet, new CellRange(e.RowIndex, e.ColumnIndex, 1, 1));
