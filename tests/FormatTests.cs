@@ -118,6 +118,7 @@ namespace Solvelin.Ace.Tests
             Check(d, "m_NumCommas", true);
             Get<ListBox>(d, "m_NumTypeList").SelectedIndex = 2;
             Assert.Equal("-1,234.50", Sample(d));
+            Assert.Equal(8.25f, Get<TabControl>(d, "tabControl1").Font.Size); // the skin keeps the designer's font that the sample is sized for
             Ok(d);
             Assert.Equal("-1,234.50", m_Sheet.Cells[0, 0].Text);
             Assert.Equal("2.00", m_Sheet.Cells[0, 1].Text);

@@ -22,7 +22,7 @@ namespace Mzi
         public Color ForeColor { get; private set; }
         public Font Font { get; private set; }
 
-        public static void ApplyDrawStyle(Control control, DrawStyle ds)
+        public static void ApplyDrawStyle(Control control, DrawStyle ds, bool withFont = true)
         {
             if (control == null || ds == null)
             {
@@ -30,10 +30,13 @@ namespace Mzi
             }
             control.BackColor = ds.BackColor;
             control.ForeColor = ds.ForeColor;
-            control.Font = ds.Font;
+            if (withFont)
+            {
+                control.Font = ds.Font;
+            }
             foreach (Control child in control.Controls)
             {
-                ApplyDrawStyle(child, ds);
+                ApplyDrawStyle(child, ds, false);
             }
         }
     }
