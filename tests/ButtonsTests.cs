@@ -93,7 +93,7 @@ namespace Solvelin.Ace.Tests
             Assert.Equal(new object[] { 5, "x", true }, new[] { Sheet.Cells[2, 3].Value, Sheet.Cells[2, 4].Value, Sheet.Cells[3, 3].Value });
 
             Assert.Equal("מספר פרמטרים לא חוקיים", ClickButton("acebutton(\"copy\",\"copy\",\"A3:B3\")"));
-            Assert.Equal("פרמטרים מחוץ לתחום הגליון", ClickButton("acebutton(\"copy\",\"copy\",\"A3\",\"A500\")"));
+            Assert.Equal("פרמטרים מחוץ לתחום הגליון", ClickButton("acebutton(\"copy\",\"copy\",\"A3\",\"A501\")"));
         }
 
         [Fact]

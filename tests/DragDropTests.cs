@@ -176,6 +176,7 @@ namespace Solvelin.Ace.Tests
             Drop(GridData(q), Plain);
             Recalc();
             Assert.Equal(new object[] { "AceContext($D$1,\"name\")", "501", "symbol", "Symbol" }, new[] { F(0, 20), V(0, 20), V(1, 0), V(2, 0) });
+            Assert.IsNotType<FarPoint.Win.Spread.CellType.CheckBoxCellType>(Sheet.Cells[0, 20].CellType);
             Assert.Equal(new object[] { "AceList($D$1,1,8)", "ALPHA", "aceX($A4,$T$1,B$2)", 101.5, "" }, new[] { F(3, 0), V(3, 0), F(3, 1), V(3, 1), V(6, 0) });
             AssertUndoRedo(3, 1);
             // The sort combos of the header line sort the population again.
@@ -183,12 +184,17 @@ namespace Solvelin.Ace.Tests
             Recalc();
             Assert.Equal(new object[] { "GAMMA", 12.34, "ALPHA" }, new[] { V(3, 0), V(3, 1), V(5, 0) });
 
+            // The window's busy sign is set and cleared on the UI thread while the data comes.
+            int ui = Thread.CurrentThread.ManagedThreadId;
+            int[] busy = { 0, 0 };
+            MziArticle.GetArticle(m_Frs).BusyChanged += (s, e) => busy[Thread.CurrentThread.ManagedThreadId == ui ? 0 : 1]++;
             foreach (int keys in new[] { CtrlShift, CtrlShiftAlt })
             {
                 Drop(GridData(q), keys, 0, 25);
                 WaitFor(() => V(4, 26) != null);
                 Recalc();
             }
+            Assert.True(busy[0] > 0 && busy[1] == 0);
             Assert.Equal("Grid", Sheet.SheetName);
             Assert.Equal(new object[] { "bid", "acecaption(\"bid\")", "Bid", "ace(BETA,\"bid\")", 45.1 }, new[] { V(0, 26), F(1, 26), V(1, 26), F(3, 26), V(3, 26) });
         }

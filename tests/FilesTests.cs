@@ -76,6 +76,9 @@ namespace Solvelin.Ace.Tests
             Assert.Equal(12, Convert.ToDouble(Sheet.Cells[0, 1].Value));
             Assert.Equal(file, m_Frs.LoadedFileName);
             Assert.DoesNotContain("*", m_Frs.Caption);
+            // The load leaves the spread's layout running: its grid follows the window's size.
+            m_Bar.Width += 40;
+            Assert.Equal(m_Frs.FpSpread.ClientSize.Width, m_Frs.FpSpread.Controls.OfType<DataGridView>().Single().Width);
         }
 
         [Fact]

@@ -145,6 +145,11 @@ namespace Solvelin.Ace.Tests
             Assert.Equal("", m_Sheet.Cells[2, 2].Formula ?? "");
             m_Frs.FpSpread.UndoManager.Undo();
             Assert.Equal("2+3", m_Sheet.Cells[2, 2].Formula);
+
+            // Text from elsewhere that holds a '<' is no column data and pastes as it is.
+            Clipboard.SetText("a<b");
+            m_Frs.MenuClick("AreaCells", "PasteSelect", null);
+            Assert.Equal("a<b", m_Sheet.Cells[2, 2].Value);
         }
 
         [Fact]
@@ -259,6 +264,10 @@ namespace Solvelin.Ace.Tests
             Assert.Equal("B4", m_Frs.GetCellName(m_Frs.GetCellBelow(new Lanralin.SpreadSheet.CellLocation(0, 1))));
             Assert.Equal(new[] { new Lanralin.SpreadSheet.CellLocation(0, 1) }, m_Frs.ActiveSheetData.SearchForFunctions("ace"));
             Assert.Single(m_Frs.Sheets);
+            Assert.True(m_Frs.IsLastRowEmpty() && m_Frs.IsLastColumnEmpty());
+            m_Sheet.RowCount = 3;
+            m_Sheet.ColumnCount = 2;
+            Assert.False(m_Frs.IsLastRowEmpty() || m_Frs.IsLastColumnEmpty());
         }
 
         // J52: printing recalculates first; with no printer here the terminal reports the failure.

@@ -805,12 +805,12 @@ namespace Solvelin.Ace.UI
 
         private bool CopyCellRangeContent(CellRange srcRange, CellRange targetRange)
         {
-            if (targetRange.Row + targetRange.RowCount >= m_SpreadCtrl.ActiveSheet.RowCount
-                || targetRange.Column + targetRange.ColumnCount >= m_SpreadCtrl.ActiveSheet.ColumnCount)
+            if (targetRange.Row + targetRange.RowCount > m_SpreadCtrl.ActiveSheet.RowCount
+                || targetRange.Column + targetRange.ColumnCount > m_SpreadCtrl.ActiveSheet.ColumnCount)
                 return false;
 
-            if (srcRange.Row + srcRange.RowCount >= m_SpreadCtrl.ActiveSheet.RowCount
-                || srcRange.Column + srcRange.ColumnCount >= m_SpreadCtrl.ActiveSheet.ColumnCount)
+            if (srcRange.Row + srcRange.RowCount > m_SpreadCtrl.ActiveSheet.RowCount
+                || srcRange.Column + srcRange.ColumnCount > m_SpreadCtrl.ActiveSheet.ColumnCount)
                 return false;
             
             for (int rowdelta = 0; rowdelta < srcRange.RowCount; ++rowdelta)
@@ -1445,6 +1445,7 @@ namespace Solvelin.Ace.UI
             }
 
             LoadFromFile(fileName);
+            ResumeUpdates();
             OnSkinChanged();
         }
 
@@ -1490,7 +1491,7 @@ namespace Solvelin.Ace.UI
 
             SaveExcelFile(fname);
 
-            return false;
+            return true;
         }
         public bool SaveToXLSXFile(string fname)
         {
@@ -2170,7 +2171,7 @@ namespace Solvelin.Ace.UI
                 return i;
             }
 
-            if (Cluster.Elements == null || Cluster.Elements.Count == 0) return null;
+            if (Cluster == null || Cluster.Elements == null || Cluster.Elements.Count == 0) return null;
             ClusterElement elem = Cluster.Elements[0];
             if (elem.Kind == ClusterElementKind.Item)
             {
@@ -2397,6 +2398,7 @@ namespace Solvelin.Ace.UI
                 {
                     m_FileWatcher.Changed -= FileWatcher_Changed;
                     m_FileWatcher.Renamed -= FileWatcher_Renamed;
+                    m_FileWatcher.Dispose();
                 }
                 if (m_LoadFromFileTimer != null)
                 {
@@ -3365,7 +3367,7 @@ namespace Solvelin.Ace.UI
                 cell.Value = "ללא";
             }
 
-            Cell firstValueCell = sheet.Cells[row, contextCapIdx + 2];
+            Cell firstValueCell = sheet.Cells[row, contextCapIdx + (hasContext ? 3 : 2)];
             CheckBoxCellType ct = new CheckBoxCellType();
             firstValueCell.CellType = ct;
             firstValueCell.Value = false;
@@ -3504,13 +3506,11 @@ namespace Solvelin.Ace.UI
             DataObject DO = e.Argument as DataObject;
             string clusterStr = DO.GetData(typeof(string)) as string;
 
-            MziArticle activeArticle = MziArticle.GetArticle(this);
-            activeArticle.BusyIndicator = true;
+            // The busy sign is set on the UI thread (ProgressChanged) and cleared there (RunWorkerCompleted).
+            m_BackgroundWorker.ReportProgress(0);
 
             string err;
             ClientCluster clusterData = GetClusterWithData(clusterStr, out err);
-            
-            activeArticle.BusyIndicator = false;
 
             if (clusterData == null)
             {
@@ -3565,7 +3565,7 @@ namespace Solvelin.Ace.UI
                 Logger.WriteError("Drag data to spreadsheet failed: " + e.Error);
                 ProcessDragDropError = "Drag data to spreadsheet failed";
             }
-            if (e.Result != null)
+            else if (e.Result != null)
             {
                 DataObject DO = e.Result as DataObject;
                 if (DO == null)
@@ -4170,6 +4170,7 @@ namespace Solvelin.Ace.UI
 
                     ncell00.Value = flowData.FieldsDetailsList[i].Id;
                     ncell2.Value = flowData.FieldsDetailsList[i].Caption;
+                    formuLasInFirstColumn = true;
 
                     for (int j = 0; j < flowData.Flow.Count; j++)
                     {
@@ -4797,6 +4798,7 @@ namespace Solvelin.Ace.UI
                     m_FileWatcher.EnableRaisingEvents = false;
                     m_FileWatcher.Changed -= FileWatcher_Changed;
                     m_FileWatcher.Renamed -= FileWatcher_Renamed;
+                    m_FileWatcher.Dispose();
                     m_FileWatcher = null;
                 }
 

@@ -139,7 +139,7 @@ namespace Solvelin.Ace.UI
     void RecalcTimerCallback(object state)
     {
       if (m_RecalcTimer != null)
-        m_RecalcTimer.Change(-1, -1);
+        m_RecalcTimer.Dispose();
       m_RecalcTimer = null;
 
       DoRecalcSpreadOnTime();
@@ -381,14 +381,14 @@ namespace Solvelin.Ace.UI
 
     public bool IsLastRowEmpty()
     {
-      if (m_FpSpread.ActiveSheet.Rows.Count > GetLastNonEmptyRow())
+      if (m_FpSpread.ActiveSheet.Rows.Count - 1 > GetLastNonEmptyRow())
         return true;
       return false;
     }
 
     public bool IsLastColumnEmpty()
     {
-      if (m_FpSpread.ActiveSheet.Columns.Count > GetLastNonEmptyColumn())
+      if (m_FpSpread.ActiveSheet.Columns.Count - 1 > GetLastNonEmptyColumn())
         return true;
       return false;
     }
@@ -456,7 +456,7 @@ namespace Solvelin.Ace.UI
 
         if (m_RecalcTimer != null)
         {
-          m_RecalcTimer.Change(-1, -1);
+          m_RecalcTimer.Dispose();
           m_RecalcTimer = null;
         }
 
@@ -499,9 +499,9 @@ namespace Solvelin.Ace.UI
         if (!string.IsNullOrEmpty(x))
         {
           Logger.WriteError(x);
-          // A non-empty message is a warning or error text that has been logged; the method still
-          // returns true, and only an exception gives false.
-          return true;
+          // A non-empty message is a warning or error text that has been logged; the load is
+          // reported as failed, as FRSpread.LoadFromFile does.
+          return false;
         }
 
         return true;
@@ -602,9 +602,9 @@ namespace Solvelin.Ace.UI
           foreach (SheetView sheet in m_FpSpread.Sheets)
             PrepareFromExcel(sheet);
           m_FpSpread.RightToLeft = rtl;
-          // OpenExcel can replace the sheets, so the hold is taken again before InitAfterLoad.
-          // ResumeUpdates in the finally block releases it.
-          SuspendUpdates();
+          // OpenExcel can replace the sheets, so the hold is taken again before InitAfterLoad; the
+          // layout stays suspended once. ResumeUpdates in the finally block releases both.
+          HoldDataUpdates = true;
           LoadedFileName = workingFilename;
           InitAfterLoad(true);
 
@@ -1042,9 +1042,9 @@ namespace Solvelin.Ace.UI
       if (string.IsNullOrEmpty(data))
         return 0;
 
-      // Quick pre-check: text with no '<' and without the FieldInfo type name is treated as an
+      // Quick pre-check: text with no '<' or without the FieldInfo type name is treated as an
       // ordinary paste.
-      if (!data.Contains("<") && !data.Contains(typeof(Lanralin.Core.FieldInfo).FullName))
+      if (!data.Contains("<") || !data.Contains(typeof(Lanralin.Core.FieldInfo).FullName))
         return 0;
 
       var t = data.Split(new string[] { m_ClipSeparator }, StringSplitOptions.RemoveEmptyEntries);
