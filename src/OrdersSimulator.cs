@@ -175,9 +175,12 @@ namespace Solvelin.Ace
 			}
 			finally
 			{
-				// Re-arm even after an exception so polling keeps going; End called during a pass
-				// is undone here.
-				m_OrdersTimer.Change(IntervalTime, Timeout.Infinite);
+				// Re-arm even after an exception so polling keeps going, unless End was called
+				// during the pass.
+				if (m_TimerActive)
+				{
+					m_OrdersTimer.Change(IntervalTime, Timeout.Infinite);
+				}
 			}
 		}
 

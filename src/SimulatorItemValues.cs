@@ -2,6 +2,7 @@
 
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 
 using Lanralin;
 using Lanralin.CoreClient;
@@ -161,7 +162,7 @@ namespace Solvelin.Ace
 
 				string text = cell.Value;
 				double number;
-				if (!double.TryParse(text, out number))
+				if (!double.TryParse(text, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out number))
 				{
 					// Non-numeric text is stored as NaN, which stops the depth walk.
 					number = double.NaN;

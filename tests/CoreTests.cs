@@ -105,6 +105,18 @@ namespace Solvelin.Ace.Tests
             Assert.Equal(12.345, values.GetFieldValue("ask"));
             Assert.Equal(600, values.GetFieldValue("bidq3"));
             Assert.Equal(12.295, values.GetFieldValue("bid5"));
+            // A locale with a decimal comma reads the Core's dot decimals the same.
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try
+            {
+                values.GetUpdates();
+                Assert.Equal(12.345, values.GetFieldValue("ask"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
 
             var resp = Core.GetClusterValues("select bid from NOSUCH HEADERS none, nototal");
             Assert.NotEqual("", resp.Error);

@@ -178,6 +178,23 @@ namespace Solvelin.Ace.Tests
             Assert.StartsWith("TOrders(TS:1,TC:1,TU:1,TF:0, TE:0, TN:2)", Dom.Statistic.ToString());
         }
 
+        // J13: a submit refused while the trading server was away goes out when sent again.
+        [Fact]
+        public void RefusedSubmitIsSentAgain()
+        {
+            Open("DofiOrder(\"buy/limit\",10,\"ALPHA\",100)");
+            Drive(() => Dom.SendOrdersToDofi(), f => { AceBase.TradeHelper.Connected = false; Click("m_SendOrderBtn")(f); });
+            Assert.Equal("err: not connected", Dom.OrdersToSend["A2"].OrderRet);
+            AceBase.TradeHelper.Connected = true;
+            Drive(() => Dom.SendOrdersToDofi(), Click("m_SendOrderBtn"));
+            Assert.Equal(10m, LiveField("A2", "orderamount"));
+            // J17 with the server away again: the cancel player tells why it has nothing to send.
+            Recalc();
+            AceBase.TradeHelper.Connected = false;
+            Drive(m_Frs.StopOrdersToDofi, f => { ((dofiOrderStopDialog)f).CancelOrders = true; Click("renewButton")(f); }, f => { });
+            Assert.Equal("DOrder!Err!No Toren", AceMessageBox.LastMessage);
+        }
+
         // J14: the robot sends silently, without the dialog; an unsigned sheet stops its send on recalculation.
         [Fact]
         public void RobotSendsSilently()
@@ -193,6 +210,23 @@ namespace Solvelin.Ace.Tests
             Assert.Equal(5m, LiveField("A2", "orderamount"));
             Drive(() => Dom.SendOrdersToDofi());
             Assert.Equal(7m, LiveField("A2", "orderamount"));
+            AceBase.TradeHelper.Connected = false;
+            Assert.Equal("DOrder!Err!No Toren", Dom.SendOrdersToDofi());
+        }
+
+        // J14: one player sends silently twice; a player with no manager sends nothing.
+        [Fact]
+        public void OnePlayerSendsSilentlyTwice()
+        {
+            Open("DofiOrder(\"sell/limit\",5,\"BETA\",46)");
+            var player = new DofiOrdersPlayer { DofiOrderManager = Dom };
+            Assert.Equal("", player.SendOrdersSilent());
+            Sheet.Cells[1, 0].Formula = "DofiOrder(\"sell/limit\",7,\"BETA\",46)";
+            Recalc();
+            Assert.Equal("", player.SendOrdersSilent());
+            Assert.Equal(7m, LiveField("A2", "orderamount"));
+            using (var none = new DofiOrdersPlayer())
+                Assert.Equal("", none.SendOrdersSilent());
         }
 
         // J15, J18, J21: the player sends to the simulator, the order fills from the market data, the status

@@ -161,28 +161,31 @@ namespace Solvelin.Ace.UI
                 int countId;
                 if (!int.TryParse(Account, out countId))
                     return "DOrder!Err!internal err account";
-                // The source is fixed at the first submit and cannot be replaced afterwards.
+                // The source is fixed at the first accepted submit and cannot be replaced
+                // afterwards; a refused or failed submit leaves source and instructions as they were.
                 if (!string.IsNullOrEmpty(this.Source))
                     return "DOrder!Err!Couldnt change source id";
-                this.Source = source;
-                if (string.IsNullOrEmpty(OrderParams.Instructions))
-                    OrderParams.Instructions = Source;
+                string instructions = OrderParams.Instructions;
+                if (string.IsNullOrEmpty(instructions))
+                    instructions = source;
                 else
                 {
                     // A caller's own "source:" entry in the instructions is refused, so the source
                     // appended next is the only one the order carries.
-                    if (OrderParams.Instructions == (rx)(rx_i)"source:") throw new Exception("Bad order source");
-                    OrderParams.Instructions += ";" + Source;
+                    if (instructions == (rx)(rx_i)"source:") throw new Exception("Bad order source");
+                    instructions += ";" + source;
                 }
                 if (simulation)
-                    OrderRet = OrdersSimulator.Instance.SubmitOrder(countId,OrderParams.Op,OrderParams.SubOp,OrderParams.ItemSymbol,OrderParams.Amount,OrderParams.Rate,OrderParams.Instructions);
+                    OrderRet = OrdersSimulator.Instance.SubmitOrder(countId,OrderParams.Op,OrderParams.SubOp,OrderParams.ItemSymbol,OrderParams.Amount,OrderParams.Rate,instructions);
                 else
-                    OrderRet = TradeHelper.SubmitOrder(countId, OrderParams.Op, OrderParams.SubOp, OrderParams.ItemSymbol, OrderParams.Amount, OrderParams.Rate, OrderParams.Instructions);
+                    OrderRet = TradeHelper.SubmitOrder(countId, OrderParams.Op, OrderParams.SubOp, OrderParams.ItemSymbol, OrderParams.Amount, OrderParams.Rate, instructions);
                 // Only a reply starting with "ok:" counts as success; rx.Post holds the text after
                 // the match and becomes the order id in simulation only. A live order id is filled
                 // in later by UpdateStatusValues.
                 if (this.OrderRet != null && this.OrderRet == (rx)(rx_i)"^ok:")
                 {
+                    this.Source = source;
+                    OrderParams.Instructions = instructions;
                     this.OrderId = "";
                     if (simulation)
                         this.OrderId = rx.Post;

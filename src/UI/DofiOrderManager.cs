@@ -103,7 +103,7 @@ namespace Solvelin.Ace.UI
 			IsAutoPaly = false;
 			IsFatalError = false;
 
-			if (string.IsNullOrEmpty(Account) || string.IsNullOrEmpty(Account))
+			if (string.IsNullOrEmpty(Account) || string.IsNullOrEmpty(SpreadName))
 				throw new Exception("DofiOrderManager: Invalid Account or SpreadName");
 		}
 
@@ -481,14 +481,15 @@ namespace Solvelin.Ace.UI
 
 				dlgPlayer.DofiOrderManager = this;
 				Statistic.TrySendNum++;
+				string error = "";
 
 				if (!IsAutoPaly)
 					dlgPlayer.ShowDialog(AceBase.Application.AceBar);
 				else
-					dlgPlayer.SendOrdersSilent();
+					error = dlgPlayer.SendOrdersSilent();
 
 				SetOnSendOrder(false);
-				return "";
+				return error;
 			}
 		}
 
@@ -647,13 +648,13 @@ namespace Solvelin.Ace.UI
 			if (NaNum > 0)
 				return str;
 
+			// Guards against reentry when setting a stage triggers recalculation that
+			// evaluates this function again; only the outer call's finally clears the flag.
+			if (m_OnSetStage)
+				return str;
+
 			try
 			{
-				// Guards against reentry when setting a stage triggers recalculation that
-				// evaluates this function again; the finally clears the flag on every path.
-				if (m_OnSetStage)
-					return str;
-
 				m_OnSetStage = true;
 				int num = args.Length;
 

@@ -117,10 +117,12 @@ namespace Solvelin.Ace.UI
             if (DofiOrderManager == null || DofiOrderManager.IsFatalError) return "";
 
             m_Orders.Clear();
+            m_OrdersListView.Items.Clear();
 
             string error = "";
 
-            // m_Orders has already been cleared here, so a later send finds nothing to do.
+            // m_Orders and the list have already been cleared here, so a later send finds
+            // nothing to do.
             if (!(m_DofiOrderManager.IsSimulation || TradeHelper.Connected))
                 return "DOrder!Err!No Toren";
 
@@ -188,8 +190,10 @@ namespace Solvelin.Ace.UI
                 m_SendOrderBtn.Enabled = (m_Orders.Count > 0);
                 return "";
             }
-            catch
+            catch (Exception ex)
             {
+                Logger.WriteException(ex);
+                error = "DOrder!Err!" + ex.Message;
             }
             return error;
         }
@@ -208,16 +212,18 @@ namespace Solvelin.Ace.UI
         private void DofiOrdersStatView_Shown(object sender, EventArgs e)
         {
             UpdateFormText();
-            FillList();
+            string error = FillList();
+            if (!string.IsNullOrEmpty(error))
+                Lanralin.Core.AceMessageBox.Show(Text, error);
         }
 
-        private void DoSendOrders(bool silent=false)
+        private string DoSendOrders(bool silent=false)
         {
             try
             {
                 // An early return here still runs the finally block, which clears the send flag.
                 if (m_Orders.Count == 0 || DofiOrderManager.IsFatalError)
-                    return;
+                    return "";
 
                 // Silent mode leaves the UI as it is and never closes the form.
                 if (!silent)
@@ -231,7 +237,7 @@ namespace Solvelin.Ace.UI
                 // Each row is later replaced by index, so both collections must have the same
                 // count.
                 if (m_Orders.Count != m_OrdersListView.Items.Count)
-                    return;  //expects the items to be created on the fill action
+                    return "";  //expects the items to be created on the fill action
 
                 string err = "";
                 StringBuilder sb = new StringBuilder();
@@ -294,20 +300,31 @@ namespace Solvelin.Ace.UI
                 {
                     Close();
                 }
+                return err;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                Logger.WriteException(ex);
+                if (!silent)
+                    Lanralin.Core.AceMessageBox.Show(Text, ex.Message);
+                return "err: " + ex.Message;
+            }
             finally
             {
-                m_DofiOrderManager.SetOnSendOrder(false);
+                if (m_DofiOrderManager != null)
+                    m_DofiOrderManager.SetOnSendOrder(false);
             }
         }
         /// <summary>
-        /// Runs the same selection and send without showing the dialog.
+        /// Runs the same selection and send without showing the dialog; returns "" or the error
+        /// that stopped it.
         /// </summary>
-        public void SendOrdersSilent()
+        public string SendOrdersSilent()
         {
-            FillList();
-            DoSendOrders(true);
+            string error = FillList();
+            if (!string.IsNullOrEmpty(error))
+                return error;
+            return DoSendOrders(true);
         }
         #endregion
 		#region Events Processing
@@ -323,7 +340,8 @@ namespace Solvelin.Ace.UI
 		void DofiOrdersStatVeiw_FormClosed(object sender, FormClosedEventArgs e)
 		{
 			// Also clears the flag when the form closes without sending anything.
-			m_DofiOrderManager.SetOnSendOrder(false);
+			if (m_DofiOrderManager != null)
+				m_DofiOrderManager.SetOnSendOrder(false);
 		}
 		void m_CloseBtn_Click(object sender, EventArgs e)
 		{
