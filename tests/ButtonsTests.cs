@@ -176,6 +176,19 @@ namespace Solvelin.Ace.Tests
             m_Frs.DefineNewField();
             Assert.Equal("NEWFIELD(\"mine\",IF(ISERROR(A1),\"\",A1),\"Mine\",\"My field\",\"0.0\")", Sheet.Cells[1, 0].Formula, true);
             Assert.Equal("My field", ((FieldInfo)fields.SelectedItem).Header);
+
+            // A field formula in a form the module does not read is left as it is.
+            Sheet.Cells[1, 0].Formula = "NEWFIELD(\"mine\",A1)";
+            m_Frs.DefineNewField();
+            Assert.Equal("NEWFIELD(\"mine\",A1)", Sheet.Cells[1, 0].Formula, true);
+        }
+
+        [Fact]
+        public void StanceWithACompareFieldReadsBack()
+        {
+            Stance stance = (Stance)typeof(SpreadPseudoAuditor).GetMethod("GetStance", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, new object[] { "Rel:bid" });
+            Assert.Equal(StanceType.Rel, stance.Type);
+            Assert.Equal("bid", stance.CompareField);
         }
 
         [Fact]
@@ -210,6 +223,17 @@ namespace Solvelin.Ace.Tests
             m_Frs.Save();
             XElement after = LastStoredField();
             Assert.Contains("7*6", after.ToString());
+
+            // A sheet stored under an id keeps it, so each later save updates that record.
+            int id = 1;
+            while (CoreClient.Instance.GetUserMetadata("userformula", (id + 1).ToString(), UserActionType.Unknown).Name != "Error")
+                id++;
+            ((SpreadPseudoAuditor)typeof(FRSpread).GetField("m_SpreadPseudoAuditor", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(m_Frs)).UserFileId = id.ToString();
+            m_Frs.Save();
+            Sheet.Cells[0, 0].Formula = "6*6";
+            Recalc();
+            m_Frs.Save();
+            Assert.Contains("6*6", CoreClient.Instance.GetUserMetadata("userformula", id.ToString(), UserActionType.Unknown).ToString());
         }
     }
 }

@@ -1,8 +1,10 @@
 using System;
+using System.Reflection;
 using System.Threading;
 using FarPoint.CalcEngine;
 using FarPoint.Win.Spread;
 using FarPoint.Win.Spread.Model;
+using Lanralin;
 using Lanralin.Core;
 using Lanralin.CoreClient;
 using Lanralin.SpreadSheet;
@@ -135,6 +137,31 @@ namespace Solvelin.Ace.Tests
             Assert.Equal("ok:" + id, AceBase.TradeHelper.CancelOrder(31, id, "ALPHA"));
             Assert.Equal("err: not active order", AceBase.TradeHelper.CancelOrder(31, id, "ALPHA"));
             Assert.Null(AceBase.TradeHelper.GetAccountRecordFieldValue("31", "other", "orderstatus"));
+        }
+
+        [Fact]
+        public void ACellWaitingForNewDataKeepsItsLastValueForAWhile()
+        {
+            using (XMziBar bar = new XMziBar())
+            {
+                FRSpread sp = new FRSpread();
+                bar.AddControl(sp);
+                SheetView sheet = sp.FpSpread.ActiveSheet;
+                MethodInfo calc = typeof(FRSpreadBase).GetMethod("DoCalculate", BindingFlags.Instance | BindingFlags.NonPublic);
+                sheet.Cells[4, 3].Value = "GAMMA";
+                sheet.Cells[4, 2].Formula = "ace(D5,\"low\")";
+                sp.FuncsExecuter.SetCellFuncs(sp);
+                calc.Invoke(sp, new object[] { true });
+                Core.SpreadHelper.Poll();
+                calc.Invoke(sp, new object[] { true });
+                object low = sheet.Cells[4, 2].Value;
+                Assert.IsType<double>(low);
+
+                // Not answered yet: the settings' nicduration (2 s) keeps the last value.
+                sheet.Cells[4, 3].Value = "OMEGA";
+                calc.Invoke(sp, new object[] { true });
+                Assert.Equal(low, sheet.Cells[4, 2].Value);
+            }
         }
 
         [Fact]

@@ -288,6 +288,16 @@ namespace Solvelin.Ace.Tests
             Assert.Equal(CellHorizontalAlignment.Right, m_Sheet.Cells[0, 1].HorizontalAlignment);
         }
 
+        [Fact]
+        public void ColourOfTheWholeSheetIsUndone()
+        {
+            Select(-1, -1, -1, -1);
+            m_Frs.SetCellsBackColor(Color.Red);
+            Assert.Equal(Color.Red, m_Sheet.Cells[1, 1].BackColor);
+            Assert.True(m_Frs.FpSpread.UndoManager.Undo());
+            Assert.NotEqual(Color.Red, m_Sheet.Cells[1, 1].BackColor);
+        }
+
         [Theory]
         [InlineData(".ace")]
         [InlineData(".xlsx")]

@@ -96,6 +96,16 @@ namespace Solvelin.Ace.Tests
         }
 
         [Fact]
+        public void CommandsAddedLaterJoinTheEarlierOnes()
+        {
+            AceCommandsManager commands = new AceCommandsManager(new ICommand[] { new AceItemCommand("One", "one", null, this, "ToString") });
+            Assert.Empty(commands.GetToolbarCommands());
+            commands.AddRange(new ICommand[] { new AceItemCommand("Two", "two", null, this, "ToString") });
+            Assert.NotNull(commands.Command("One"));
+            Assert.NotNull(commands.Command("Two"));
+        }
+
+        [Fact]
         public void RegexHelperMatchesAndReplaces()
         {
             string label;

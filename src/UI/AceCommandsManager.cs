@@ -30,10 +30,10 @@ namespace Solvelin.Ace.UI
 
         public void AddRange(ICommand[] commands)
         {
-            // The whole list, not only the new range, is registered again, so a second call meets
-            // already-registered ids and throws.
+            // Only the new range is registered, so a later call adds its commands beside the
+            // earlier ones.
             m_Commands.AddRange(commands);
-            SetItemDic(m_Commands);
+            SetItemDic(new List<ICommand>(commands));
         }
 
         void SetItemDic(List<ICommand> cmdsList)
@@ -150,6 +150,10 @@ namespace Solvelin.Ace.UI
         public List<ICommand> GetToolbarCommands()
         {
             List<ICommand> toolbarCmds = new List<ICommand>();
+            if (m_ToolbarsItems == null)
+            {
+                return toolbarCmds;
+            }
             foreach(string[] group in m_ToolbarsItems)
             {
                 foreach(string cmdId in group)
@@ -318,7 +322,7 @@ namespace Solvelin.Ace.UI
 				Image = ImageLoader.Load("Solvelin.Ace.UI.Resources." + imagePath + ";Mzi");
             }
             ShowInMenu = showInMenu;
-            Visible = false;
+            base.Visible = false;
         }
 
         public override bool Visible

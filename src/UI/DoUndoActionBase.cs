@@ -80,10 +80,7 @@ namespace Solvelin.Ace.UI
             {
                 return false;
             }
-            // Row and Column both negative marks a whole-sheet range: it counts as saved, yet
-            // nothing is captured, so Undo later returns false.
-            if(CellRange.Row < 0 && CellRange.Column < 0)
-                return true;
+            // Row and Column both negative marks a whole-sheet range; it is captured like any other.
             CellsInfo = CellInfoRange.FromCellRange(m_Sheet, CellRange, ref m_RowInfo, ref m_ColumnInfo);
             return CellsInfo != null;
         }
@@ -104,12 +101,12 @@ namespace Solvelin.Ace.UI
             if (m_Sheet.ActiveRowIndex != CellRange.Row && CellRange.Row >= 0
                 || m_Sheet.ActiveColumnIndex != CellRange.Column && CellRange.Column >= 0)
             {
-                m_Sheet.SetActiveCell(CellRange.Row, CellRange.Column);
+                m_Sheet.SetActiveCell(CellRange.Row < 0 ? 0 : CellRange.Row, CellRange.Column < 0 ? 0 : CellRange.Column);
             }else if(CellRange.Row >= 0 &&  CellRange.Column <0)
             {
                 m_Sheet.SetActiveCell(CellRange.Row, 0);                
             }
-            else if (CellRange.Column > 0 && CellRange.Row < 0)
+            else if (CellRange.Column >= 0 && CellRange.Row < 0)
             {
                 m_Sheet.SetActiveCell(0, CellRange.Column);
             }

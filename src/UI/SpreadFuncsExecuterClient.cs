@@ -279,6 +279,12 @@ namespace Solvelin.Ace.UI
                 if(CalcError.TryParse(strRes, out calcError))
                     return calcError;
 
+                // A "nic" result hidden behind the stored value returns that value, as a number
+                // when it reads as one.
+                double prev;
+                if (strRes != res.ToString())
+                    return double.TryParse(strRes, out prev) ? (object)prev : strRes;
+
                 return res;
             }
             catch (Exception)
@@ -462,7 +468,7 @@ namespace Solvelin.Ace.UI
                 return CalcError.Value;
 
             object val = args[0];
-            string stsStyle = args[1].ToString();
+            string stsStyle = args[1] == null ? "" : args[1].ToString();
 
             object valrel = null;
             if (args.Length > 2)
@@ -644,7 +650,7 @@ namespace Solvelin.Ace.UI
 
         /// <summary>
         /// Does nothing when caching is off (duration 0), so that m_CellFuncs stays empty. The last
-        /// non-empty row and column are treated as exclusive bounds.
+        /// non-empty row and column are included.
         /// </summary>
         public void SetCellFuncs(FRSpreadBase spread)
         {
@@ -655,9 +661,9 @@ namespace Solvelin.Ace.UI
 
             var worksheet = spread.FpSpread.ActiveSheet;
 
-            for (int row = 0; row < spread.GetLastNonEmptyRow(); row++)
+            for (int row = 0; row <= spread.GetLastNonEmptyRow(); row++)
             {
-                for (int column = 0; column < spread.GetLastNonEmptyColumn(); column++)
+                for (int column = 0; column <= spread.GetLastNonEmptyColumn(); column++)
                 {
                     var form = worksheet.Cells[row, column].Formula;
 

@@ -139,9 +139,11 @@ namespace Solvelin.Ace.UI
         private void EditNewFieldCell(Cell cell)
         {
             string exprCellName;
-            // Both the field and the expression cell name come from parsing, so an unrecognised
-            // NEWFIELD formula passes a null field to the wizard.
+            // Both the field and the expression cell name come from parsing; an unrecognised
+            // NEWFIELD formula is left as it is.
             UserFieldInfo field = ParseUdfFunction(cell.Formula, out exprCellName);
+            if (field == null)
+                return;
 
             NewFieldWizard wizard = new NewFieldWizard();
             wizard.Define(field, false);
@@ -229,11 +231,17 @@ namespace Solvelin.Ace.UI
         {
             if (s == null) return new Stance();
             string field = null;
-            // A lone ":" stands for the Pre type with ":" as its compare field.
+            // A lone ":" stands for the Pre type with ":" as its compare field; "Type:Field"
+            // gives the type and its compare field.
             if (s == ":")
             {
                 field = ":";
                 s = "Pre";
+            }
+            else if (s.IndexOf(':') > 0)
+            {
+                field = s.Substring(s.IndexOf(':') + 1);
+                s = s.Substring(0, s.IndexOf(':'));
             }
             StanceType type;
             // An unrecognised name falls back to the enum's default value instead of throwing.
@@ -268,8 +276,7 @@ namespace Solvelin.Ace.UI
                 return null;
             if (String.IsNullOrEmpty(stance.CompareField))
                 return stance.Type.ToString();
-            // Produces e.g. "Pre:X". GetStance reads back only a bare type name or ":", so a value
-            // with a compare field parses to the default type.
+            // Produces e.g. "Pre:X", which GetStance reads back as the type and its compare field.
             return string.Format("{0}:{1}", stance.Type, stance.CompareField);
         }
 
@@ -302,9 +309,8 @@ namespace Solvelin.Ace.UI
                 {
                     if (result == "^Success!")
                     {
-                        // After the exact success marker, the id becomes empty rather than null. A
-                        // later save therefore still sends Update with an empty id.
-                        UserFileId = "";
+                        // After the exact success marker the id is kept, so a later save updates
+                        // the same stored sheet.
                     }
                     else
                     {
