@@ -363,5 +363,50 @@ namespace Solvelin.Ace.Tests
             Assert.Equal(Color.Green, m_Sheet.Cells[1, 1].BackColor);
             Assert.Equal(CellHorizontalAlignment.Center, m_Sheet.Cells[0, 1].HorizontalAlignment);
         }
+
+        [Fact]
+        public void OkOnASelectionOfButtonsAloneLeavesThemAsTheyAre()
+        {
+            m_Sheet.Cells[0, 0].CellType = new ButtonCellType();
+            m_Sheet.Cells[1, 0].CellType = new ButtonCellType();
+            Select(0, 0, 2, 1);
+            FormatCellsDialog d = Open();
+            Get<ComboBox>(d, "m_AlignHorizontal").SelectedItem = "Center";
+            Ok(d);
+            Assert.IsType<ButtonCellType>(m_Sheet.Cells[1, 0].CellType);
+        }
+
+        [Fact]
+        public void SharedStylesDifferingInOneSharedSettingAreNotEqual()
+        {
+            SharedStyleInfo a = new SharedStyleInfo(true);
+            SharedStyleInfo b = new SharedStyleInfo(true);
+            b.IsSharedFont = false;
+            Assert.False(a.Equals(b));
+        }
+
+        [Fact]
+        public void AColourGivenAgainOnANewSheetShows()
+        {
+            Select(0, 0, 1, 1);
+            m_Frs.SetCellsBackColor(Color.Red);
+            m_Frs.NewFile();
+            Select(0, 0, 1, 1);
+            m_Frs.SetCellsBackColor(Color.Red);
+            Assert.Equal(Color.Red, m_Frs.SpreadControl.ActiveSheet.Cells[0, 0].BackColor);
+        }
+
+        [Fact]
+        public void AFieldFormatKeepsTheColourOfTheCellItFormats()
+        {
+            StyleHelper helper = m_Frs.SpreadControl.StyleHelper;
+            helper.SetCellStyleForFormatter(m_Sheet.Cells[0, 0], typeof(double), "0.00");
+            Select(0, 1, 1, 1);
+            m_Frs.SetCellsBackColor(Color.Red);
+            m_Sheet.Cells[0, 1].Value = 2;
+            Assert.True(helper.SetCellStyleForFormatter(m_Sheet.Cells[0, 1], typeof(double), "0.00"));
+            Assert.Equal(Color.Red, m_Sheet.Cells[0, 1].BackColor);
+            Assert.Equal("2.00", m_Sheet.Cells[0, 1].Text);
+        }
     }
 }

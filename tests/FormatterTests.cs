@@ -18,6 +18,10 @@ namespace Solvelin.Ace.Tests
             Assert.IsType<CellPercentFormatter>(CellNumberFormatter.Prase("#,##0.0%", nfi));
             Assert.Equal(1, CellNumberFormatter.Prase("#,##0.0%", nfi).DecimalPlaces);
             Assert.Equal(4, CellNumberFormatter.Prase("N4", nfi).DecimalPlaces);
+            Assert.Equal(0, CellNumberFormatter.Prase("N0", nfi).DecimalPlaces);
+            // Formatters with the same options are equal, and a copied percent keeps its scaling.
+            Assert.Equal(CellNumberFormatter.Prase("#,##0.00", nfi), CellNumberFormatter.Prase("#,##0.00", nfi));
+            Assert.Equal("#,##0.0%;-#,##0.0%", new CellPercentFormatter(CellNumberFormatter.Prase("#,##0.0%", nfi)).GetFormatString());
             Assert.Null(CellNumberFormatter.Prase("X2", nfi));
         }
 
@@ -28,6 +32,7 @@ namespace Solvelin.Ace.Tests
                 Assert.Equal(fmt, CellDateTimeFormatter.Parse(fmt).GetFormatString());
             var time = CellDateTimeFormatter.Parse(" H:mm ");
             Assert.Equal(DateTimeMode.OnlyTime, time.Mode);
+            Assert.Equal("H:mm", new CellDateTimeFormatter(time).GetFormatString());
             var user = CellDateTimeFormatter.Parse("yyyy-MM-dd");
             Assert.Equal(DateTimeMode.UserDefine, user.Mode);
             Assert.Equal("yyyy-MM-dd", user.GetFormatString());

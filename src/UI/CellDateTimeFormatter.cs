@@ -28,15 +28,15 @@ namespace Solvelin.Ace.UI
         }
 
         /// <summary>
-        /// Only whether df is null matters here: a non-null source always gives the first
-        /// date-and-time format, none of df's own settings are taken over.
+        /// Takes over df's mode, table slot and user-defined format; a null df leaves the defaults.
         /// </summary>
         public CellDateTimeFormatter(CellDateTimeFormatter df) : this()
         {
             if (df == null)
                 return;
-            Mode = DateTimeMode.Both;
-            Index = 0;
+            Mode = df.Mode;
+            Index = df.Index;
+            UserFormat = df.UserFormat;
         }
         
         internal CellDateTimeFormatter(FarPoint.Win.Spread.CellType.DateTimeCellType ct)
@@ -112,22 +112,22 @@ namespace Solvelin.Ace.UI
         }
 
         /// <summary>
-        /// Returns null for null or empty input. Whitespace is ignored when matching, so "h:mm tt"
-        /// matches the table entry "h:mm\\ tt"; the first match wins. Anything unmatched is kept
-        /// verbatim as a user-defined format.
+        /// Returns null for null or empty input. Whitespace, escaped or not, is ignored when
+        /// matching, so "h:mm tt" matches the table entry "h:mm\\ tt"; the first match wins. Anything
+        /// unmatched is kept verbatim as a user-defined format.
         /// </summary>
         internal static CellDateTimeFormatter Parse(string format)
         {
             if (string.IsNullOrEmpty(format))
                 return null;
             CellDateTimeFormatter df = new CellDateTimeFormatter();
-            string f2 = System.Text.RegularExpressions.Regex.Replace(format, @"\s+", "");
+            string f2 = System.Text.RegularExpressions.Regex.Replace(format, @"\\?\s+", "");
             for (int i = 0; i < DateTimeFmt.Length; i++)
             {
                 DateTimeMode mode = (DateTimeMode)(i + 1);
                 for (int j = 0; j < DateTimeFmt[i].Length; j++)
                 {
-                    if (!(System.Text.RegularExpressions.Regex.Replace(DateTimeFmt[i][j], @"\s+", "").Equals(f2)))
+                    if (!(System.Text.RegularExpressions.Regex.Replace(DateTimeFmt[i][j], @"\\?\s+", "").Equals(f2)))
                         continue;
                     df.Mode = mode;
                     df.Index = j;

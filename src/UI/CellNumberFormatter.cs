@@ -175,8 +175,7 @@ namespace Solvelin.Ace.UI
                 fs.Append(sign);
         }
         /// <summary>
-        /// Compares every option field, then defers to base.Equals, which is reference equality for
-        /// this class; so two distinct instances never compare equal.
+        /// Compares every option field; two instances with the same options are equal.
         /// </summary>
         public override bool Equals(object obj)
         {
@@ -199,7 +198,7 @@ namespace Solvelin.Ace.UI
                 return false;
             if (m_Factor != cf.m_Factor)
                 return false;
-            return base.Equals(cf);
+            return true;
         }
 
         internal static void CopyProperties(CellNumberFormatter src, CellNumberFormatter dest)
@@ -257,7 +256,9 @@ namespace Solvelin.Ace.UI
                 case 'N':
                 case 'n':
                 case 'F':
+                case 'f':
                 case 'G':
+                case 'g':
                 case 'c':
                 case 'C':
                     cf = new CellNumberFormatter(nfi);
@@ -265,8 +266,8 @@ namespace Solvelin.Ace.UI
                 default:
                     return null;
             }
-            // A precision of 0 ("N0") or none keeps the regional decimal count.
-            if (length > 0)
+            // No precision keeps the regional decimal count; "N0" gives no decimals.
+            if (length >= 0)
                 cf.DecimalPlaces = length;
             return cf;
         }
@@ -307,8 +308,8 @@ namespace Solvelin.Ace.UI
                 // Skips the trailing % when counting decimals: "0.00%" gives 5 - 1 - 1 - 1 = 2.
                 if (fmt.IndexOf("%") >= 0)
                     z++;
-                // Counts every character after the point, so "0.00 kg" gives 5 decimals.
-                cf.DecimalPlaces = fmt.Length - z - 1;
+                // Leaves out a suffix after the digits, so "0.00 kg" gives 2 decimals.
+                cf.DecimalPlaces = fmt.Length - z - 1 - System.Text.RegularExpressions.Regex.Match(fmt, "[^0#%.]*$").Length;
             }
             return cf;
         }
@@ -341,9 +342,10 @@ namespace Solvelin.Ace.UI
             if (nf == null)
                 return;
             CellNumberFormatter.CopyProperties(nf, this);
-            // A source Factor of exactly 0.01 means it already scaled by hand; after that the
-            // factor is reset to 1.
-            MultiplyBy100 = nf.Factor == 0.01d;
+            // A percent source keeps its own choice; for another source a Factor of exactly 0.01
+            // means it already scaled by hand. After that the factor is reset to 1.
+            CellPercentFormatter pf = nf as CellPercentFormatter;
+            MultiplyBy100 = pf != null ? pf.MultiplyBy100 : nf.Factor == 0.01d;
             Factor = 1;
         }
 

@@ -474,9 +474,9 @@ namespace Solvelin.Ace.UI
         {
             GeneralCellType cellType = GetNewCellType(false);
             // Works on a clone, so the current style is not altered until SetSelectedStyle applies
-            // the result. Each property below is written and marked shared only when its control
-            // holds a value.
-            SharedStyleInfo style = m_CurrStyle.Clone() as SharedStyleInfo;
+            // the result; with no shared style it starts from one that shares nothing. Each
+            // property below is written and marked shared only when its control holds a value.
+            SharedStyleInfo style = m_CurrStyle != null ? m_CurrStyle.Clone() as SharedStyleInfo : new SharedStyleInfo();
 
             if (cellType != null)
             {
@@ -533,7 +533,7 @@ namespace Solvelin.Ace.UI
 
             // The border comes from m_CurrStyle, which the border button re-reads and the reset
             // button clears.
-            if (m_CurrStyle.Border != null)
+            if (m_CurrStyle != null && m_CurrStyle.Border != null)
             {
                 style.Border = m_CurrStyle.Border;
                 style.IsSharedBorder = true;
@@ -677,7 +677,8 @@ namespace Solvelin.Ace.UI
         private void m_ResetBorders_Click(object sender, EventArgs e)
         {
             // Clears the border on the style that SetNewStyleInfo reads the border from.
-            m_CurrStyle.ResetBorder();
+            if (m_CurrStyle != null)
+                m_CurrStyle.ResetBorder();
         }
 
         protected override void Dispose(bool disposing)

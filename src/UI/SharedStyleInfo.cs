@@ -183,13 +183,13 @@ namespace Solvelin.Ace.UI
         {
             if(b==null) return false;
             if ( IsSharedBackColor!= b.IsSharedBackColor
-                && IsSharedForeColor!= b.IsSharedForeColor
-                && IsSharedFont!= b.IsSharedFont
-                && !IsSharedCellType.Equals(b.IsSharedCellType)
-                && !IsSharedBorder.Equals(b.IsSharedBorder)
-                && IsSharedHorizontalAlignment != b.IsSharedHorizontalAlignment
-                && IsSharedVerticalAlignment != b.IsSharedVerticalAlignment
-                && IsSharedLocked != b.IsSharedLocked) 
+                || IsSharedForeColor!= b.IsSharedForeColor
+                || IsSharedFont!= b.IsSharedFont
+                || !IsSharedCellType.Equals(b.IsSharedCellType)
+                || !IsSharedBorder.Equals(b.IsSharedBorder)
+                || IsSharedHorizontalAlignment != b.IsSharedHorizontalAlignment
+                || IsSharedVerticalAlignment != b.IsSharedVerticalAlignment
+                || IsSharedLocked != b.IsSharedLocked) 
             {
                 return false;
             }

@@ -631,12 +631,13 @@ namespace Solvelin.Ace.UI
 
         #region Common format cell method
 
-        private Dictionary<string, string> m_Formatter2StyleName;
+        private Dictionary<string, NamedStyle> m_Formatter2StyleName;
 
         /// <summary>
-        /// Formats are memoised per format string. The cached name is reused even if it was null,
-        /// in which case the method returns false again. The key ignores dataType, so the first
-        /// type registered for a format wins.
+        /// Formats are memoised per format string for cells with no style of their own, while the
+        /// remembered named style is still in the collection; a cell with its own style is styled
+        /// afresh, and a failure is not remembered. The key ignores dataType, so the first type
+        /// registered for a format wins.
         /// </summary>
         internal bool SetCellStyleForFormatter(Cell cell, Type dataType, string format)
         {
@@ -647,20 +648,21 @@ namespace Solvelin.Ace.UI
                 throw new AceException("Cell cannot be null");
             }
 
-            if (m_Formatter2StyleName == null) { m_Formatter2StyleName = new Dictionary<string, string>(); }
+            if (m_Formatter2StyleName == null) { m_Formatter2StyleName = new Dictionary<string, NamedStyle>(); }
 
-            string styleName;
-            if (m_Formatter2StyleName.TryGetValue(format, out styleName))
+            bool bare = ActiveSheetStyleModel.GetDirectInfo(cell.Row.Index, cell.Column.Index, null).IsEmpty;
+            NamedStyle ns;
+            if (bare && m_Formatter2StyleName.TryGetValue(format, out ns) && FpSpread.NamedStyles.Find(ns.Name) == ns)
             {
-                SetStyleName(cell.Row.Index, cell.Column.Index, styleName);
-                return styleName != null;
+                SetStyleName(cell.Row.Index, cell.Column.Index, ns.Name);
+                return true;
             }
 
             GenericCellType cellType = new GenericCellType(dataType, format);
             if (m_CachedSharedStyle == null) { m_CachedSharedStyle = new SharedStyleInfo(); }
             m_CachedSharedStyle.SetProperty(FPSpread.SheetStyleProperty.CellType, cellType);
-            styleName = SetCellStyle(cell.Row.Index, cell.Column.Index, m_CachedSharedStyle, FPSpread.SheetStyleProperty.CellType);
-            m_Formatter2StyleName.Add(format, styleName);
+            string styleName = SetCellStyle(cell.Row.Index, cell.Column.Index, m_CachedSharedStyle, FPSpread.SheetStyleProperty.CellType);
+            if (bare && styleName != null) { m_Formatter2StyleName[format] = FpSpread.NamedStyles.Find(styleName); }
 
             return styleName != null;
         }
@@ -1192,14 +1194,14 @@ namespace Solvelin.Ace.UI
         /// <summary>
         /// Returns null for a null style and an empty string for an empty style, which means "no
         /// style name". Otherwise returns the name of an equal existing named style, or adds a new
-        /// one. The last added style is checked first as a shortcut.
+        /// one. The last added style, while still in the collection, is checked first as a shortcut.
         /// </summary>
         private string GetNameForStyle(StyleInfo newStyle)
         {
             if (newStyle == null) { return null; }
             if (newStyle.IsEmpty) { return string.Empty; }
 
-            if (SharedStyleInfo.Equals(newStyle, m_LastNamedStyle)) { return m_LastNamedStyle.Name; }
+            if (SharedStyleInfo.Equals(newStyle, m_LastNamedStyle) && FpSpread.NamedStyles.Find(m_LastNamedStyle.Name) == m_LastNamedStyle) { return m_LastNamedStyle.Name; }
 
             for (int i = 0; i < FpSpread.NamedStyles.Count; i++)
             {
@@ -1353,7 +1355,7 @@ namespace Solvelin.Ace.UI
 
         /// <summary>
         /// Updates the control already on the cell in place and returns true. Returns false when
-        /// the cell has no such control, so a new control is created instead.
+        /// the cell has no control of the requested kind, so a new control is created instead.
         /// </summary>
         private bool TrySetExistButton(int row, int col, ButtonInfo bi)
         {
@@ -1364,7 +1366,7 @@ namespace Solvelin.Ace.UI
             }
             
             ButtonCellType bct = rcStyleInfo.CellType as ButtonCellType;
-            if (bct != null)
+            if (bct != null && bi.Kind != ButtonInfoKind.Boolean && bi.Kind != ButtonInfoKind.Combo)
             {
                 if (bct.Text != bi.Caption)
                 {
@@ -1374,7 +1376,7 @@ namespace Solvelin.Ace.UI
             }
 
             CheckBoxCellType ckb = rcStyleInfo.CellType as CheckBoxCellType;
-            if (ckb != null)
+            if (ckb != null && bi.Kind == ButtonInfoKind.Boolean)
             {
                 if (ckb.Caption != bi.Caption)
                 {
@@ -1384,7 +1386,7 @@ namespace Solvelin.Ace.UI
             }
 
             ComboBoxCellType combo = rcStyleInfo.CellType as ComboBoxCellType;
-            if (combo != null)
+            if (combo != null && bi.Kind == ButtonInfoKind.Combo)
             {
                 int selIndex = 0;
                 if (SetComboItems(combo, bi.Args, out selIndex))
