@@ -101,7 +101,7 @@ namespace Solvelin.Ace.UI
             if (m_Sheet.ActiveRowIndex != CellRange.Row && CellRange.Row >= 0
                 || m_Sheet.ActiveColumnIndex != CellRange.Column && CellRange.Column >= 0)
             {
-                m_Sheet.SetActiveCell(CellRange.Row < 0 ? 0 : CellRange.Row, CellRange.Column < 0 ? 0 : CellRange.Column);
+                m_Sheet.SetActiveCell(System.Math.Max(CellRange.Row, 0), System.Math.Max(CellRange.Column, 0));
             }else if(CellRange.Row >= 0 &&  CellRange.Column <0)
             {
                 m_Sheet.SetActiveCell(CellRange.Row, 0);                
