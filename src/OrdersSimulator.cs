@@ -46,7 +46,7 @@ namespace Solvelin.Ace
 		/// <summary>
 		/// account orders dictionary
 		/// </summary>
-		AccountOrderDictionay m_AccountOrders = new AccountOrderDictionay();
+		AccountOrderDictionary m_AccountOrders = new AccountOrderDictionary();
 
 		/// <summary>
 		/// symbol value dictionary (symbol to the relevant values)

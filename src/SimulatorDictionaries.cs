@@ -17,16 +17,16 @@ namespace Solvelin.Ace
 
 	#endregion OrderDictionary
 
-	#region AccountOrderDictionay
+	#region AccountOrderDictionary
 
 	/// <summary>
-	/// AccountOrderDictionay
+	/// AccountOrderDictionary
 	/// </summary>
-	public class AccountOrderDictionay : Dictionary<string, OrderDictionary>
+	public class AccountOrderDictionary : Dictionary<string, OrderDictionary>
 	{
 	}
 
-	#endregion AccountOrderDictionay
+	#endregion AccountOrderDictionary
 
 	#region SymbolValueDictionary
 
