@@ -201,7 +201,7 @@ namespace Solvelin.Ace.Tests
         {
             Sheet.Cells[0, 1].Value = 5;
             Open("DofiOrder(\"sell/limit\",B1,\"BETA\",46)");
-            Dom.IsAutoPaly = true;
+            Dom.IsAutoPlay = true;
             Drive(() => Dom.SendOrdersToDofi());
             Assert.Equal(5m, LiveField("A2", "orderamount"));
             Sheet.Cells[0, 1].Value = 7;
@@ -285,9 +285,9 @@ namespace Solvelin.Ace.Tests
                 "DofiStage()", "DofiStage(2,2)", "DofiStage(1)", "DofiRunTime()", "DofiOrderCounters()", "DofiSetStage(B1,0)");
             Recalc();
             Assert.Equal(new object[] { 2.0, 5.0, false }, new[] { "A5", "A6", "A7" }.Select(Cell));
-            Dom.IsAutoPaly = true;
+            Dom.IsAutoPlay = true;
             Dom.SendOrdersToDofi();
-            Dom.IsAutoPaly = false;
+            Dom.IsAutoPlay = false;
             Recalc();
             Assert.Equal(Dom.RunTime, Cell("A8"));
             Assert.StartsWith("TOrders(TS:1,", (string)Cell("A9"));
@@ -315,7 +315,7 @@ namespace Solvelin.Ace.Tests
             Sheet.Cells[0, 0].Value = "not a signature";
             m_Frs.PlayRobot();
             Assert.Equal("חתימת הגליון לא תואמת", AceMessageBox.LastMessage);
-            Assert.False(Dom.IsAutoPaly);
+            Assert.False(Dom.IsAutoPlay);
             Assert.False(Dom.OrdersToSend["A2"].Submited);
             AceBase.TradeHelper.Connected = false;
             m_Frs.SendOrdersToDofi();

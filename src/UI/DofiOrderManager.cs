@@ -100,7 +100,7 @@ namespace Solvelin.Ace.UI
 			SpreadName = spreadName;
 			UserName = user;
 			IsSimulation = false;
-			IsAutoPaly = false;
+			IsAutoPlay = false;
 			IsFatalError = false;
 
 			if (string.IsNullOrEmpty(Account) || string.IsNullOrEmpty(SpreadName))
@@ -139,7 +139,7 @@ namespace Solvelin.Ace.UI
 		}
 
 		public bool IsSimulation { get; set; }
-		public bool IsAutoPaly { get; set; }
+		public bool IsAutoPlay { get; set; }
 
 		public int NaNum
 		{
@@ -431,7 +431,7 @@ namespace Solvelin.Ace.UI
 				SetOnSendOrder(true);
 				dlgPlayer.DofiOrderManager = this;
 
-				if (!IsAutoPaly)
+				if (!IsAutoPlay)
 					dlgPlayer.ShowDialog(AceBase.Application.AceBar);
 				else
 					dlgPlayer.SendOrdersSilent();
@@ -483,7 +483,7 @@ namespace Solvelin.Ace.UI
 				Statistic.TrySendNum++;
 				string error = "";
 
-				if (!IsAutoPaly)
+				if (!IsAutoPlay)
 					dlgPlayer.ShowDialog(AceBase.Application.AceBar);
 				else
 					error = dlgPlayer.SendOrdersSilent();

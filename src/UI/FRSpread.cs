@@ -193,7 +193,7 @@ namespace Solvelin.Ace.UI
             m_AceCmdManager.SetEnable("SimulationAmountId", isSignatureApproved);
             m_AceCmdManager.SetChecked("SimulationAmountId", isSignatureApproved && simulationManager.ShowSimulationAmount);
 
-            if (doStopOrders && m_FuncsExecuter.DofiOrderManager.IsAutoPaly)
+            if (doStopOrders && m_FuncsExecuter.DofiOrderManager.IsAutoPlay)
             {
                 DoPlayRobot();
             }
@@ -1595,7 +1595,7 @@ namespace Solvelin.Ace.UI
                 return;
 
             Logger.WriteLine("=== Dofi: PlayRobot");
-            m_FuncsExecuter.DofiOrderManager.IsAutoPaly = true;
+            m_FuncsExecuter.DofiOrderManager.IsAutoPlay = true;
             SetFixedCalculateInterval(RobotInterval);
             m_FuncsExecuter.DofiOrderManager.SendOrdersToDofi();
             
@@ -1619,7 +1619,7 @@ namespace Solvelin.Ace.UI
             if (m_FuncsExecuter == null || m_FuncsExecuter.DofiOrderManager == null || !ValidateSignature(true))
                 return;
 
-            m_FuncsExecuter.DofiOrderManager.IsAutoPaly = false;
+            m_FuncsExecuter.DofiOrderManager.IsAutoPlay = false;
             SetFixedCalculateInterval(0);
             m_FuncsExecuter.DofiOrderManager.SendOrdersToDofi();
         }
@@ -1630,7 +1630,7 @@ namespace Solvelin.Ace.UI
                 return;
 
             m_FuncsExecuter.DofiOrderManager.Statistic.Reset();
-            m_FuncsExecuter.DofiOrderManager.IsAutoPaly = false;
+            m_FuncsExecuter.DofiOrderManager.IsAutoPlay = false;
             m_FuncsExecuter.DofiOrderManager.ResetRobotError();
             SetFixedCalculateInterval(0);
             m_FuncsExecuter.DofiOrderManager.StopOrdersToDofi(true);
