@@ -449,8 +449,8 @@ namespace Solvelin.Ace.UI
                     this.OrderId = valStr;
                     if (this.DofiOrderManager != null)
                     {
-                        DofiOrderManager.Statistic.NotificatinNum++;
-                        DofiOrderManager.Statistic.TotalNotificatinNum++;
+                        DofiOrderManager.Statistic.NotificationNum++;
+                        DofiOrderManager.Statistic.TotalNotificationNum++;
                     }
                 }
             }

@@ -22,14 +22,14 @@ namespace Solvelin.Ace.UI
 		public int UpdateNum;
 		public int FillNum;
 		public int FailedNum;
-		public int NotificatinNum;
+		public int NotificationNum;
 
 		public int TotalSubmitNum;
 		public int TotalCancelNum;
 		public int TotalUpdateNum;
 		public int TotalFillNum;
 		public int TotalFailedNum;
-		public int TotalNotificatinNum;
+		public int TotalNotificationNum;
 		public int RecalcNum;
 		public int TrySendNum;
 
@@ -40,15 +40,15 @@ namespace Solvelin.Ace.UI
 			UpdateNum = 0;
 			FillNum = 0;
 			FailedNum = 0;
-			NotificatinNum = 0;
+			NotificationNum = 0;
 			TrySendNum = 0;
 			RecalcNum = 0;
 		}
 
 		public override string ToString()
 		{
-			var tstr = string.Format("TOrders(TS:{0},TC:{1},TU:{2},TF:{3}, TE:{4}, TN:{5})", TotalSubmitNum, TotalCancelNum, TotalUpdateNum, TotalFillNum, TotalFailedNum, TotalNotificatinNum);
-			var str = string.Format("Orders(S:{0},C:{1},U:{2},F:{3}, E:{4},N:{5})", SubmitNum, CancelNum, UpdateNum, FillNum, FailedNum, NotificatinNum);
+			var tstr = string.Format("TOrders(TS:{0},TC:{1},TU:{2},TF:{3}, TE:{4}, TN:{5})", TotalSubmitNum, TotalCancelNum, TotalUpdateNum, TotalFillNum, TotalFailedNum, TotalNotificationNum);
+			var str = string.Format("Orders(S:{0},C:{1},U:{2},F:{3}, E:{4},N:{5})", SubmitNum, CancelNum, UpdateNum, FillNum, FailedNum, NotificationNum);
 			var cstr = string.Format("Counters(RC:{0},Snd:{1})", RecalcNum, TrySendNum);
 			return string.Format("{0}, {1}, {2}", tstr, str, cstr);
 		}
