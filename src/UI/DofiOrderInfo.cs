@@ -37,7 +37,7 @@ namespace Solvelin.Ace.UI
             NotActive=2,
         }
         private DateTime m_RunTime = DateTime.MinValue;
-        private bool m_NeddSend;
+        private bool m_NeedSend;
 
         public DofiOrderInfo(DofiOrderManager manager, string account, string cellContext, string cellName, object[] args)
         {
@@ -51,7 +51,7 @@ namespace Solvelin.Ace.UI
             this.IsValid = TryParseOrderParams(args, out orderp) && !string.IsNullOrEmpty(this.CellName) && !string.IsNullOrEmpty(Account);
             if (orderp != null) orderp.AccountId = this.Account;
             this.OrderParams = orderp;
-            m_NeddSend = true;
+            m_NeedSend = true;
             this.m_DofiOrderManager = manager;
         }
         #region Props
@@ -132,7 +132,7 @@ namespace Solvelin.Ace.UI
         /// </summary>
         public bool Submited { get { return this.RunTime != DateTime.MinValue; } }
         public DateTime RunTime { get { return this.m_RunTime; } private set { this.m_RunTime = value; } }
-        public bool NeedSend { get { return this.m_NeddSend; } set { this.m_NeddSend = value; } }
+        public bool NeedSend { get { return this.m_NeedSend; } set { this.m_NeedSend = value; } }
         /// <summary>
         /// An amount of zero in the cell formula means the order should be cancelled, so
         /// SubmitOrder and UpdateOrder skip it and CancelOrder acts only on it.
