@@ -269,7 +269,7 @@ namespace Solvelin.Ace.Tests
             int id = int.Parse(Dom.OrdersToSend["A2"].OrderId);
             Drive(m_Frs.StopOrdersToDofi, Click("closeButton"));
             Assert.True(Dom.IsSimulation);
-            Assert.True(Dom.OrdersToSend["A2"].Submited);
+            Assert.True(Dom.OrdersToSend["A2"].Submitted);
             Drive(m_Frs.StopOrdersToDofi, f => { ((dofiOrderStopDialog)f).CancelOrders = true; Click("renewButton")(f); }, Click("m_SendOrderBtn"));
             Assert.Equal("discarded", OrdersSimulator.Instance.GetDofiOrderStatus(int.Parse(m_Account), id, "orderstatus"));
             Assert.Equal(DateTime.MinValue, Dom.RunTime);
@@ -316,7 +316,7 @@ namespace Solvelin.Ace.Tests
             m_Frs.PlayRobot();
             Assert.Equal("חתימת הגליון לא תואמת", AceMessageBox.LastMessage);
             Assert.False(Dom.IsAutoPlay);
-            Assert.False(Dom.OrdersToSend["A2"].Submited);
+            Assert.False(Dom.OrdersToSend["A2"].Submitted);
             AceBase.TradeHelper.Connected = false;
             m_Frs.SendOrdersToDofi();
             Assert.Equal("חיבור לשרת מסחר לא פעיל", AceMessageBox.LastMessage);

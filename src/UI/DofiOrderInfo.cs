@@ -130,7 +130,7 @@ namespace Solvelin.Ace.UI
         /// RunTime equal to DateTime.MinValue means not submitted; CancelOrder resets it to that
         /// value.
         /// </summary>
-        public bool Submited { get { return this.RunTime != DateTime.MinValue; } }
+        public bool Submitted { get { return this.RunTime != DateTime.MinValue; } }
         public DateTime RunTime { get { return this.m_RunTime; } private set { this.m_RunTime = value; } }
         public bool NeedSend { get { return this.m_NeedSend; } set { this.m_NeedSend = value; } }
         /// <summary>
@@ -152,7 +152,7 @@ namespace Solvelin.Ace.UI
                     return "";
                 if (string.IsNullOrEmpty(source))
                     return "DOrder!Err!internal err source";
-                if (this.Submited)
+                if (this.Submitted)
                     return "DOrder!Err!internal err submite";
                 if (string.IsNullOrEmpty(this.OrderParams.Op))
                     return "DOrder!Err!internal err operation";
@@ -191,8 +191,8 @@ namespace Solvelin.Ace.UI
                         this.OrderId = rx.Post;
                     this.NeedSend = false;
                     // RunTime is set once, on the first successful submit, and from then on
-                    // Submited is true, so a second SubmitOrder call returns the "submite" error.
-                    if (!this.Submited)
+                    // Submitted is true, so a second SubmitOrder call returns the "submite" error.
+                    if (!this.Submitted)
                         this.RunTime = runTime;
                 }
                 return OrderRet;
@@ -210,7 +210,7 @@ namespace Solvelin.Ace.UI
             {
                 if (this.ForceIgnore) // ничего дл€ этого ордера не делаем
                     return "";
-                if (!this.Submited)
+                if (!this.Submitted)
                     return "err: not submite";
                 if (!this.IsValid)
                     return "err: not valid";
@@ -250,7 +250,7 @@ namespace Solvelin.Ace.UI
             {
                 if (this.ForceIgnore) // ничего дл€ этого ордера не делаем
                     return "";
-                if (!this.Submited)
+                if (!this.Submitted)
                     return "err: not submite";
                 if (!this.IsValid)
                     return "err: not valid";
@@ -285,7 +285,7 @@ namespace Solvelin.Ace.UI
             {
                 if (this.ForceIgnore) // ничего дл€ этого ордера не делаем
                     return "";
-                if (!this.Submited)
+                if (!this.Submitted)
                     return "err: not submite";
                 // Cancel goes ahead only for a submitted, pending, not yet cancelled order whose
                 // amount was set to zero.
@@ -331,7 +331,7 @@ namespace Solvelin.Ace.UI
                 return "DOrder!Err!internal err canceld";
             if (parms == null)
                 return "DOrder!Err!internal err parms";
-            if (this.Submited && ( cellName != this.CellName || parms.ItemSymbol != this.OrderParams.ItemSymbol || parms.AccountId != this.OrderParams.AccountId) ||
+            if (this.Submitted && ( cellName != this.CellName || parms.ItemSymbol != this.OrderParams.ItemSymbol || parms.AccountId != this.OrderParams.AccountId) ||
                 string.IsNullOrEmpty(parms.Op))
                 return "DOrder!Err!internal err parms";
             this.OrderParams.Op = parms.Op;
@@ -438,7 +438,7 @@ namespace Solvelin.Ace.UI
         /// </summary>
         public void UpdateStatusValues(ISpreadFuncsExecuter spreadExecuter, bool simulation)
         {
-            if (!this.Submited)
+            if (!this.Submitted)
                 return;
             string valStr=null;
             if (!IsValidValue(OrderId))
@@ -479,7 +479,7 @@ namespace Solvelin.Ace.UI
                 if (!string.IsNullOrEmpty(aname))
                     this.AssetName = aname;
             }
-            if (!this.Submited)
+            if (!this.Submitted)
                 return null;
             int countId;
             

@@ -302,7 +302,7 @@ namespace Solvelin.Ace.UI
 
 				foreach (string cellName in m_OrdersToSend.Keys)
 				{
-					if (!m_OrdersToSend[cellName].Submited)
+					if (!m_OrdersToSend[cellName].Submitted)
 						remList.Add(cellName);
 				}
 
@@ -416,7 +416,7 @@ namespace Solvelin.Ace.UI
 
 			foreach (DofiOrderInfo orderi in m_OrdersToSend.Values)
 			{
-				if ((orderi.ForceIgnore == false) && !orderi.Canceled && orderi.Submited)
+				if ((orderi.ForceIgnore == false) && !orderi.Canceled && orderi.Submitted)
 				{
 					orderi.OrderParams.Amount = 0;
 					orderi.NeedSend = true;
@@ -575,7 +575,7 @@ namespace Solvelin.Ace.UI
 				DofiOrderInfo oi;
 
 				if (!m_OrdersToSend.TryGetValue(cellName, out oi) ||
-					oi.Submited == false)
+					oi.Submitted == false)
 					return null;
 
 				// In simulation orders are looked up by order id, in live trading by their source

@@ -156,7 +156,7 @@ namespace Solvelin.Ace.UI
                         continue;
                     // A submitted order with no OrderId is skipped; the note below says an empty
                     // load from the spread kept crashing here.
-                    if(orderi.Submited)
+                    if(orderi.Submitted)
                         if (String.IsNullOrEmpty(orderi.OrderId))
                             continue; // trap on repeating crash on "emptiness" load from spread.
 
@@ -164,7 +164,7 @@ namespace Solvelin.Ace.UI
                     // Submit takes priority over Cancel, and Cancel over Update. In All mode a
                     // submitted order that needs no cancel always becomes Update and never Fill.
                     // In FillOnly, only orders with LeftAmount above zero get a Fill.
-                    if (!orderi.Submited && (PlayerMode == DofiPlayerMode.All || PlayerMode == DofiPlayerMode.SubmitOnly))
+                    if (!orderi.Submitted && (PlayerMode == DofiPlayerMode.All || PlayerMode == DofiPlayerMode.SubmitOnly))
                         action = DofiPlayerAction.Submit;
                     else if (orderi.NeedCancel && (PlayerMode == DofiPlayerMode.All || PlayerMode == DofiPlayerMode.CancelOnly))
                         action = DofiPlayerAction.Cancel;
