@@ -23,7 +23,7 @@ namespace Solvelin.Ace.UI
 		/// </summary>
 		public DofiPlayerMode PlayerMode;
 		private DofiOrderManager m_DofiOrderManager;
-		List<DofiOrderPayerInfo> m_Orders = new List<DofiOrderPayerInfo>();
+		List<DofiOrderPlayerInfo> m_Orders = new List<DofiOrderPlayerInfo>();
 		public enum DofiPlayerMode
 		{
 			All,
@@ -175,7 +175,7 @@ namespace Solvelin.Ace.UI
                     else
                         continue;
 
-                    m_Orders.Add(new DofiOrderPayerInfo(action, orderi));
+                    m_Orders.Add(new DofiOrderPlayerInfo(action, orderi));
                     // Rows are added in the same order as m_Orders, so list row i belongs to
                     // m_Orders[i].
                     m_OrdersListView.Items.Add(GetListViewItem(orderi, null));
@@ -243,7 +243,7 @@ namespace Solvelin.Ace.UI
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < m_Orders.Count; i++)
                 {
-                    DofiOrderPayerInfo info = m_Orders[i];
+                    DofiOrderPlayerInfo info = m_Orders[i];
 
                     info.Order.UpdateStatusValues(DofiOrderManager.SpreadExecuter, IsSimulation);
 
@@ -352,12 +352,12 @@ namespace Solvelin.Ace.UI
         /// <summary>
         /// Pairs an order with the action chosen for it when the list was filled.
         /// </summary>
-        class DofiOrderPayerInfo
+        class DofiOrderPlayerInfo
 		{
 			public DofiPlayerAction Action;
 			public DofiOrderInfo Order;
 			
-			public DofiOrderPayerInfo(DofiPlayerAction action, DofiOrderInfo order)
+			public DofiOrderPlayerInfo(DofiPlayerAction action, DofiOrderInfo order)
 			{
 				Action = action;
 				Order = order;
