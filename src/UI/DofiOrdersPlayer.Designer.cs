@@ -164,7 +164,7 @@ namespace Solvelin.Ace.UI
 			this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
 			this.Text = "שליחת הוראות";
 			this.TopMost = true;
-			this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.DofiOrdersStatVeiw_FormClosed);
+			this.FormClosed += new System.Windows.Forms.FormClosedEventHandler(this.DofiOrdersStatView_FormClosed);
 			this.Shown += new System.EventHandler(this.DofiOrdersStatView_Shown);
 			this.splitContainer1.Panel1.ResumeLayout(false);
 			this.splitContainer1.Panel2.ResumeLayout(false);

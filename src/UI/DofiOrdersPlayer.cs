@@ -337,7 +337,7 @@ namespace Solvelin.Ace.UI
 			this.Cursor = pc;
 		}
 		
-		void DofiOrdersStatVeiw_FormClosed(object sender, FormClosedEventArgs e)
+		void DofiOrdersStatView_FormClosed(object sender, FormClosedEventArgs e)
 		{
 			// Also clears the flag when the form closes without sending anything.
 			if (m_DofiOrderManager != null)
