@@ -158,8 +158,8 @@ namespace Solvelin.Ace.UI
                     return "DOrder!Err!internal err operation";
                 if (!this.IsValid)
                     return CalcError.Null.ToString();
-                int countId;
-                if (!int.TryParse(Account, out countId))
+                int accountId;
+                if (!int.TryParse(Account, out accountId))
                     return "DOrder!Err!internal err account";
                 // The source is fixed at the first accepted submit and cannot be replaced
                 // afterwards; a refused or failed submit leaves source and instructions as they were.
@@ -176,9 +176,9 @@ namespace Solvelin.Ace.UI
                     instructions += ";" + source;
                 }
                 if (simulation)
-                    OrderRet = OrdersSimulator.Instance.SubmitOrder(countId,OrderParams.Op,OrderParams.SubOp,OrderParams.ItemSymbol,OrderParams.Amount,OrderParams.Rate,instructions);
+                    OrderRet = OrdersSimulator.Instance.SubmitOrder(accountId,OrderParams.Op,OrderParams.SubOp,OrderParams.ItemSymbol,OrderParams.Amount,OrderParams.Rate,instructions);
                 else
-                    OrderRet = TradeHelper.SubmitOrder(countId, OrderParams.Op, OrderParams.SubOp, OrderParams.ItemSymbol, OrderParams.Amount, OrderParams.Rate, instructions);
+                    OrderRet = TradeHelper.SubmitOrder(accountId, OrderParams.Op, OrderParams.SubOp, OrderParams.ItemSymbol, OrderParams.Amount, OrderParams.Rate, instructions);
                 // Only a reply starting with "ok:" counts as success; rx.Post holds the text after
                 // the match and becomes the order id in simulation only. A live order id is filled
                 // in later by UpdateStatusValues.
@@ -216,16 +216,16 @@ namespace Solvelin.Ace.UI
                     return "err: not valid";
                 if (!this.NeedSend || this.Canceled || this.NeedCancel)
                     return "err: ignored";
-                int countId;
-                if (!int.TryParse(Account, out countId))
+                int accountId;
+                if (!int.TryParse(Account, out accountId))
                     return "err: account";
                 int orderId;
                 if (string.IsNullOrEmpty(this.OrderId) || !int.TryParse(this.OrderId, out orderId))
                     return "err: orderId";
                 if (simulation)
-                    this.OrderRet = OrdersSimulator.Instance.UpdateOrder(countId, orderId, OrderParams.Op, OrderParams.SubOp, OrderParams.ItemSymbol, OrderParams.Amount, OrderParams.Rate,OrderParams.Instructions);
+                    this.OrderRet = OrdersSimulator.Instance.UpdateOrder(accountId, orderId, OrderParams.Op, OrderParams.SubOp, OrderParams.ItemSymbol, OrderParams.Amount, OrderParams.Rate,OrderParams.Instructions);
                 else
-                    this.OrderRet = TradeHelper.UpdateOrder(countId, orderId, OrderParams.Op, OrderParams.SubOp, OrderParams.ItemSymbol, OrderParams.Amount, OrderParams.Rate, OrderParams.Instructions);
+                    this.OrderRet = TradeHelper.UpdateOrder(accountId, orderId, OrderParams.Op, OrderParams.SubOp, OrderParams.ItemSymbol, OrderParams.Amount, OrderParams.Rate, OrderParams.Instructions);
                 if (this.OrderRet != null && this.OrderRet == (rx)(rx_i)"^ok:")
                 {
                     this.NeedSend = false;
@@ -258,13 +258,13 @@ namespace Solvelin.Ace.UI
                 // ignored".
                 if (!simulation || this.Canceled || this.NeedCancel)
                     return "err: ignored";
-                int countId;
-                if (!int.TryParse(Account, out countId))
+                int accountId;
+                if (!int.TryParse(Account, out accountId))
                     return "err: account";
                 int orderId;
                 if (string.IsNullOrEmpty(this.OrderId) || !int.TryParse(this.OrderId, out orderId))
                     return "err: orderId";
-                    this.OrderRet = OrdersSimulator.Instance.FillOrder(countId, orderId);
+                    this.OrderRet = OrdersSimulator.Instance.FillOrder(accountId, orderId);
                     if (this.OrderRet != null && this.OrderRet == (rx)(rx_i)"^ok:")
                     {
                         this.NeedSend = false;
@@ -293,16 +293,16 @@ namespace Solvelin.Ace.UI
                     return "err: ignored";
                 if (!this.IsValid)
                     return "err: not valid";
-                int countId;
-                if (!int.TryParse(Account, out countId))
+                int accountId;
+                if (!int.TryParse(Account, out accountId))
                     return "err: count";
                 int orderId;
                 if (string.IsNullOrEmpty(this.OrderId) || !int.TryParse(this.OrderId, out orderId))
                     return "err: orderId";
                 if (simulation)
-                    this.OrderRet = OrdersSimulator.Instance.CancelOrder(countId, orderId, OrderParams.ItemSymbol);
+                    this.OrderRet = OrdersSimulator.Instance.CancelOrder(accountId, orderId, OrderParams.ItemSymbol);
                 else
-                    this.OrderRet = TradeHelper.CancelOrder(countId, orderId, OrderParams.ItemSymbol);
+                    this.OrderRet = TradeHelper.CancelOrder(accountId, orderId, OrderParams.ItemSymbol);
                 if (this.OrderRet != null && this.OrderRet == (rx)(rx_i)"^ok:")
                 {
                     this.NeedSend = false;
@@ -481,16 +481,16 @@ namespace Solvelin.Ace.UI
             }
             if (!this.Submitted)
                 return null;
-            int countId;
+            int accountId;
             
             if (simulation)
             {
-                if (!int.TryParse(Account, out countId))
+                if (!int.TryParse(Account, out accountId))
                     return null;
                 int orderId;
                 if (!int.TryParse(this.OrderId, out orderId))
                     return null;
-                object dat = OrdersSimulator.Instance.GetDofiOrderStatus(countId, orderId, field);
+                object dat = OrdersSimulator.Instance.GetDofiOrderStatus(accountId, orderId, field);
                 if(dat==null)
                     return null;
                 return dat.ToString();
