@@ -661,12 +661,12 @@ namespace Solvelin.Ace.UI
 				if (num < 2)
 					return null;
 
-				bool forceIgnore = false;
+				bool condition = false;
 
-				if (args[0] == null || !bool.TryParse(args[0].ToString(), out forceIgnore))
+				if (args[0] == null || !bool.TryParse(args[0].ToString(), out condition))
 					return str;
 
-				if (forceIgnore)
+				if (condition)
 				{
 					int stageNum;
 
