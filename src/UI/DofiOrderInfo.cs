@@ -474,8 +474,7 @@ namespace Solvelin.Ace.UI
             // symbol.
             if (string.IsNullOrEmpty(this.AssetName) || this.AssetName==this.OrderParams.ItemSymbol)
             {
-                object dat = spreadExecuter.GetFuncData("ace", null, this.OrderParams.ItemSymbol, "name");
-                string aname = dat as string;
+                string aname = spreadExecuter.GetFuncData("ace", null, this.OrderParams.ItemSymbol, "name") as string;
                 if (!string.IsNullOrEmpty(aname))
                     this.AssetName = aname;
             }

@@ -171,8 +171,7 @@ namespace Solvelin.Ace.UI
 
 		public void SetContext(Context context)
 		{
-			string account = GetContextAccount(context);
-			Account = account;
+			Account = GetContextAccount(context);
 		}
 
 		//****************************************************************
