@@ -146,7 +146,7 @@ namespace Solvelin.Ace.UI
         {
             try
             {
-                if (this.ForceIgnore) // ничего дл€ этого ордера не делаем
+                if (this.ForceIgnore) // ничего для этого ордера не делаем
                     return "";
                 if (!this.NeedSend || this.Canceled || this.NeedCancel)
                     return "";
@@ -208,7 +208,7 @@ namespace Solvelin.Ace.UI
         {
             try
             {
-                if (this.ForceIgnore) // ничего дл€ этого ордера не делаем
+                if (this.ForceIgnore) // ничего для этого ордера не делаем
                     return "";
                 if (!this.Submitted)
                     return "err: not submite";
@@ -248,7 +248,7 @@ namespace Solvelin.Ace.UI
         {
             try
             {
-                if (this.ForceIgnore) // ничего дл€ этого ордера не делаем
+                if (this.ForceIgnore) // ничего для этого ордера не делаем
                     return "";
                 if (!this.Submitted)
                     return "err: not submite";
@@ -283,7 +283,7 @@ namespace Solvelin.Ace.UI
         {
             try
             {
-                if (this.ForceIgnore) // ничего дл€ этого ордера не делаем
+                if (this.ForceIgnore) // ничего для этого ордера не делаем
                     return "";
                 if (!this.Submitted)
                     return "err: not submite";
