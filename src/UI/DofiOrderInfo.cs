@@ -37,7 +37,7 @@ namespace Solvelin.Ace.UI
             NotActive=2,
         }
         private DateTime m_RunTime = DateTime.MinValue;
-        private bool m_NeddSend;
+        private bool m_NeedSend;
 
         public DofiOrderInfo(DofiOrderManager manager, string account, string cellContext, string cellName, object[] args)
         {
@@ -51,7 +51,7 @@ namespace Solvelin.Ace.UI
             this.IsValid = TryParseOrderParams(args, out orderp) && !string.IsNullOrEmpty(this.CellName) && !string.IsNullOrEmpty(Account);
             if (orderp != null) orderp.AccountId = this.Account;
             this.OrderParams = orderp;
-            m_NeddSend = true;
+            m_NeedSend = true;
             this.m_DofiOrderManager = manager;
         }
         #region Props
@@ -130,9 +130,9 @@ namespace Solvelin.Ace.UI
         /// RunTime equal to DateTime.MinValue means not submitted; CancelOrder resets it to that
         /// value.
         /// </summary>
-        public bool Submited { get { return this.RunTime != DateTime.MinValue; } }
+        public bool Submitted { get { return this.RunTime != DateTime.MinValue; } }
         public DateTime RunTime { get { return this.m_RunTime; } private set { this.m_RunTime = value; } }
-        public bool NeedSend { get { return this.m_NeddSend; } set { this.m_NeddSend = value; } }
+        public bool NeedSend { get { return this.m_NeedSend; } set { this.m_NeedSend = value; } }
         /// <summary>
         /// An amount of zero in the cell formula means the order should be cancelled, so
         /// SubmitOrder and UpdateOrder skip it and CancelOrder acts only on it.
@@ -146,20 +146,20 @@ namespace Solvelin.Ace.UI
         {
             try
             {
-                if (this.ForceIgnore) // ничего дл€ этого ордера не делаем
+                if (this.ForceIgnore) // ничего для этого ордера не делаем
                     return "";
                 if (!this.NeedSend || this.Canceled || this.NeedCancel)
                     return "";
                 if (string.IsNullOrEmpty(source))
                     return "DOrder!Err!internal err source";
-                if (this.Submited)
+                if (this.Submitted)
                     return "DOrder!Err!internal err submite";
                 if (string.IsNullOrEmpty(this.OrderParams.Op))
                     return "DOrder!Err!internal err operation";
                 if (!this.IsValid)
                     return CalcError.Null.ToString();
-                int countId;
-                if (!int.TryParse(Account, out countId))
+                int accountId;
+                if (!int.TryParse(Account, out accountId))
                     return "DOrder!Err!internal err account";
                 // The source is fixed at the first accepted submit and cannot be replaced
                 // afterwards; a refused or failed submit leaves source and instructions as they were.
@@ -176,9 +176,9 @@ namespace Solvelin.Ace.UI
                     instructions += ";" + source;
                 }
                 if (simulation)
-                    OrderRet = OrdersSimulator.Instance.SubmitOrder(countId,OrderParams.Op,OrderParams.SubOp,OrderParams.ItemSymbol,OrderParams.Amount,OrderParams.Rate,instructions);
+                    OrderRet = OrdersSimulator.Instance.SubmitOrder(accountId,OrderParams.Op,OrderParams.SubOp,OrderParams.ItemSymbol,OrderParams.Amount,OrderParams.Rate,instructions);
                 else
-                    OrderRet = TradeHelper.SubmitOrder(countId, OrderParams.Op, OrderParams.SubOp, OrderParams.ItemSymbol, OrderParams.Amount, OrderParams.Rate, instructions);
+                    OrderRet = TradeHelper.SubmitOrder(accountId, OrderParams.Op, OrderParams.SubOp, OrderParams.ItemSymbol, OrderParams.Amount, OrderParams.Rate, instructions);
                 // Only a reply starting with "ok:" counts as success; rx.Post holds the text after
                 // the match and becomes the order id in simulation only. A live order id is filled
                 // in later by UpdateStatusValues.
@@ -191,8 +191,8 @@ namespace Solvelin.Ace.UI
                         this.OrderId = rx.Post;
                     this.NeedSend = false;
                     // RunTime is set once, on the first successful submit, and from then on
-                    // Submited is true, so a second SubmitOrder call returns the "submite" error.
-                    if (!this.Submited)
+                    // Submitted is true, so a second SubmitOrder call returns the "submite" error.
+                    if (!this.Submitted)
                         this.RunTime = runTime;
                 }
                 return OrderRet;
@@ -208,24 +208,24 @@ namespace Solvelin.Ace.UI
         {
             try
             {
-                if (this.ForceIgnore) // ничего дл€ этого ордера не делаем
+                if (this.ForceIgnore) // ничего для этого ордера не делаем
                     return "";
-                if (!this.Submited)
+                if (!this.Submitted)
                     return "err: not submite";
                 if (!this.IsValid)
                     return "err: not valid";
                 if (!this.NeedSend || this.Canceled || this.NeedCancel)
                     return "err: ignored";
-                int countId;
-                if (!int.TryParse(Account, out countId))
+                int accountId;
+                if (!int.TryParse(Account, out accountId))
                     return "err: account";
                 int orderId;
                 if (string.IsNullOrEmpty(this.OrderId) || !int.TryParse(this.OrderId, out orderId))
                     return "err: orderId";
                 if (simulation)
-                    this.OrderRet = OrdersSimulator.Instance.UpdateOrder(countId, orderId, OrderParams.Op, OrderParams.SubOp, OrderParams.ItemSymbol, OrderParams.Amount, OrderParams.Rate,OrderParams.Instructions);
+                    this.OrderRet = OrdersSimulator.Instance.UpdateOrder(accountId, orderId, OrderParams.Op, OrderParams.SubOp, OrderParams.ItemSymbol, OrderParams.Amount, OrderParams.Rate,OrderParams.Instructions);
                 else
-                    this.OrderRet = TradeHelper.UpdateOrder(countId, orderId, OrderParams.Op, OrderParams.SubOp, OrderParams.ItemSymbol, OrderParams.Amount, OrderParams.Rate, OrderParams.Instructions);
+                    this.OrderRet = TradeHelper.UpdateOrder(accountId, orderId, OrderParams.Op, OrderParams.SubOp, OrderParams.ItemSymbol, OrderParams.Amount, OrderParams.Rate, OrderParams.Instructions);
                 if (this.OrderRet != null && this.OrderRet == (rx)(rx_i)"^ok:")
                 {
                     this.NeedSend = false;
@@ -248,9 +248,9 @@ namespace Solvelin.Ace.UI
         {
             try
             {
-                if (this.ForceIgnore) // ничего дл€ этого ордера не делаем
+                if (this.ForceIgnore) // ничего для этого ордера не делаем
                     return "";
-                if (!this.Submited)
+                if (!this.Submitted)
                     return "err: not submite";
                 if (!this.IsValid)
                     return "err: not valid";
@@ -258,13 +258,13 @@ namespace Solvelin.Ace.UI
                 // ignored".
                 if (!simulation || this.Canceled || this.NeedCancel)
                     return "err: ignored";
-                int countId;
-                if (!int.TryParse(Account, out countId))
+                int accountId;
+                if (!int.TryParse(Account, out accountId))
                     return "err: account";
                 int orderId;
                 if (string.IsNullOrEmpty(this.OrderId) || !int.TryParse(this.OrderId, out orderId))
                     return "err: orderId";
-                    this.OrderRet = OrdersSimulator.Instance.FillOrder(countId, orderId);
+                    this.OrderRet = OrdersSimulator.Instance.FillOrder(accountId, orderId);
                     if (this.OrderRet != null && this.OrderRet == (rx)(rx_i)"^ok:")
                     {
                         this.NeedSend = false;
@@ -283,9 +283,9 @@ namespace Solvelin.Ace.UI
         {
             try
             {
-                if (this.ForceIgnore) // ничего дл€ этого ордера не делаем
+                if (this.ForceIgnore) // ничего для этого ордера не делаем
                     return "";
-                if (!this.Submited)
+                if (!this.Submitted)
                     return "err: not submite";
                 // Cancel goes ahead only for a submitted, pending, not yet cancelled order whose
                 // amount was set to zero.
@@ -293,16 +293,16 @@ namespace Solvelin.Ace.UI
                     return "err: ignored";
                 if (!this.IsValid)
                     return "err: not valid";
-                int countId;
-                if (!int.TryParse(Account, out countId))
+                int accountId;
+                if (!int.TryParse(Account, out accountId))
                     return "err: count";
                 int orderId;
                 if (string.IsNullOrEmpty(this.OrderId) || !int.TryParse(this.OrderId, out orderId))
                     return "err: orderId";
                 if (simulation)
-                    this.OrderRet = OrdersSimulator.Instance.CancelOrder(countId, orderId, OrderParams.ItemSymbol);
+                    this.OrderRet = OrdersSimulator.Instance.CancelOrder(accountId, orderId, OrderParams.ItemSymbol);
                 else
-                    this.OrderRet = TradeHelper.CancelOrder(countId, orderId, OrderParams.ItemSymbol);
+                    this.OrderRet = TradeHelper.CancelOrder(accountId, orderId, OrderParams.ItemSymbol);
                 if (this.OrderRet != null && this.OrderRet == (rx)(rx_i)"^ok:")
                 {
                     this.NeedSend = false;
@@ -331,7 +331,7 @@ namespace Solvelin.Ace.UI
                 return "DOrder!Err!internal err canceld";
             if (parms == null)
                 return "DOrder!Err!internal err parms";
-            if (this.Submited && ( cellName != this.CellName || parms.ItemSymbol != this.OrderParams.ItemSymbol || parms.AccountId != this.OrderParams.AccountId) ||
+            if (this.Submitted && ( cellName != this.CellName || parms.ItemSymbol != this.OrderParams.ItemSymbol || parms.AccountId != this.OrderParams.AccountId) ||
                 string.IsNullOrEmpty(parms.Op))
                 return "DOrder!Err!internal err parms";
             this.OrderParams.Op = parms.Op;
@@ -438,7 +438,7 @@ namespace Solvelin.Ace.UI
         /// </summary>
         public void UpdateStatusValues(ISpreadFuncsExecuter spreadExecuter, bool simulation)
         {
-            if (!this.Submited)
+            if (!this.Submitted)
                 return;
             string valStr=null;
             if (!IsValidValue(OrderId))
@@ -449,8 +449,8 @@ namespace Solvelin.Ace.UI
                     this.OrderId = valStr;
                     if (this.DofiOrderManager != null)
                     {
-                        DofiOrderManager.Statistic.NotificatinNum++;
-                        DofiOrderManager.Statistic.TotalNotificatinNum++;
+                        DofiOrderManager.Statistic.NotificationNum++;
+                        DofiOrderManager.Statistic.TotalNotificationNum++;
                     }
                 }
             }
@@ -474,23 +474,22 @@ namespace Solvelin.Ace.UI
             // symbol.
             if (string.IsNullOrEmpty(this.AssetName) || this.AssetName==this.OrderParams.ItemSymbol)
             {
-                object dat = spreadExecuter.GetFuncData("ace", null, this.OrderParams.ItemSymbol, "name");
-                string aname = dat as string;
+                string aname = spreadExecuter.GetFuncData("ace", null, this.OrderParams.ItemSymbol, "name") as string;
                 if (!string.IsNullOrEmpty(aname))
                     this.AssetName = aname;
             }
-            if (!this.Submited)
+            if (!this.Submitted)
                 return null;
-            int countId;
+            int accountId;
             
             if (simulation)
             {
-                if (!int.TryParse(Account, out countId))
+                if (!int.TryParse(Account, out accountId))
                     return null;
                 int orderId;
                 if (!int.TryParse(this.OrderId, out orderId))
                     return null;
-                object dat = OrdersSimulator.Instance.GetDofiOrderStatus(countId, orderId, field);
+                object dat = OrdersSimulator.Instance.GetDofiOrderStatus(accountId, orderId, field);
                 if(dat==null)
                     return null;
                 return dat.ToString();

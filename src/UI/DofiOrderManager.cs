@@ -22,14 +22,14 @@ namespace Solvelin.Ace.UI
 		public int UpdateNum;
 		public int FillNum;
 		public int FailedNum;
-		public int NotificatinNum;
+		public int NotificationNum;
 
 		public int TotalSubmitNum;
 		public int TotalCancelNum;
 		public int TotalUpdateNum;
 		public int TotalFillNum;
 		public int TotalFailedNum;
-		public int TotalNotificatinNum;
+		public int TotalNotificationNum;
 		public int RecalcNum;
 		public int TrySendNum;
 
@@ -40,15 +40,15 @@ namespace Solvelin.Ace.UI
 			UpdateNum = 0;
 			FillNum = 0;
 			FailedNum = 0;
-			NotificatinNum = 0;
+			NotificationNum = 0;
 			TrySendNum = 0;
 			RecalcNum = 0;
 		}
 
 		public override string ToString()
 		{
-			var tstr = string.Format("TOrders(TS:{0},TC:{1},TU:{2},TF:{3}, TE:{4}, TN:{5})", TotalSubmitNum, TotalCancelNum, TotalUpdateNum, TotalFillNum, TotalFailedNum, TotalNotificatinNum);
-			var str = string.Format("Orders(S:{0},C:{1},U:{2},F:{3}, E:{4},N:{5})", SubmitNum, CancelNum, UpdateNum, FillNum, FailedNum, NotificatinNum);
+			var tstr = string.Format("TOrders(TS:{0},TC:{1},TU:{2},TF:{3}, TE:{4}, TN:{5})", TotalSubmitNum, TotalCancelNum, TotalUpdateNum, TotalFillNum, TotalFailedNum, TotalNotificationNum);
+			var str = string.Format("Orders(S:{0},C:{1},U:{2},F:{3}, E:{4},N:{5})", SubmitNum, CancelNum, UpdateNum, FillNum, FailedNum, NotificationNum);
 			var cstr = string.Format("Counters(RC:{0},Snd:{1})", RecalcNum, TrySendNum);
 			return string.Format("{0}, {1}, {2}", tstr, str, cstr);
 		}
@@ -100,7 +100,7 @@ namespace Solvelin.Ace.UI
 			SpreadName = spreadName;
 			UserName = user;
 			IsSimulation = false;
-			IsAutoPaly = false;
+			IsAutoPlay = false;
 			IsFatalError = false;
 
 			if (string.IsNullOrEmpty(Account) || string.IsNullOrEmpty(SpreadName))
@@ -139,7 +139,7 @@ namespace Solvelin.Ace.UI
 		}
 
 		public bool IsSimulation { get; set; }
-		public bool IsAutoPaly { get; set; }
+		public bool IsAutoPlay { get; set; }
 
 		public int NaNum
 		{
@@ -171,8 +171,7 @@ namespace Solvelin.Ace.UI
 
 		public void SetContext(Context context)
 		{
-			string account = GetContextAccount(context);
-			Account = account;
+			Account = GetContextAccount(context);
 		}
 
 		//****************************************************************
@@ -302,7 +301,7 @@ namespace Solvelin.Ace.UI
 
 				foreach (string cellName in m_OrdersToSend.Keys)
 				{
-					if (!m_OrdersToSend[cellName].Submited)
+					if (!m_OrdersToSend[cellName].Submitted)
 						remList.Add(cellName);
 				}
 
@@ -416,7 +415,7 @@ namespace Solvelin.Ace.UI
 
 			foreach (DofiOrderInfo orderi in m_OrdersToSend.Values)
 			{
-				if ((orderi.ForceIgnore == false) && !orderi.Canceled && orderi.Submited)
+				if ((orderi.ForceIgnore == false) && !orderi.Canceled && orderi.Submitted)
 				{
 					orderi.OrderParams.Amount = 0;
 					orderi.NeedSend = true;
@@ -431,7 +430,7 @@ namespace Solvelin.Ace.UI
 				SetOnSendOrder(true);
 				dlgPlayer.DofiOrderManager = this;
 
-				if (!IsAutoPaly)
+				if (!IsAutoPlay)
 					dlgPlayer.ShowDialog(AceBase.Application.AceBar);
 				else
 					dlgPlayer.SendOrdersSilent();
@@ -483,7 +482,7 @@ namespace Solvelin.Ace.UI
 				Statistic.TrySendNum++;
 				string error = "";
 
-				if (!IsAutoPaly)
+				if (!IsAutoPlay)
 					dlgPlayer.ShowDialog(AceBase.Application.AceBar);
 				else
 					error = dlgPlayer.SendOrdersSilent();
@@ -575,7 +574,7 @@ namespace Solvelin.Ace.UI
 				DofiOrderInfo oi;
 
 				if (!m_OrdersToSend.TryGetValue(cellName, out oi) ||
-					oi.Submited == false)
+					oi.Submitted == false)
 					return null;
 
 				// In simulation orders are looked up by order id, in live trading by their source
@@ -661,12 +660,12 @@ namespace Solvelin.Ace.UI
 				if (num < 2)
 					return null;
 
-				bool forceIgnore = false;
+				bool condition = false;
 
-				if (args[0] == null || !bool.TryParse(args[0].ToString(), out forceIgnore))
+				if (args[0] == null || !bool.TryParse(args[0].ToString(), out condition))
 					return str;
 
-				if (forceIgnore)
+				if (condition)
 				{
 					int stageNum;
 

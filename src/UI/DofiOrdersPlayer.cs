@@ -23,7 +23,7 @@ namespace Solvelin.Ace.UI
 		/// </summary>
 		public DofiPlayerMode PlayerMode;
 		private DofiOrderManager m_DofiOrderManager;
-		List<DofiOrderPayerInfo> m_Orders = new List<DofiOrderPayerInfo>();
+		List<DofiOrderPlayerInfo> m_Orders = new List<DofiOrderPlayerInfo>();
 		public enum DofiPlayerMode
 		{
 			All,
@@ -156,7 +156,7 @@ namespace Solvelin.Ace.UI
                         continue;
                     // A submitted order with no OrderId is skipped; the note below says an empty
                     // load from the spread kept crashing here.
-                    if(orderi.Submited)
+                    if(orderi.Submitted)
                         if (String.IsNullOrEmpty(orderi.OrderId))
                             continue; // trap on repeating crash on "emptiness" load from spread.
 
@@ -164,7 +164,7 @@ namespace Solvelin.Ace.UI
                     // Submit takes priority over Cancel, and Cancel over Update. In All mode a
                     // submitted order that needs no cancel always becomes Update and never Fill.
                     // In FillOnly, only orders with LeftAmount above zero get a Fill.
-                    if (!orderi.Submited && (PlayerMode == DofiPlayerMode.All || PlayerMode == DofiPlayerMode.SubmitOnly))
+                    if (!orderi.Submitted && (PlayerMode == DofiPlayerMode.All || PlayerMode == DofiPlayerMode.SubmitOnly))
                         action = DofiPlayerAction.Submit;
                     else if (orderi.NeedCancel && (PlayerMode == DofiPlayerMode.All || PlayerMode == DofiPlayerMode.CancelOnly))
                         action = DofiPlayerAction.Cancel;
@@ -175,7 +175,7 @@ namespace Solvelin.Ace.UI
                     else
                         continue;
 
-                    m_Orders.Add(new DofiOrderPayerInfo(action, orderi));
+                    m_Orders.Add(new DofiOrderPlayerInfo(action, orderi));
                     // Rows are added in the same order as m_Orders, so list row i belongs to
                     // m_Orders[i].
                     m_OrdersListView.Items.Add(GetListViewItem(orderi, null));
@@ -243,7 +243,7 @@ namespace Solvelin.Ace.UI
                 StringBuilder sb = new StringBuilder();
                 for (int i = 0; i < m_Orders.Count; i++)
                 {
-                    DofiOrderPayerInfo info = m_Orders[i];
+                    DofiOrderPlayerInfo info = m_Orders[i];
 
                     info.Order.UpdateStatusValues(DofiOrderManager.SpreadExecuter, IsSimulation);
 
@@ -337,7 +337,7 @@ namespace Solvelin.Ace.UI
 			this.Cursor = pc;
 		}
 		
-		void DofiOrdersStatVeiw_FormClosed(object sender, FormClosedEventArgs e)
+		void DofiOrdersStatView_FormClosed(object sender, FormClosedEventArgs e)
 		{
 			// Also clears the flag when the form closes without sending anything.
 			if (m_DofiOrderManager != null)
@@ -352,12 +352,12 @@ namespace Solvelin.Ace.UI
         /// <summary>
         /// Pairs an order with the action chosen for it when the list was filled.
         /// </summary>
-        class DofiOrderPayerInfo
+        class DofiOrderPlayerInfo
 		{
 			public DofiPlayerAction Action;
 			public DofiOrderInfo Order;
 			
-			public DofiOrderPayerInfo(DofiPlayerAction action, DofiOrderInfo order)
+			public DofiOrderPlayerInfo(DofiPlayerAction action, DofiOrderInfo order)
 			{
 				Action = action;
 				Order = order;
