@@ -12,17 +12,17 @@ namespace Solvelin.Ace.Tests
             var nfi = CultureInfo.InvariantCulture.NumberFormat;
             var nf = new CellNumberFormatter(nfi) { DecimalPlaces = 3, GroupThousands = false, ShowPlus = true };
             Assert.Equal("+#0.000;-#0.000", nf.GetFormatString());
-            var back = CellNumberFormatter.Prase(nf.GetFormatString(), nfi);
+            var back = CellNumberFormatter.Parse(nf.GetFormatString(), nfi);
             Assert.Equal(3, back.DecimalPlaces);
             Assert.False(back.GroupThousands);
-            Assert.IsType<CellPercentFormatter>(CellNumberFormatter.Prase("#,##0.0%", nfi));
-            Assert.Equal(1, CellNumberFormatter.Prase("#,##0.0%", nfi).DecimalPlaces);
-            Assert.Equal(4, CellNumberFormatter.Prase("N4", nfi).DecimalPlaces);
-            Assert.Equal(0, CellNumberFormatter.Prase("N0", nfi).DecimalPlaces);
+            Assert.IsType<CellPercentFormatter>(CellNumberFormatter.Parse("#,##0.0%", nfi));
+            Assert.Equal(1, CellNumberFormatter.Parse("#,##0.0%", nfi).DecimalPlaces);
+            Assert.Equal(4, CellNumberFormatter.Parse("N4", nfi).DecimalPlaces);
+            Assert.Equal(0, CellNumberFormatter.Parse("N0", nfi).DecimalPlaces);
             // Formatters with the same options are equal, and a copied percent keeps its scaling.
-            Assert.Equal(CellNumberFormatter.Prase("#,##0.00", nfi), CellNumberFormatter.Prase("#,##0.00", nfi));
-            Assert.Equal("#,##0.0%;-#,##0.0%", new CellPercentFormatter(CellNumberFormatter.Prase("#,##0.0%", nfi)).GetFormatString());
-            Assert.Null(CellNumberFormatter.Prase("X2", nfi));
+            Assert.Equal(CellNumberFormatter.Parse("#,##0.00", nfi), CellNumberFormatter.Parse("#,##0.00", nfi));
+            Assert.Equal("#,##0.0%;-#,##0.0%", new CellPercentFormatter(CellNumberFormatter.Parse("#,##0.0%", nfi)).GetFormatString());
+            Assert.Null(CellNumberFormatter.Parse("X2", nfi));
         }
 
         [Fact]

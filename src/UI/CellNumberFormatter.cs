@@ -220,7 +220,7 @@ namespace Solvelin.Ace.UI
         /// One letter followed by optional digits is a standard .NET format (e.g. "N3"); anything
         /// else is treated as custom. Returns null for empty input or an unknown standard letter.
         /// </summary>
-        internal static CellNumberFormatter Prase(string fmt, System.Globalization.NumberFormatInfo nfi)
+        internal static CellNumberFormatter Parse(string fmt, System.Globalization.NumberFormatInfo nfi)
         {
             if (string.IsNullOrEmpty(fmt))
                 return null;

@@ -250,12 +250,12 @@ namespace Solvelin.Ace.UI
             {
                 case CellDataType.Number:
                     m_ListBoxCellType.SelectedItem = "מספר";
-                    CellNumberFormatter nf1 = CellNumberFormatter.Prase(cellType.FormatString, cellType.NumberFormat);
+                    CellNumberFormatter nf1 = CellNumberFormatter.Parse(cellType.FormatString, cellType.NumberFormat);
                     SetNumericCommon(cellType, nf1);
                     break;
                 case CellDataType.Percent:
                     m_ListBoxCellType.SelectedItem = "אחוזים";
-                    CellNumberFormatter nf2 = CellNumberFormatter.Prase(cellType.FormatString, cellType.NumberFormat);
+                    CellNumberFormatter nf2 = CellNumberFormatter.Parse(cellType.FormatString, cellType.NumberFormat);
 
                     CellPercentFormatter pf2 = nf2 as CellPercentFormatter;
                     if (pf2 != null)
