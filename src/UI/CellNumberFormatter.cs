@@ -146,7 +146,7 @@ namespace Solvelin.Ace.UI
             }
             string fmt1 = sb.ToString();
             sb.Length = 0;
-            AppendWithSing(sb, fmt1, '+');
+            AppendWithSign(sb, fmt1, '+');
             // The parenthesized negative section carries no explicit sign, as the parentheses
             // stand for it.
             if (UseParenthesisForNegative)
@@ -158,12 +158,12 @@ namespace Solvelin.Ace.UI
             else
             {
                 sb.Append(";");
-                AppendWithSing(sb, fmt1, '-');
+                AppendWithSign(sb, fmt1, '-');
             }
             return sb.ToString();
         }
 
-        private void AppendWithSing(StringBuilder fs, string s, char sign)
+        private void AppendWithSign(StringBuilder fs, string s, char sign)
         {
             // The '-' must be written out because a custom negative section replaces the default
             // minus sign. With ShowPlus the sign goes on the positive section as well.
