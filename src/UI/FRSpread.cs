@@ -4882,7 +4882,7 @@ namespace Solvelin.Ace.UI
 
             LoadFromFile(extFile, destFile);
 
-            m_StyleHelper.SetPrevFormtter(prevModels);
+            m_StyleHelper.SetPrevFormatter(prevModels);
 
             if (isTmpFile)
             {

@@ -40,7 +40,7 @@ namespace Solvelin.Ace.UI
 
         /// <summary>
         /// The two cached StyleInfo objects are reused as scratch buffers by OrganizeCell,
-        /// SetCellStyle, ResetSharedProps and SetPrevFormtter. Those methods must not be nested, or
+        /// SetCellStyle, ResetSharedProps and SetPrevFormatter. Those methods must not be nested, or
         /// one will overwrite the other's buffer.
         /// </summary>
         private FPSpread.StyleInfo m_CachedStyle;
@@ -1275,7 +1275,7 @@ namespace Solvelin.Ace.UI
         /// differs, the earlier format string is restored. The method stops at the first sheet
         /// whose style model is not a DefaultSheetStyleModel.
         /// </summary>
-        public void SetPrevFormtter(ISheetStyleModel[] prevStyleModels)
+        public void SetPrevFormatter(ISheetStyleModel[] prevStyleModels)
         {
             if (FpSpread.Sheets.Count != prevStyleModels.Length) { return; }
             for (int j = 0; j < FpSpread.Sheets.Count; j++)
