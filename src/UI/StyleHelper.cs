@@ -1179,9 +1179,9 @@ namespace Solvelin.Ace.UI
             return rv;
         }
 
-        private bool ResetPropIfShared(SheetStyleProperty prop, SharedStyleInfo newSytle, StyleInfo destStyle)
+        private bool ResetPropIfShared(SheetStyleProperty prop, SharedStyleInfo newStyle, StyleInfo destStyle)
         {
-            if (!newSytle.IsPropertyShared(prop)) { return false; }
+            if (!newStyle.IsPropertyShared(prop)) { return false; }
             if (!destStyle.IsPropertySet(prop)) { return false; }
 
             destStyle.ResetProperty(prop);
@@ -1224,10 +1224,10 @@ namespace Solvelin.Ace.UI
         /// </summary>
         private string CreateNewStyleName()
         {
-            var quilifiedName = string.Format("{0}-{1}-", AceNamePrefix, FpSpread.ActiveSheetIndex + 1);
+            var qualifiedName = string.Format("{0}-{1}-", AceNamePrefix, FpSpread.ActiveSheetIndex + 1);
             for (int i = 1; i < Int32.MaxValue; i++)
             {
-                var name = quilifiedName + i;
+                var name = qualifiedName + i;
                 if (FpSpread.NamedStyles.Find(name) == null)
                 {
                     return name;
