@@ -839,12 +839,12 @@ namespace Solvelin.Ace.UI
             }
             else
             {
-                object isEmpty = m_CacheCells[row + 1, col + 1];
-                if (isEmpty is bool)
+                object cached = m_CacheCells[row + 1, col + 1];
+                if (cached is bool)
                 {
                     return false;
                 }
-                direct = isEmpty as StyleInfo;
+                direct = cached as StyleInfo;
             }
 
             return CopyProperty(prop, direct, dest); 
@@ -956,11 +956,11 @@ namespace Solvelin.Ace.UI
         {
             if (ActiveSheet.SelectionCount == 0 && ActiveSheet.ActiveCell == null) { return; }
 
-            SharedStyleInfo SharedStyleInfo = new SharedStyleInfo();
-            SharedStyleInfo.SetProperty(prop, val);
+            SharedStyleInfo sharedStyle = new SharedStyleInfo();
+            sharedStyle.SetProperty(prop, val);
 
             var cellRanges = m_SpreadCtrl.GetSelectedCells(false, true);
-            SetCellsStyle(cellRanges, SharedStyleInfo, prop);
+            SetCellsStyle(cellRanges, sharedStyle, prop);
         }
 
         /// <summary>
