@@ -43,7 +43,7 @@ namespace Solvelin.Ace.UI
             : this()
         {
             // Date/time formats not listed here leave Mode at its default and Index at -1, so
-            // GetFormatString will throw if Mode stays None.
+            // GetFormatString will throw if Mode stays Unknown.
             switch (ct.DateTimeFormat)
             {
                 case FarPoint.Win.Spread.CellType.DateTimeFormat.TimeOnly:
@@ -89,7 +89,7 @@ namespace Solvelin.Ace.UI
         private int Index { get; set; }
 
         /// <summary>
-        /// Throws ArgumentException when Mode is None. Out-of-range rows or indexes are clamped
+        /// Throws ArgumentException when Mode is Unknown. Out-of-range rows or indexes are clamped
         /// rather than rejected, and the clamped Index is written back, so a later call returns the
         /// same string.
         /// </summary>
