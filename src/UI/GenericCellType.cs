@@ -45,8 +45,7 @@ namespace Solvelin.Ace.UI
             }
             // The match is on the full type name. A type not listed here, such as Int64, leaves
             // DataFmtType at Unknown.
-            string type = dataType.ToString();
-            switch (type)
+            switch (dataType.ToString())
             {
                 case "System.Single":
                 case "System.Double":
