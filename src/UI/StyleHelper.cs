@@ -40,7 +40,7 @@ namespace Solvelin.Ace.UI
 
         /// <summary>
         /// The two cached StyleInfo objects are reused as scratch buffers by OrganizeCell,
-        /// SetCellStyle, ResetSharedProps and SetPrevFormtter. Those methods must not be nested, or
+        /// SetCellStyle, ResetSharedProps and SetPrevFormatter. Those methods must not be nested, or
         /// one will overwrite the other's buffer.
         /// </summary>
         private FPSpread.StyleInfo m_CachedStyle;
@@ -839,12 +839,12 @@ namespace Solvelin.Ace.UI
             }
             else
             {
-                object isEmpty = m_CacheCells[row + 1, col + 1];
-                if (isEmpty is bool)
+                object cached = m_CacheCells[row + 1, col + 1];
+                if (cached is bool)
                 {
                     return false;
                 }
-                direct = isEmpty as StyleInfo;
+                direct = cached as StyleInfo;
             }
 
             return CopyProperty(prop, direct, dest); 
@@ -956,11 +956,11 @@ namespace Solvelin.Ace.UI
         {
             if (ActiveSheet.SelectionCount == 0 && ActiveSheet.ActiveCell == null) { return; }
 
-            SharedStyleInfo SharedStyleInfo = new SharedStyleInfo();
-            SharedStyleInfo.SetProperty(prop, val);
+            SharedStyleInfo sharedStyle = new SharedStyleInfo();
+            sharedStyle.SetProperty(prop, val);
 
             var cellRanges = m_SpreadCtrl.GetSelectedCells(false, true);
-            SetCellsStyle(cellRanges, SharedStyleInfo, prop);
+            SetCellsStyle(cellRanges, sharedStyle, prop);
         }
 
         /// <summary>
@@ -1179,9 +1179,9 @@ namespace Solvelin.Ace.UI
             return rv;
         }
 
-        private bool ResetPropIfShared(SheetStyleProperty prop, SharedStyleInfo newSytle, StyleInfo destStyle)
+        private bool ResetPropIfShared(SheetStyleProperty prop, SharedStyleInfo newStyle, StyleInfo destStyle)
         {
-            if (!newSytle.IsPropertyShared(prop)) { return false; }
+            if (!newStyle.IsPropertyShared(prop)) { return false; }
             if (!destStyle.IsPropertySet(prop)) { return false; }
 
             destStyle.ResetProperty(prop);
@@ -1224,10 +1224,10 @@ namespace Solvelin.Ace.UI
         /// </summary>
         private string CreateNewStyleName()
         {
-            var quilifiedName = string.Format("{0}-{1}-", AceNamePrefix, FpSpread.ActiveSheetIndex + 1);
+            var qualifiedName = string.Format("{0}-{1}-", AceNamePrefix, FpSpread.ActiveSheetIndex + 1);
             for (int i = 1; i < Int32.MaxValue; i++)
             {
-                var name = quilifiedName + i;
+                var name = qualifiedName + i;
                 if (FpSpread.NamedStyles.Find(name) == null)
                 {
                     return name;
@@ -1275,7 +1275,7 @@ namespace Solvelin.Ace.UI
         /// differs, the earlier format string is restored. The method stops at the first sheet
         /// whose style model is not a DefaultSheetStyleModel.
         /// </summary>
-        public void SetPrevFormtter(ISheetStyleModel[] prevStyleModels)
+        public void SetPrevFormatter(ISheetStyleModel[] prevStyleModels)
         {
             if (FpSpread.Sheets.Count != prevStyleModels.Length) { return; }
             for (int j = 0; j < FpSpread.Sheets.Count; j++)
