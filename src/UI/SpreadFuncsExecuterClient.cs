@@ -188,7 +188,7 @@ namespace Solvelin.Ace.UI
                     return HandleDofiRunTime();
 
                 if (string.Compare(func, "dofiordercounters", true) == 0)
-                    return HandleDofiOoderCounters(args);
+                    return HandleDofiOrderCounters(args);
 
                 if (string.Compare(func, "dofistage", true) == 0)
                     return HandleDofiStage(args);
@@ -426,7 +426,7 @@ namespace Solvelin.Ace.UI
             return m_DofiOrderManager.HandleDofiSetStage(args);
         }
 
-        private string HandleDofiOoderCounters(object[] args)
+        private string HandleDofiOrderCounters(object[] args)
         {
             if ((m_DofiOrderManager == null) || (m_DofiOrderManager.Account != DofiOrderManager.GetContextAccount(ActiveContext)))
                 return "";
