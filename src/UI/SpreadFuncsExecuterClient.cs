@@ -78,7 +78,7 @@ namespace Solvelin.Ace.UI
             PrevValDuration = prevValDuration;
             ReqData = new ConcurrentDictionary<SpreadFuncInfo, SpreadResult>();
             MinRecalcNum = 0;
-            NArivedNum = 0;
+            NotArrivedNum = 0;
 
             if (m_SpreadCoreClient != null && m_SpreadCoreClient.SpreadHelper != null)
                 m_SpreadCoreClient.SpreadHelper.RegisterDataUser(this);
@@ -313,7 +313,7 @@ namespace Solvelin.Ace.UI
 
             m_Styles.Clear();
             ClearNoNaData();
-            NArivedNum = 0;
+            NotArrivedNum = 0;
             m_EvalNum = 0;
             NotAllArrived = false;
         }
@@ -707,7 +707,7 @@ namespace Solvelin.Ace.UI
 
         public int MinRecalcNum { get; private set; }
 
-        public int NArivedNum { get; private set; }
+        public int NotArrivedNum { get; private set; }
 
         public ConcurrentDictionary<SpreadFuncInfo, SpreadResult> ReqData { get; private set; }
 
@@ -723,7 +723,7 @@ namespace Solvelin.Ace.UI
 
             // When a cell was left waiting this round, the core client is asked to fetch at once
             // instead of on its normal schedule.
-            if (NArivedNum > 0)
+            if (NotArrivedNum > 0)
                 m_SpreadCoreClient.ForceGettingSpreadDataNow();
         }
 
@@ -909,7 +909,7 @@ namespace Solvelin.Ace.UI
             ret = m_SpreadCoreClient.GetSpreadSheetData(func, cellContext, args);
 
             if (ret != null && (ret.ToString() == cNotArrived))
-                NArivedNum++;
+                NotArrivedNum++;
 
             SpreadResult val;
             SpreadFuncInfo funi = new SpreadFuncInfo(func, args, cellContext);
