@@ -225,7 +225,7 @@ namespace Solvelin.Ace.UI
                 SetEnable(cmdID, value);
             }
         }
-        public void SetGroupParamters(string groupId, int paramIdx, object paramValue)
+        public void SetGroupParameters(string groupId, int paramIdx, object paramValue)
         {
             List<string> cmdIDs = GetGroupItems(groupId);
             foreach (string cmdID in cmdIDs)
