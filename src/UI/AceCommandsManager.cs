@@ -297,10 +297,10 @@ namespace Solvelin.Ace.UI
     {
         public string Id { get; private set; }
 
-        public AceItemCommand(string id, string caption, string imagePath, object obj, string methodName, object[] prams)
+        public AceItemCommand(string id, string caption, string imagePath, object obj, string methodName, object[] parameters)
             : this(id, caption, imagePath, obj, methodName, true)
         {
-            Parameters = prams;
+            Parameters = parameters;
         }
 
         public AceItemCommand(string id, string caption, string imagePath, object obj, string methodName)
