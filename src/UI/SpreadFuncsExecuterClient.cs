@@ -628,12 +628,12 @@ namespace Solvelin.Ace.UI
 
             if (CoreResult.IsNic(dat))
             {
-                PrevValItem oissued;
+                PrevValItem prevItem;
 
-                if (!m_PrevValues.TryGetValue(key, out oissued))
+                if (!m_PrevValues.TryGetValue(key, out prevItem))
                     return dat;
-                if (oissued != null && (oissued.Time.AddMilliseconds(PrevValDuration) > DateTime.Now))
-                    return oissued.Value;
+                if (prevItem != null && (prevItem.Time.AddMilliseconds(PrevValDuration) > DateTime.Now))
+                    return prevItem.Value;
                 PrevValItem ret;
                 m_PrevValues.TryRemove(key, out ret);
             }
