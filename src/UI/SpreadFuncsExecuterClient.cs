@@ -735,14 +735,14 @@ namespace Solvelin.Ace.UI
 
         private class SpreadFuncInfoExtra
         {
-            public SpreadFuncInfoExtra(SpreadFuncInfo funci, int cnum)
+            public SpreadFuncInfoExtra(SpreadFuncInfo funcInfo, int recalcNum)
             {
-                FuncInfo = funci;
-                RecountNum = cnum;
+                FuncInfo = funcInfo;
+                RecalcNum = recalcNum;
             }
 
             public SpreadFuncInfo FuncInfo { get; set; }
-            public int RecountNum { get; set; }
+            public int RecalcNum { get; set; }
         }
 
         List<SpreadFuncInfoExtra> m_ReqDataList;
