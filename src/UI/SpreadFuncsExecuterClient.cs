@@ -888,8 +888,8 @@ namespace Solvelin.Ace.UI
         {
             for (int i = 0; i < args.Length; i++)
             {
-                string func = args[i];
-                if (func == "#N/A" || func == cNotArrived)
+                string arg = args[i];
+                if (arg == "#N/A" || arg == cNotArrived)
                     return false;
             }
 
