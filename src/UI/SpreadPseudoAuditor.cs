@@ -190,10 +190,10 @@ namespace Solvelin.Ace.UI
                 RegexOptions.IgnoreCase);
             if (m.Success)
             {
-                formulaCell = rq(m.Groups[2].Value);
-                fieldInfo = new UserFieldInfo(rq(m.Groups[1].Value), m_NameSpace, rq(m.Groups[3].Value),
-                    rq(m.Groups[4].Value), "userformula", rq(m.Groups[5].Value));
-                string stance = rq(m.Groups[7].Value);
+                formulaCell = RemoveQuotes(m.Groups[2].Value);
+                fieldInfo = new UserFieldInfo(RemoveQuotes(m.Groups[1].Value), m_NameSpace, RemoveQuotes(m.Groups[3].Value),
+                    RemoveQuotes(m.Groups[4].Value), "userformula", RemoveQuotes(m.Groups[5].Value));
+                string stance = RemoveQuotes(m.Groups[7].Value);
                 if (!String.IsNullOrEmpty(stance))
                     fieldInfo.Stance = GetStance(stance);
             }
@@ -206,10 +206,10 @@ namespace Solvelin.Ace.UI
                 RegexOptions.IgnoreCase);
                 if (m.Success)
                 {
-                    formulaCell = rq(m.Groups[2].Value);
-                    fieldInfo = new UserFieldInfo(rq(m.Groups[1].Value), m_NameSpace, rq(m.Groups[3].Value),
-                        rq(m.Groups[4].Value), "userformula", rq(m.Groups[5].Value));
-                    string stance = rq(m.Groups[7].Value);
+                    formulaCell = RemoveQuotes(m.Groups[2].Value);
+                    fieldInfo = new UserFieldInfo(RemoveQuotes(m.Groups[1].Value), m_NameSpace, RemoveQuotes(m.Groups[3].Value),
+                        RemoveQuotes(m.Groups[4].Value), "userformula", RemoveQuotes(m.Groups[5].Value));
+                    string stance = RemoveQuotes(m.Groups[7].Value);
                     if (!String.IsNullOrEmpty(stance))
                         fieldInfo.Stance = GetStance(stance);
                 }
@@ -218,7 +218,7 @@ namespace Solvelin.Ace.UI
             return fieldInfo;
         }
 
-        private static string rq(string s)
+        private static string RemoveQuotes(string s)
         {
             if (String.IsNullOrEmpty(s))
                 return s;
