@@ -109,20 +109,20 @@ namespace Solvelin.Ace.UI
         {
             string exprCellName = m_FrSpread.GetCellName(cell);
             CellLocation cloc = new CellLocation(cell.Row.Index, cell.Column.Index);
-            XElement uff = m_CoreClient.GetUserMetadata("userformula", null, UserActionType.Unknown);
+            XElement userFormula = m_CoreClient.GetUserMetadata("userformula", null, UserActionType.Unknown);
             // An Error element or a missing Field element counts as a core failure. The element's
             // text is shown when there is one.
-            if (uff == null || uff.Name == "Error" || uff.Element("Field") == null)
+            if (userFormula == null || userFormula.Name == "Error" || userFormula.Element("Field") == null)
             {
                 string msg = "Core בעיה ב";
-                if (uff != null) msg = uff.Value;
+                if (userFormula != null) msg = userFormula.Value;
                 AceMessageBox.Show("לא ניתן לערוך איחסון זה", msg);
                 return;
             }
-            var opf = uff.Element("Field");
-            string opfFormat = opf.Attribute("Format").Value;
+            var fieldElem = userFormula.Element("Field");
+            string fieldFormat = fieldElem.Attribute("Format").Value;
             UserFieldInfo field = new UserFieldInfo(
-                opf.Attribute("Symbol").Value, m_NameSpace, opf.Attribute("Name").Value, opf.Attribute("Header").Value, "userformula", opfFormat);
+                fieldElem.Attribute("Symbol").Value, m_NameSpace, fieldElem.Attribute("Name").Value, fieldElem.Attribute("Header").Value, "userformula", fieldFormat);
 
             NewFieldWizard wizard = new NewFieldWizard();
             wizard.Define(field, true);
