@@ -108,7 +108,6 @@ namespace Solvelin.Ace.UI
         private void AddNewFieldCell(Cell cell)
         {
             string exprCellName = m_FrSpread.GetCellName(cell);
-            CellLocation cloc = new CellLocation(cell.Row.Index, cell.Column.Index);
             XElement userFormula = m_CoreClient.GetUserMetadata("userformula", null, UserActionType.Unknown);
             // An Error element or a missing Field element counts as a core failure. The element's
             // text is shown when there is one.
