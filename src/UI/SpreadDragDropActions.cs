@@ -199,8 +199,7 @@ namespace Solvelin.Ace.UI
         public DropValueAction(FRSpread spread, CellRange range, string value)
             : base(spread, range)
         {
-            DataObject dobj = new DataObject(value);
-            DataForAction = dobj;
+            DataForAction = new DataObject(value);
         }
         public override bool PerformUndoAction(object sender)
         {
