@@ -47,7 +47,7 @@ namespace Solvelin.Ace.UI
         }
 
         public DoUndoActionBase(SpreadControl spreadCtrl, CellRange range)
-            : this(spreadCtrl, range, null, 0)
+            : this(spreadCtrl, range, null, ClipboardPasteOptions.All)
         {
         }
         public DoUndoActionBase(SpreadControl spreadCtrl, CellRange range, ClipboardPasteOptions clipboardPasteOptions)
