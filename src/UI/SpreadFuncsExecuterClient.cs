@@ -676,8 +676,7 @@ namespace Solvelin.Ace.UI
                         // drops repeats.
                         while (form == ft)
                         {
-                            var func = rx.D1.FastToLower();
-                            funcs.Add(func);
+                            funcs.Add(rx.D1.FastToLower());
                             form = rx.Post;
                         }
 
