@@ -225,7 +225,7 @@ namespace Solvelin.Ace.UI
                 SetEnable(cmdID, value);
             }
         }
-        public void SetGroupParamters(string groupId, int paramIdx, object paramValue)
+        public void SetGroupParameters(string groupId, int paramIdx, object paramValue)
         {
             List<string> cmdIDs = GetGroupItems(groupId);
             foreach (string cmdID in cmdIDs)
@@ -297,10 +297,10 @@ namespace Solvelin.Ace.UI
     {
         public string Id { get; private set; }
 
-        public AceItemCommand(string id, string caption, string imagePath, object obj, string methodName, object[] prams)
+        public AceItemCommand(string id, string caption, string imagePath, object obj, string methodName, object[] parameters)
             : this(id, caption, imagePath, obj, methodName, true)
         {
-            Parameters = prams;
+            Parameters = parameters;
         }
 
         public AceItemCommand(string id, string caption, string imagePath, object obj, string methodName)

@@ -78,7 +78,7 @@ namespace Solvelin.Ace.UI
             PrevValDuration = prevValDuration;
             ReqData = new ConcurrentDictionary<SpreadFuncInfo, SpreadResult>();
             MinRecalcNum = 0;
-            NArivedNum = 0;
+            NotArrivedNum = 0;
 
             if (m_SpreadCoreClient != null && m_SpreadCoreClient.SpreadHelper != null)
                 m_SpreadCoreClient.SpreadHelper.RegisterDataUser(this);
@@ -188,7 +188,7 @@ namespace Solvelin.Ace.UI
                     return HandleDofiRunTime();
 
                 if (string.Compare(func, "dofiordercounters", true) == 0)
-                    return HandleDofiOoderCounters(args);
+                    return HandleDofiOrderCounters(args);
 
                 if (string.Compare(func, "dofistage", true) == 0)
                     return HandleDofiStage(args);
@@ -313,7 +313,7 @@ namespace Solvelin.Ace.UI
 
             m_Styles.Clear();
             ClearNoNaData();
-            NArivedNum = 0;
+            NotArrivedNum = 0;
             m_EvalNum = 0;
             NotAllArrived = false;
         }
@@ -426,7 +426,7 @@ namespace Solvelin.Ace.UI
             return m_DofiOrderManager.HandleDofiSetStage(args);
         }
 
-        private string HandleDofiOoderCounters(object[] args)
+        private string HandleDofiOrderCounters(object[] args)
         {
             if ((m_DofiOrderManager == null) || (m_DofiOrderManager.Account != DofiOrderManager.GetContextAccount(ActiveContext)))
                 return "";
@@ -628,12 +628,12 @@ namespace Solvelin.Ace.UI
 
             if (CoreResult.IsNic(dat))
             {
-                PrevValItem oissued;
+                PrevValItem prevItem;
 
-                if (!m_PrevValues.TryGetValue(key, out oissued))
+                if (!m_PrevValues.TryGetValue(key, out prevItem))
                     return dat;
-                if (oissued != null && (oissued.Time.AddMilliseconds(PrevValDuration) > DateTime.Now))
-                    return oissued.Value;
+                if (prevItem != null && (prevItem.Time.AddMilliseconds(PrevValDuration) > DateTime.Now))
+                    return prevItem.Value;
                 PrevValItem ret;
                 m_PrevValues.TryRemove(key, out ret);
             }
@@ -676,8 +676,7 @@ namespace Solvelin.Ace.UI
                         // drops repeats.
                         while (form == ft)
                         {
-                            var func = rx.D1.FastToLower();
-                            funcs.Add(func);
+                            funcs.Add(rx.D1.FastToLower());
                             form = rx.Post;
                         }
 
@@ -707,7 +706,7 @@ namespace Solvelin.Ace.UI
 
         public int MinRecalcNum { get; private set; }
 
-        public int NArivedNum { get; private set; }
+        public int NotArrivedNum { get; private set; }
 
         public ConcurrentDictionary<SpreadFuncInfo, SpreadResult> ReqData { get; private set; }
 
@@ -723,7 +722,7 @@ namespace Solvelin.Ace.UI
 
             // When a cell was left waiting this round, the core client is asked to fetch at once
             // instead of on its normal schedule.
-            if (NArivedNum > 0)
+            if (NotArrivedNum > 0)
                 m_SpreadCoreClient.ForceGettingSpreadDataNow();
         }
 
@@ -735,14 +734,14 @@ namespace Solvelin.Ace.UI
 
         private class SpreadFuncInfoExtra
         {
-            public SpreadFuncInfoExtra(SpreadFuncInfo funci, int cnum)
+            public SpreadFuncInfoExtra(SpreadFuncInfo funcInfo, int recalcNum)
             {
-                FuncInfo = funci;
-                RecountNum = cnum;
+                FuncInfo = funcInfo;
+                RecalcNum = recalcNum;
             }
 
             public SpreadFuncInfo FuncInfo { get; set; }
-            public int RecountNum { get; set; }
+            public int RecalcNum { get; set; }
         }
 
         List<SpreadFuncInfoExtra> m_ReqDataList;
@@ -888,8 +887,8 @@ namespace Solvelin.Ace.UI
         {
             for (int i = 0; i < args.Length; i++)
             {
-                string func = args[i];
-                if (func == "#N/A" || func == cNotArrived)
+                string arg = args[i];
+                if (arg == "#N/A" || arg == cNotArrived)
                     return false;
             }
 
@@ -909,7 +908,7 @@ namespace Solvelin.Ace.UI
             ret = m_SpreadCoreClient.GetSpreadSheetData(func, cellContext, args);
 
             if (ret != null && (ret.ToString() == cNotArrived))
-                NArivedNum++;
+                NotArrivedNum++;
 
             SpreadResult val;
             SpreadFuncInfo funi = new SpreadFuncInfo(func, args, cellContext);

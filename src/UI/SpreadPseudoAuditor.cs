@@ -108,21 +108,20 @@ namespace Solvelin.Ace.UI
         private void AddNewFieldCell(Cell cell)
         {
             string exprCellName = m_FrSpread.GetCellName(cell);
-            CellLocation cloc = new CellLocation(cell.Row.Index, cell.Column.Index);
-            XElement uff = m_CoreClient.GetUserMetadata("userformula", null, UserActionType.Unknown);
+            XElement userFormula = m_CoreClient.GetUserMetadata("userformula", null, UserActionType.Unknown);
             // An Error element or a missing Field element counts as a core failure. The element's
             // text is shown when there is one.
-            if (uff == null || uff.Name == "Error" || uff.Element("Field") == null)
+            if (userFormula == null || userFormula.Name == "Error" || userFormula.Element("Field") == null)
             {
                 string msg = "Core בעיה ב";
-                if (uff != null) msg = uff.Value;
+                if (userFormula != null) msg = userFormula.Value;
                 AceMessageBox.Show("לא ניתן לערוך איחסון זה", msg);
                 return;
             }
-            var opf = uff.Element("Field");
-            string opfFormat = opf.Attribute("Format").Value;
+            var fieldElem = userFormula.Element("Field");
+            string fieldFormat = fieldElem.Attribute("Format").Value;
             UserFieldInfo field = new UserFieldInfo(
-                opf.Attribute("Symbol").Value, m_NameSpace, opf.Attribute("Name").Value, opf.Attribute("Header").Value, "userformula", opfFormat);
+                fieldElem.Attribute("Symbol").Value, m_NameSpace, fieldElem.Attribute("Name").Value, fieldElem.Attribute("Header").Value, "userformula", fieldFormat);
 
             NewFieldWizard wizard = new NewFieldWizard();
             wizard.Define(field, true);
@@ -190,10 +189,10 @@ namespace Solvelin.Ace.UI
                 RegexOptions.IgnoreCase);
             if (m.Success)
             {
-                formulaCell = rq(m.Groups[2].Value);
-                fieldInfo = new UserFieldInfo(rq(m.Groups[1].Value), m_NameSpace, rq(m.Groups[3].Value),
-                    rq(m.Groups[4].Value), "userformula", rq(m.Groups[5].Value));
-                string stance = rq(m.Groups[7].Value);
+                formulaCell = RemoveQuotes(m.Groups[2].Value);
+                fieldInfo = new UserFieldInfo(RemoveQuotes(m.Groups[1].Value), m_NameSpace, RemoveQuotes(m.Groups[3].Value),
+                    RemoveQuotes(m.Groups[4].Value), "userformula", RemoveQuotes(m.Groups[5].Value));
+                string stance = RemoveQuotes(m.Groups[7].Value);
                 if (!String.IsNullOrEmpty(stance))
                     fieldInfo.Stance = GetStance(stance);
             }
@@ -206,10 +205,10 @@ namespace Solvelin.Ace.UI
                 RegexOptions.IgnoreCase);
                 if (m.Success)
                 {
-                    formulaCell = rq(m.Groups[2].Value);
-                    fieldInfo = new UserFieldInfo(rq(m.Groups[1].Value), m_NameSpace, rq(m.Groups[3].Value),
-                        rq(m.Groups[4].Value), "userformula", rq(m.Groups[5].Value));
-                    string stance = rq(m.Groups[7].Value);
+                    formulaCell = RemoveQuotes(m.Groups[2].Value);
+                    fieldInfo = new UserFieldInfo(RemoveQuotes(m.Groups[1].Value), m_NameSpace, RemoveQuotes(m.Groups[3].Value),
+                        RemoveQuotes(m.Groups[4].Value), "userformula", RemoveQuotes(m.Groups[5].Value));
+                    string stance = RemoveQuotes(m.Groups[7].Value);
                     if (!String.IsNullOrEmpty(stance))
                         fieldInfo.Stance = GetStance(stance);
                 }
@@ -218,7 +217,7 @@ namespace Solvelin.Ace.UI
             return fieldInfo;
         }
 
-        private static string rq(string s)
+        private static string RemoveQuotes(string s)
         {
             if (String.IsNullOrEmpty(s))
                 return s;
