@@ -140,7 +140,7 @@ namespace Solvelin.Ace.UI
             {   
                 if (!FpSpread.EditMode)
                 {
-                    RemoveAcetiveCellAceStyles(true);
+                    RemoveActiveCellAceStyles(true);
                 }
             }
         }
@@ -324,7 +324,7 @@ namespace Solvelin.Ace.UI
             HandleAceStyle(sheet);
         }
 
-        void RemoveAcetiveCellAceStyles(bool force = false)
+        void RemoveActiveCellAceStyles(bool force = false)
         {
             
             if (m_FuncsExecuter == null || ActiveSheet.ActiveCell == null) return;
@@ -518,7 +518,7 @@ namespace Solvelin.Ace.UI
                 base.InitAfterLoad(false);
 
                 SetProtectView(this.ProtectSheet);
-                SetDeafultActiveItem();
+                SetDefaultActiveItem();
                 m_StyleHelper.AfterReload();
             }
             catch (Exception ex)
@@ -1556,7 +1556,7 @@ namespace Solvelin.Ace.UI
             return result == DofiOrderManager.SignatureError.None;
         }
 
-        private bool AllowSaveToChangetDofiOrderSource()
+        private bool AllowSaveToChangeDofiOrderSource()
         {
             if (string.IsNullOrEmpty(LoadedFileName) || m_FuncsExecuter == null || m_FuncsExecuter.DofiOrderManager == null || m_FuncsExecuter.DofiOrderManager.RunTime == DateTime.MinValue)
                 return true;
@@ -1878,7 +1878,7 @@ namespace Solvelin.Ace.UI
             if(FuncsExecuter != null)
             {
                 FuncsExecuter.ClearNoNaData();
-                RemoveAcetiveCellAceStyles(false);
+                RemoveActiveCellAceStyles(false);
                 FuncsExecuter.SetCellFuncs(this);
             }
             HoldDataUpdates = false;
@@ -2044,7 +2044,7 @@ namespace Solvelin.Ace.UI
             {
                 try
                 {
-                    SetDeafultActiveItem();
+                    SetDefaultActiveItem();
                 }
                 catch (Exception)
                 {
@@ -2180,7 +2180,7 @@ namespace Solvelin.Ace.UI
             
             return null;
         }
-        protected void SetDeafultActiveItem()
+        protected void SetDefaultActiveItem()
         {
             if (GetActiveItem() != null)
             {
@@ -4193,7 +4193,7 @@ namespace Solvelin.Ace.UI
                         string formatter = flowData.FieldsDetailsList[i].format;
                         if (!string.IsNullOrEmpty(formatter))
                         {
-                            formatter = ConertToExcelFormat(formatter);
+                            formatter = ConvertToExcelFormat(formatter);
                             m_StyleHelper.SetCellStyleForFormatter(ncell, flowData.FieldsDetailsList[i].GetDataType(), formatter);    
                         }
                     }
@@ -4217,7 +4217,7 @@ namespace Solvelin.Ace.UI
             }
         }
 
-        private string ConertToExcelFormat(string fmt)
+        private string ConvertToExcelFormat(string fmt)
         {
             if (string.IsNullOrEmpty(fmt))
             {
@@ -4495,7 +4495,7 @@ namespace Solvelin.Ace.UI
 
         public bool SaveAs()
         {
-            if (!AllowSaveToChangetDofiOrderSource())
+            if (!AllowSaveToChangeDofiOrderSource())
                 return false;
             SuspendUpdates();
             SaveFileDialog dlg = new SaveFileDialog();
@@ -4906,21 +4906,21 @@ namespace Solvelin.Ace.UI
 
         private void FileWatcher_Changed(object sender, FileSystemEventArgs e)
         {
-            StartLoadFromFileFile(e.FullPath);
+            StartLoadFromFile(e.FullPath);
         }
 
         private void FileWatcher_Renamed(object sender, RenamedEventArgs e)
         {
-            StartLoadFromFileFile(e.FullPath);
+            StartLoadFromFile(e.FullPath);
         }
 
         Timer m_LoadFromFileTimer = null;
         volatile bool m_OnFileWatcherChange = false;
-        private void StartLoadFromFileFile(string filename)
+        private void StartLoadFromFile(string filename)
         {
             if (MziGui.Application.AceBar.InvokeRequired)
             {
-                System.Action a = () => {StartLoadFromFileFile(filename);};
+                System.Action a = () => {StartLoadFromFile(filename);};
                 MziGui.Application.AceBar.BeginInvoke(a);
                 return;
             }
