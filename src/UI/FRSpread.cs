@@ -1456,7 +1456,7 @@ namespace Solvelin.Ace.UI
 
         public void EditWithExcel()
         {
-            EditWithExcel0();
+            InternalEditWithExcel();
         }
 
         public void SaveExcelFile(string fname)
@@ -4601,7 +4601,7 @@ namespace Solvelin.Ace.UI
                 m_SpreadCtrl.UserUpdatedCell -= new CellsChangeEventHandler(m_SpreadCtrl_UserUpdatedCell);
                 m_SpreadCtrl.ActiveSheetChanged -= M_SpreadCtrl_ActiveSheetChanged;
 
-                var z = LoadFromFile0(localFile);
+                var z = InternalLoadFromFile(localFile);
 
                 if (!string.IsNullOrEmpty(z))
                 {
@@ -4767,7 +4767,7 @@ namespace Solvelin.Ace.UI
 
         #region external excel file worker
 
-        private void EditWithExcel0()
+        private void InternalEditWithExcel()
         {
 
             if (!ExcelAddInUtil.ChechkAndInstallAddin())

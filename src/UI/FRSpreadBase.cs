@@ -494,7 +494,7 @@ namespace Solvelin.Ace.UI
     {
       try
       {
-        string x = LoadFromFile0(filename);
+        string x = InternalLoadFromFile(filename);
 
         if (!string.IsNullOrEmpty(x))
         {
@@ -513,7 +513,7 @@ namespace Solvelin.Ace.UI
       return false;
     }
 
-    protected string LoadFromFile0(string filename)
+    protected string InternalLoadFromFile(string filename)
     {
       // Failures come back as message text rather than exceptions. The returned strings are
       // user-facing.
