@@ -150,11 +150,11 @@ namespace Solvelin.Ace.UI
             FuncsExecuter.SetCellFuncs(this);
         }
 
-        protected override void InitAfterLoad(bool isExcellFile)
+        protected override void InitAfterLoad(bool isExcelFile)
         {
             FuncsExecuter.ClearData();
-            base.InitAfterLoad(isExcellFile);
-            m_SpreadCtrl.InitAfterLoad(isExcellFile);
+            base.InitAfterLoad(isExcelFile);
+            m_SpreadCtrl.InitAfterLoad(isExcelFile);
             MapKeystroke();
         }
 

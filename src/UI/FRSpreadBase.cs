@@ -705,7 +705,7 @@ namespace Solvelin.Ace.UI
     /// Every sheet gets at least 100 rows and columns, plus one spare past the data. Automatic
     /// calculation is turned off because recalcs are driven only by the throttle in this class.
     /// </summary>
-    protected virtual void InitAfterLoad(bool isExcellFile)
+    protected virtual void InitAfterLoad(bool isExcelFile)
     {
       foreach (SheetView sv in FpSpread.Sheets)
       {
