@@ -2364,11 +2364,11 @@ namespace Solvelin.Ace.UI
             // Write Spread to memory
             string value = FarPoint.Win.Serializer.GetObjectXml(sheet, "CopySheet");
             // Read Spread into new FpSpread object for the dialog
-            SheetView dialougSheet = (FarPoint.Win.Spread.SheetView)FarPoint.Win.Serializer.LoadObjectXml(typeof(SheetView), value, "CopySheet");
-            dialougSheet.AutoUpdateNotes = false;
-            dialougSheet.LoadFormulas(false);
+            SheetView dialogSheet = (FarPoint.Win.Spread.SheetView)FarPoint.Win.Serializer.LoadObjectXml(typeof(SheetView), value, "CopySheet");
+            dialogSheet.AutoUpdateNotes = false;
+            dialogSheet.LoadFormulas(false);
 
-            return dialougSheet;
+            return dialogSheet;
         }
 
         protected override void Dispose(bool disposing)
@@ -2672,11 +2672,11 @@ namespace Solvelin.Ace.UI
             m_InformAsynchronExportEnd = false;
             DragDropSource = null;
         }
-        public void PerformDragDrop(object sender, DragEventArgs e, ExportToExcelAction dofterExport, string[] afterArgs)
+        public void PerformDragDrop(object sender, DragEventArgs e, ExportToExcelAction afterExport, string[] afterArgs)
         {
             m_InformAsynchronExportEnd = true;
             DragDropSource = sender;
-            ExportToExcelAction = dofterExport;
+            ExportToExcelAction = afterExport;
             ExportToExcelArgs = afterArgs;
             HandleDragDrop(sender, e);
         }
@@ -4155,7 +4155,7 @@ namespace Solvelin.Ace.UI
                 int rows = cellRange.RowCount;
                 int col = cellRange.Column;
 
-                bool formuLasInFirstColumn = false;
+                bool formulasInFirstColumn = false;
                 for (int i = 0; i < flowData.FieldsDetailsList.Count; i++)
                 {
                     int ncol = col + i;
@@ -4170,7 +4170,7 @@ namespace Solvelin.Ace.UI
 
                     ncell00.Value = flowData.FieldsDetailsList[i].Id;
                     ncell2.Value = flowData.FieldsDetailsList[i].Caption;
-                    formuLasInFirstColumn = true;
+                    formulasInFirstColumn = true;
 
                     for (int j = 0; j < flowData.Flow.Count; j++)
                     {
@@ -4198,7 +4198,7 @@ namespace Solvelin.Ace.UI
                         }
                     }
                 }
-                if (formuLasInFirstColumn)
+                if (formulasInFirstColumn)
                 {
                     CellChanged = true;
                 }

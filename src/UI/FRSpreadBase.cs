@@ -279,11 +279,11 @@ namespace Solvelin.Ace.UI
 
         // Uses the short 100 ms interval when asked, or while the executer reports that not all
         // data has arrived yet; otherwise it waits 1000 ms.
-        bool bContinueChecking2 = nextImmediate || (m_FuncsExecuter != null && m_FuncsExecuter.NotAllArrived);
+        bool bContinueChecking = nextImmediate || (m_FuncsExecuter != null && m_FuncsExecuter.NotAllArrived);
         if (m_NextRecalcAt == DateTime.MinValue)
           m_NextRecalcAt = DateTime.Now;
 
-        double extraInterval = bContinueChecking2 ? 100 : 1000;
+        double extraInterval = bContinueChecking ? 100 : 1000;
         // A fixed interval above zero replaces both defaults.
         if (m_ForceRecalcInterval > 0)
           extraInterval = m_ForceRecalcInterval;
@@ -292,7 +292,7 @@ namespace Solvelin.Ace.UI
         // ms while data is still arriving and 500*10=5000 ms otherwise. The result is never
         // shorter than the interval chosen above.
         if (m_LastDoRecalcTook > 200)
-          extraInterval = Math.Max(Math.Min(m_LastDoRecalcTook * (bContinueChecking2 ? 2 : 10), 30000), extraInterval);
+          extraInterval = Math.Max(Math.Min(m_LastDoRecalcTook * (bContinueChecking ? 2 : 10), 30000), extraInterval);
 
         m_NextRecalcAt = DateTime.Now.AddMilliseconds(extraInterval);
       }
