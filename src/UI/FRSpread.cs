@@ -933,8 +933,8 @@ namespace Solvelin.Ace.UI
 
             if ("submitorder" == cmd || "updateorder" == cmd)
             {
-                bool getacc = "submitorder" == cmd;
-                if (bi.Args.Length < 8 || (!getacc && bi.Args.Length < 9))
+                bool isSubmit = "submitorder" == cmd;
+                if (bi.Args.Length < 8 || (!isSubmit && bi.Args.Length < 9))
                 {
                     err = "מספר פרמטרים לא חוקיים";
                     return false;
@@ -956,7 +956,7 @@ namespace Solvelin.Ace.UI
                     return false;
                 }
 
-                if (getacc)
+                if (isSubmit)
                 {
                     err = AceBase.TradeHelper.SubmitOrder(acc, sideStr, posType, instName, am, pr, userdata);
                 }
@@ -1951,11 +1951,11 @@ namespace Solvelin.Ace.UI
 
                     if (!ok || AceBase.ApplicationOptions.SpreadOptions.CopySpreadFileToLayout)
                     {
-                        string stramex = SaveSpreadAsXml();
-                        if (!string.IsNullOrEmpty(stramex))
+                        string spreadXml = SaveSpreadAsXml();
+                        if (!string.IsNullOrEmpty(spreadXml))
                         {
                             XmlDocumentFragment spreadelem = doc.CreateDocumentFragment();
-                            spreadelem.InnerXml = stramex;
+                            spreadelem.InnerXml = spreadXml;
                             rootElement.AppendChild(spreadelem);
                         }
                     }
@@ -3240,7 +3240,7 @@ namespace Solvelin.Ace.UI
             int captionIdx = cell;
             int fieldsCBIdx = cell + 1;
             int skindCBIdx = cell + 2;
-            int outen = cell + 3;
+            int outFormulaIdx = cell + 3;
    
             Cell fieldCBCell = sheet.Cells[row, fieldsCBIdx];
             string fieldSortCellLabel = "$" + fieldCBCell.Column.Label + "$" + fieldCBCell.Row.Label;
@@ -3262,11 +3262,11 @@ namespace Solvelin.Ace.UI
             Cell skindCBCell = sheet.Cells[row, skindCBIdx];
             string skindSortCellLabel = skindCBCell.Column.Label + skindCBCell.Row.Label;
             ExportBuildSortCellCombobox(skindCBCell, fromNameKind);
-            sheet.Cells[row, outen].Formula = "IF(" + fieldSortCellLabel + "=\"ללא\",\"none\",IFERROR(INDEX("+ symbolsRange + ",MATCH(" + fieldSortCellLabel + ", " + headerRange+ ",0))," + fieldSortCellLabel + " )&IF(" + skindSortCellLabel + " =\"▼\",\" desc\",\"\"))";
+            sheet.Cells[row, outFormulaIdx].Formula = "IF(" + fieldSortCellLabel + "=\"ללא\",\"none\",IFERROR(INDEX("+ symbolsRange + ",MATCH(" + fieldSortCellLabel + ", " + headerRange+ ",0))," + fieldSortCellLabel + " )&IF(" + skindSortCellLabel + " =\"▼\",\" desc\",\"\"))";
             Cell capCell = sheet.Cells[row, captionIdx];
             capCell.Value = colCap;
             SetCellAceStyle("ExportSortHeader", colCap, capCell,  false);
-            return sheet.Cells[row, outen];
+            return sheet.Cells[row, outFormulaIdx];
         }
 
         private void SetCellStyle(DrawStyle ds, Cell cell)
@@ -3380,7 +3380,7 @@ namespace Solvelin.Ace.UI
             itemsNo += GetExtraItemsNo(itemsNo);
 
             int datarows = itemsNo;
-            int cols = itemsNo + ExtraCaptionsNo;
+            int rowsNo = itemsNo + ExtraCaptionsNo;
 
             Cursor cur = this.Cursor;
             this.Cursor = Cursors.WaitCursor;
@@ -3390,7 +3390,7 @@ namespace Solvelin.Ace.UI
             {
                 SuspendUpdates();
                 
-                cellInfoRange = SetCellRangeInfo(ref cellRange, cols, fields.Count);
+                cellInfoRange = SetCellRangeInfo(ref cellRange, rowsNo, fields.Count);
                 bool hasContext = cluster.Context != null;
                                 
                 int row = cellRange.Row;
@@ -4533,13 +4533,13 @@ namespace Solvelin.Ace.UI
 
             if (AceFile.Instance.IsSysPath(fileName))
             {
-                string c = "לא ניתן לשמור קובץ מערכת! שמור קובץ בשם אחר.";
+                string message = "לא ניתן לשמור קובץ מערכת! שמור קובץ בשם אחר.";
                 if (silentMode)
                 {
-                    Logger.WriteError(c);
+                    Logger.WriteError(message);
                     return false;
                 }
-                AceMessageBox.Show("שמירת קובץ", c);
+                AceMessageBox.Show("שמירת קובץ", message);
                 return SaveAs();
             }
 
@@ -4601,12 +4601,12 @@ namespace Solvelin.Ace.UI
                 m_SpreadCtrl.UserUpdatedCell -= new CellsChangeEventHandler(m_SpreadCtrl_UserUpdatedCell);
                 m_SpreadCtrl.ActiveSheetChanged -= M_SpreadCtrl_ActiveSheetChanged;
 
-                var z = InternalLoadFromFile(localFile);
+                var error = InternalLoadFromFile(localFile);
 
-                if (!string.IsNullOrEmpty(z))
+                if (!string.IsNullOrEmpty(error))
                 {
-                    Logger.WriteError("בעיה בפתיחת קובץ אקסל" + localFile + ": " + z);
-                    AceMessageBox.Show("פתיחת קובץ אקסל", z);
+                    Logger.WriteError("בעיה בפתיחת קובץ אקסל" + localFile + ": " + error);
+                    AceMessageBox.Show("פתיחת קובץ אקסל", error);
                     return false;
                 }
                 return true;

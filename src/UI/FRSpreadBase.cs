@@ -494,11 +494,11 @@ namespace Solvelin.Ace.UI
     {
       try
       {
-        string x = InternalLoadFromFile(filename);
+        string error = InternalLoadFromFile(filename);
 
-        if (!string.IsNullOrEmpty(x))
+        if (!string.IsNullOrEmpty(error))
         {
-          Logger.WriteError(x);
+          Logger.WriteError(error);
           // A non-empty message is a warning or error text that has been logged; the load is
           // reported as failed, as FRSpread.LoadFromFile does.
           return false;
@@ -550,16 +550,16 @@ namespace Solvelin.Ace.UI
           // Layout files that still name the old control assembly have it rewritten so the spread
           // can resolve its types.
           FixOldLayout(spread);
-          string xn = spread.OuterXml;
+          string xml = spread.OuterXml;
 
 
-          if (string.IsNullOrEmpty(xn))
+          if (string.IsNullOrEmpty(xml))
             return "שגיאה בפתיחת קובץ - קובץ לא מכיל חלון אקסל???";
 
           MemoryStream ms = new MemoryStream();
-          StreamWriter t = new StreamWriter(ms);
-          t.Write(xn);
-          t.Flush();
+          StreamWriter writer = new StreamWriter(ms);
+          writer.Write(xml);
+          writer.Flush();
 
           ms.Seek(0, SeekOrigin.Begin);
           if (!m_FpSpread.Open(ms))
@@ -1021,8 +1021,8 @@ namespace Solvelin.Ace.UI
 
     int PasteColumn()
     {
-      XmlElement x, y;
-      var result = GetPasteColumnData(out x, out y);
+      XmlElement columnEl, itemsEl;
+      var result = GetPasteColumnData(out columnEl, out itemsEl);
       // Any valid column payload is still mapped to -1, so such pastes are reported as failed and
       // nothing is pasted.
       if (result <= 0)
@@ -1047,14 +1047,14 @@ namespace Solvelin.Ace.UI
       if (!data.Contains("<") || !data.Contains(typeof(Lanralin.Core.FieldInfo).FullName))
         return 0;
 
-      var t = data.Split(new string[] { m_ClipSeparator }, StringSplitOptions.RemoveEmptyEntries);
+      var sections = data.Split(new string[] { m_ClipSeparator }, StringSplitOptions.RemoveEmptyEntries);
       XmlDocument xmlDoc = new XmlDocument();
       xmlDoc.XmlResolver = null;
       try
       {
-        if (t.Length < 2)
+        if (sections.Length < 2)
           throw new Lanralin.AceException("Paste data should contain two sections, separated by " + m_ClipSeparator);
-        xmlDoc.LoadXml(t[0]);
+        xmlDoc.LoadXml(sections[0]);
       }
       catch (Exception x)
       {
@@ -1067,7 +1067,7 @@ namespace Solvelin.Ace.UI
 
       try
       {
-        xmlDoc.LoadXml(t[1]);
+        xmlDoc.LoadXml(sections[1]);
       }
       catch
       {
