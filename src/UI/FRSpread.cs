@@ -272,7 +272,7 @@ namespace Solvelin.Ace.UI
                     var style = m_StyleHelper.GetCompositeStyle(cr.Row, cr.Column);
                     if (style.BackColor != ds.BackColor || style.ForeColor != ds.ForeColor || (style.Font != null && !ds.Font.Equals(style.Font)))
                     {
-                        SharedStyleInfo si = new SharedStyleInfo((StyleInfo)style);
+                        SharedStyleInfo si = new SharedStyleInfo(style);
                         si.BackColor = ds.BackColor;
                         si.ForeColor = ds.ForeColor;
                         si.Font = ds.Font;
@@ -341,7 +341,7 @@ namespace Solvelin.Ace.UI
             if (CellRange.TryParse(cr, out cellrange))
             {
                 {
-                    var newStyle = new SharedStyleInfo((StyleInfo)m_StyleHelper.GetCompositeStyle(cellrange.Row, cellrange.Column));
+                    var newStyle = new SharedStyleInfo(m_StyleHelper.GetCompositeStyle(cellrange.Row, cellrange.Column));
                     newStyle.ResetBackColor();
                     newStyle.ResetForeColor();
                     newStyle.ResetFont();
@@ -3204,7 +3204,7 @@ namespace Solvelin.Ace.UI
                 s = s.Replace(Environment.NewLine, " ");
                 s = s.Replace('|', ' ');
 
-                if (((CoreStringObject)fields[i]).Symbol == sortFld) sortFld = s;
+                if (fields[i].Symbol == sortFld) sortFld = s;
 
                 values.Add(s);
             }
@@ -3272,7 +3272,7 @@ namespace Solvelin.Ace.UI
         private void SetCellStyle(DrawStyle ds, Cell cell)
         {
             CellRange range = new CellRange(cell.Row.Index, cell.Column.Index, 1, 1);
-            SharedStyleInfo si = new SharedStyleInfo((StyleInfo)m_StyleHelper.GetCompositeStyle(range.Row, range.Column));
+            SharedStyleInfo si = new SharedStyleInfo(m_StyleHelper.GetCompositeStyle(range.Row, range.Column));
             si.BackColor = ds.BackColor;
             si.ForeColor = ds.ForeColor;
             si.Font = ds.Font;
