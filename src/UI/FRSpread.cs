@@ -993,8 +993,7 @@ namespace Solvelin.Ace.UI
                     return false;
                 }
 
-                string val = AceBase.TradeHelper.CancelOrder(acc, orderId, exchangeName);
-                err = val;
+                err = AceBase.TradeHelper.CancelOrder(acc, orderId, exchangeName);
                 return false;
             }
          
@@ -1050,8 +1049,7 @@ namespace Solvelin.Ace.UI
             set
             {
                 m_ZoomFactor = value;
-                int val = m_ZoomFactor;
-                this.FpSpread.ZoomFactor = (float)val / 100;
+                this.FpSpread.ZoomFactor = (float)m_ZoomFactor / 100;
             }
         }
 
@@ -3407,8 +3405,7 @@ namespace Solvelin.Ace.UI
                 string stylename2 = "ExportTitle2";
                 for (int i = 0; i < fields.Count; i++)
                 {
-                    int coladd = i;
-                    int ncol = col + coladd;
+                    int ncol = col + i;
 
                     Cell titleCell = sheet.Cells[row, ncol];
                     Cell fldCell = sheet.Cells[row + 1, ncol];
@@ -3436,9 +3433,7 @@ namespace Solvelin.Ace.UI
 
                     for (int j = 0; j < itemsNo; j++)
                     {
-                        int jadd = j;
-
-                        int nrow = row + ExtraCaptionsNo + jadd;
+                        int nrow = row + ExtraCaptionsNo + j;
                         Cell nCell = sheet.Cells[nrow, ncol];
                         if (nCell == null)
                         {
@@ -3655,8 +3650,7 @@ namespace Solvelin.Ace.UI
 
                 for (int i = 0; i < columns.Count; i++)
                 {
-                    int coladd = i;
-                    int ncol = col + coladd;
+                    int ncol = col + i;
 
 
                     Cell firstCell = sheet.Cells[row, ncol];
@@ -3691,9 +3685,7 @@ namespace Solvelin.Ace.UI
 
                     for (int j = 0; j < datarows; j++)
                     {
-                        int jadd = j;
-
-                        int nrow = row + ExtraCaptionsNo + jadd;
+                        int nrow = row + ExtraCaptionsNo + j;
                         Cell ncell = sheet.Cells[nrow, ncol];
                         if (ncell == null)
                         {
