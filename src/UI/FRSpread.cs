@@ -3186,7 +3186,6 @@ namespace Solvelin.Ace.UI
                 sb.Append("|" + s + " ▼ ("+fields[i].FullSymbol+")");
             }
             sb.Append("\"");
-            string all = sb.ToString(); 
             return "AceButton(\"ללא\", \"combo\"," + sb.ToString() + ")";
         }
 
@@ -4044,7 +4043,6 @@ namespace Solvelin.Ace.UI
                 cellInfoRange = SetCellRangeInfo(ref cellRange, datarows, datacols);
 
                 int row = cellRange.Row;
-                int rows = cellRange.RowCount;
                 int col = cellRange.Column;
                 for (int i = 0; i < tables.Length; i++)
                 {
@@ -4144,7 +4142,6 @@ namespace Solvelin.Ace.UI
 
 
                 int row = cellRange.Row;
-                int rows = cellRange.RowCount;
                 int col = cellRange.Column;
 
                 bool formulasInFirstColumn = false;
@@ -4265,7 +4262,6 @@ namespace Solvelin.Ace.UI
         
         private string GetFlowRecFormula(BondFlowDragData flowData, string rowLabel, string Flowfld)
         {
-            string flowbond = string.Empty;
             string sItem = "0";
 
             if (flowData.ItemCluster != null)
