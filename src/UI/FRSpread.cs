@@ -140,7 +140,7 @@ namespace Solvelin.Ace.UI
             {   
                 if (!FpSpread.EditMode)
                 {
-                    RemoveAcetiveCellAceStyles(true);
+                    RemoveActiveCellAceStyles(true);
                 }
             }
         }
@@ -150,11 +150,11 @@ namespace Solvelin.Ace.UI
             FuncsExecuter.SetCellFuncs(this);
         }
 
-        protected override void InitAfterLoad(bool isExcellFile)
+        protected override void InitAfterLoad(bool isExcelFile)
         {
             FuncsExecuter.ClearData();
-            base.InitAfterLoad(isExcellFile);
-            m_SpreadCtrl.InitAfterLoad(isExcellFile);
+            base.InitAfterLoad(isExcelFile);
+            m_SpreadCtrl.InitAfterLoad(isExcelFile);
             MapKeystroke();
         }
 
@@ -272,7 +272,7 @@ namespace Solvelin.Ace.UI
                     var style = m_StyleHelper.GetCompositeStyle(cr.Row, cr.Column);
                     if (style.BackColor != ds.BackColor || style.ForeColor != ds.ForeColor || (style.Font != null && !ds.Font.Equals(style.Font)))
                     {
-                        SharedStyleInfo si = new SharedStyleInfo((StyleInfo)style);
+                        SharedStyleInfo si = new SharedStyleInfo(style);
                         si.BackColor = ds.BackColor;
                         si.ForeColor = ds.ForeColor;
                         si.Font = ds.Font;
@@ -324,7 +324,7 @@ namespace Solvelin.Ace.UI
             HandleAceStyle(sheet);
         }
 
-        void RemoveAcetiveCellAceStyles(bool force = false)
+        void RemoveActiveCellAceStyles(bool force = false)
         {
             
             if (m_FuncsExecuter == null || ActiveSheet.ActiveCell == null) return;
@@ -341,7 +341,7 @@ namespace Solvelin.Ace.UI
             if (CellRange.TryParse(cr, out cellrange))
             {
                 {
-                    var newStyle = new SharedStyleInfo((StyleInfo)m_StyleHelper.GetCompositeStyle(cellrange.Row, cellrange.Column));
+                    var newStyle = new SharedStyleInfo(m_StyleHelper.GetCompositeStyle(cellrange.Row, cellrange.Column));
                     newStyle.ResetBackColor();
                     newStyle.ResetForeColor();
                     newStyle.ResetFont();
@@ -518,7 +518,7 @@ namespace Solvelin.Ace.UI
                 base.InitAfterLoad(false);
 
                 SetProtectView(this.ProtectSheet);
-                SetDeafultActiveItem();
+                SetDefaultActiveItem();
                 m_StyleHelper.AfterReload();
             }
             catch (Exception ex)
@@ -933,8 +933,8 @@ namespace Solvelin.Ace.UI
 
             if ("submitorder" == cmd || "updateorder" == cmd)
             {
-                bool getacc = "submitorder" == cmd;
-                if (bi.Args.Length < 8 || (!getacc && bi.Args.Length < 9))
+                bool isSubmit = "submitorder" == cmd;
+                if (bi.Args.Length < 8 || (!isSubmit && bi.Args.Length < 9))
                 {
                     err = "מספר פרמטרים לא חוקיים";
                     return false;
@@ -956,7 +956,7 @@ namespace Solvelin.Ace.UI
                     return false;
                 }
 
-                if (getacc)
+                if (isSubmit)
                 {
                     err = AceBase.TradeHelper.SubmitOrder(acc, sideStr, posType, instName, am, pr, userdata);
                 }
@@ -993,8 +993,7 @@ namespace Solvelin.Ace.UI
                     return false;
                 }
 
-                string val = AceBase.TradeHelper.CancelOrder(acc, orderId, exchangeName);
-                err = val;
+                err = AceBase.TradeHelper.CancelOrder(acc, orderId, exchangeName);
                 return false;
             }
          
@@ -1050,8 +1049,7 @@ namespace Solvelin.Ace.UI
             set
             {
                 m_ZoomFactor = value;
-                int val = m_ZoomFactor;
-                this.FpSpread.ZoomFactor = (float)val / 100;
+                this.FpSpread.ZoomFactor = (float)m_ZoomFactor / 100;
             }
         }
 
@@ -1456,7 +1454,7 @@ namespace Solvelin.Ace.UI
 
         public void EditWithExcel()
         {
-            EditWithExcel0();
+            InternalEditWithExcel();
         }
 
         public void SaveExcelFile(string fname)
@@ -1556,7 +1554,7 @@ namespace Solvelin.Ace.UI
             return result == DofiOrderManager.SignatureError.None;
         }
 
-        private bool AllowSaveToChangetDofiOrderSource()
+        private bool AllowSaveToChangeDofiOrderSource()
         {
             if (string.IsNullOrEmpty(LoadedFileName) || m_FuncsExecuter == null || m_FuncsExecuter.DofiOrderManager == null || m_FuncsExecuter.DofiOrderManager.RunTime == DateTime.MinValue)
                 return true;
@@ -1878,7 +1876,7 @@ namespace Solvelin.Ace.UI
             if(FuncsExecuter != null)
             {
                 FuncsExecuter.ClearNoNaData();
-                RemoveAcetiveCellAceStyles(false);
+                RemoveActiveCellAceStyles(false);
                 FuncsExecuter.SetCellFuncs(this);
             }
             HoldDataUpdates = false;
@@ -1951,11 +1949,11 @@ namespace Solvelin.Ace.UI
 
                     if (!ok || AceBase.ApplicationOptions.SpreadOptions.CopySpreadFileToLayout)
                     {
-                        string stramex = SaveSpreadAsXml();
-                        if (!string.IsNullOrEmpty(stramex))
+                        string spreadXml = SaveSpreadAsXml();
+                        if (!string.IsNullOrEmpty(spreadXml))
                         {
                             XmlDocumentFragment spreadelem = doc.CreateDocumentFragment();
-                            spreadelem.InnerXml = stramex;
+                            spreadelem.InnerXml = spreadXml;
                             rootElement.AppendChild(spreadelem);
                         }
                     }
@@ -2044,7 +2042,7 @@ namespace Solvelin.Ace.UI
             {
                 try
                 {
-                    SetDeafultActiveItem();
+                    SetDefaultActiveItem();
                 }
                 catch (Exception)
                 {
@@ -2180,7 +2178,7 @@ namespace Solvelin.Ace.UI
             
             return null;
         }
-        protected void SetDeafultActiveItem()
+        protected void SetDefaultActiveItem()
         {
             if (GetActiveItem() != null)
             {
@@ -2364,11 +2362,11 @@ namespace Solvelin.Ace.UI
             // Write Spread to memory
             string value = FarPoint.Win.Serializer.GetObjectXml(sheet, "CopySheet");
             // Read Spread into new FpSpread object for the dialog
-            SheetView dialougSheet = (FarPoint.Win.Spread.SheetView)FarPoint.Win.Serializer.LoadObjectXml(typeof(SheetView), value, "CopySheet");
-            dialougSheet.AutoUpdateNotes = false;
-            dialougSheet.LoadFormulas(false);
+            SheetView dialogSheet = (FarPoint.Win.Spread.SheetView)FarPoint.Win.Serializer.LoadObjectXml(typeof(SheetView), value, "CopySheet");
+            dialogSheet.AutoUpdateNotes = false;
+            dialogSheet.LoadFormulas(false);
 
-            return dialougSheet;
+            return dialogSheet;
         }
 
         protected override void Dispose(bool disposing)
@@ -2672,11 +2670,11 @@ namespace Solvelin.Ace.UI
             m_InformAsynchronExportEnd = false;
             DragDropSource = null;
         }
-        public void PerformDragDrop(object sender, DragEventArgs e, ExportToExcelAction dofterExport, string[] afterArgs)
+        public void PerformDragDrop(object sender, DragEventArgs e, ExportToExcelAction afterExport, string[] afterArgs)
         {
             m_InformAsynchronExportEnd = true;
             DragDropSource = sender;
-            ExportToExcelAction = dofterExport;
+            ExportToExcelAction = afterExport;
             ExportToExcelArgs = afterArgs;
             HandleDragDrop(sender, e);
         }
@@ -3188,7 +3186,6 @@ namespace Solvelin.Ace.UI
                 sb.Append("|" + s + " ▼ ("+fields[i].FullSymbol+")");
             }
             sb.Append("\"");
-            string all = sb.ToString(); 
             return "AceButton(\"ללא\", \"combo\"," + sb.ToString() + ")";
         }
 
@@ -3204,7 +3201,7 @@ namespace Solvelin.Ace.UI
                 s = s.Replace(Environment.NewLine, " ");
                 s = s.Replace('|', ' ');
 
-                if (((CoreStringObject)fields[i]).Symbol == sortFld) sortFld = s;
+                if (fields[i].Symbol == sortFld) sortFld = s;
 
                 values.Add(s);
             }
@@ -3240,7 +3237,7 @@ namespace Solvelin.Ace.UI
             int captionIdx = cell;
             int fieldsCBIdx = cell + 1;
             int skindCBIdx = cell + 2;
-            int outen = cell + 3;
+            int outFormulaIdx = cell + 3;
    
             Cell fieldCBCell = sheet.Cells[row, fieldsCBIdx];
             string fieldSortCellLabel = "$" + fieldCBCell.Column.Label + "$" + fieldCBCell.Row.Label;
@@ -3262,17 +3259,17 @@ namespace Solvelin.Ace.UI
             Cell skindCBCell = sheet.Cells[row, skindCBIdx];
             string skindSortCellLabel = skindCBCell.Column.Label + skindCBCell.Row.Label;
             ExportBuildSortCellCombobox(skindCBCell, fromNameKind);
-            sheet.Cells[row, outen].Formula = "IF(" + fieldSortCellLabel + "=\"ללא\",\"none\",IFERROR(INDEX("+ symbolsRange + ",MATCH(" + fieldSortCellLabel + ", " + headerRange+ ",0))," + fieldSortCellLabel + " )&IF(" + skindSortCellLabel + " =\"▼\",\" desc\",\"\"))";
+            sheet.Cells[row, outFormulaIdx].Formula = "IF(" + fieldSortCellLabel + "=\"ללא\",\"none\",IFERROR(INDEX("+ symbolsRange + ",MATCH(" + fieldSortCellLabel + ", " + headerRange+ ",0))," + fieldSortCellLabel + " )&IF(" + skindSortCellLabel + " =\"▼\",\" desc\",\"\"))";
             Cell capCell = sheet.Cells[row, captionIdx];
             capCell.Value = colCap;
             SetCellAceStyle("ExportSortHeader", colCap, capCell,  false);
-            return sheet.Cells[row, outen];
+            return sheet.Cells[row, outFormulaIdx];
         }
 
         private void SetCellStyle(DrawStyle ds, Cell cell)
         {
             CellRange range = new CellRange(cell.Row.Index, cell.Column.Index, 1, 1);
-            SharedStyleInfo si = new SharedStyleInfo((StyleInfo)m_StyleHelper.GetCompositeStyle(range.Row, range.Column));
+            SharedStyleInfo si = new SharedStyleInfo(m_StyleHelper.GetCompositeStyle(range.Row, range.Column));
             si.BackColor = ds.BackColor;
             si.ForeColor = ds.ForeColor;
             si.Font = ds.Font;
@@ -3380,7 +3377,7 @@ namespace Solvelin.Ace.UI
             itemsNo += GetExtraItemsNo(itemsNo);
 
             int datarows = itemsNo;
-            int cols = itemsNo + ExtraCaptionsNo;
+            int rowsNo = itemsNo + ExtraCaptionsNo;
 
             Cursor cur = this.Cursor;
             this.Cursor = Cursors.WaitCursor;
@@ -3390,7 +3387,7 @@ namespace Solvelin.Ace.UI
             {
                 SuspendUpdates();
                 
-                cellInfoRange = SetCellRangeInfo(ref cellRange, cols, fields.Count);
+                cellInfoRange = SetCellRangeInfo(ref cellRange, rowsNo, fields.Count);
                 bool hasContext = cluster.Context != null;
                                 
                 int row = cellRange.Row;
@@ -3407,8 +3404,7 @@ namespace Solvelin.Ace.UI
                 string stylename2 = "ExportTitle2";
                 for (int i = 0; i < fields.Count; i++)
                 {
-                    int coladd = i;
-                    int ncol = col + coladd;
+                    int ncol = col + i;
 
                     Cell titleCell = sheet.Cells[row, ncol];
                     Cell fldCell = sheet.Cells[row + 1, ncol];
@@ -3436,9 +3432,7 @@ namespace Solvelin.Ace.UI
 
                     for (int j = 0; j < itemsNo; j++)
                     {
-                        int jadd = j;
-
-                        int nrow = row + ExtraCaptionsNo + jadd;
+                        int nrow = row + ExtraCaptionsNo + j;
                         Cell nCell = sheet.Cells[nrow, ncol];
                         if (nCell == null)
                         {
@@ -3655,8 +3649,7 @@ namespace Solvelin.Ace.UI
 
                 for (int i = 0; i < columns.Count; i++)
                 {
-                    int coladd = i;
-                    int ncol = col + coladd;
+                    int ncol = col + i;
 
 
                     Cell firstCell = sheet.Cells[row, ncol];
@@ -3691,9 +3684,7 @@ namespace Solvelin.Ace.UI
 
                     for (int j = 0; j < datarows; j++)
                     {
-                        int jadd = j;
-
-                        int nrow = row + ExtraCaptionsNo + jadd;
+                        int nrow = row + ExtraCaptionsNo + j;
                         Cell ncell = sheet.Cells[nrow, ncol];
                         if (ncell == null)
                         {
@@ -4052,7 +4043,6 @@ namespace Solvelin.Ace.UI
                 cellInfoRange = SetCellRangeInfo(ref cellRange, datarows, datacols);
 
                 int row = cellRange.Row;
-                int rows = cellRange.RowCount;
                 int col = cellRange.Column;
                 for (int i = 0; i < tables.Length; i++)
                 {
@@ -4152,10 +4142,9 @@ namespace Solvelin.Ace.UI
 
 
                 int row = cellRange.Row;
-                int rows = cellRange.RowCount;
                 int col = cellRange.Column;
 
-                bool formuLasInFirstColumn = false;
+                bool formulasInFirstColumn = false;
                 for (int i = 0; i < flowData.FieldsDetailsList.Count; i++)
                 {
                     int ncol = col + i;
@@ -4170,7 +4159,7 @@ namespace Solvelin.Ace.UI
 
                     ncell00.Value = flowData.FieldsDetailsList[i].Id;
                     ncell2.Value = flowData.FieldsDetailsList[i].Caption;
-                    formuLasInFirstColumn = true;
+                    formulasInFirstColumn = true;
 
                     for (int j = 0; j < flowData.Flow.Count; j++)
                     {
@@ -4193,12 +4182,12 @@ namespace Solvelin.Ace.UI
                         string formatter = flowData.FieldsDetailsList[i].format;
                         if (!string.IsNullOrEmpty(formatter))
                         {
-                            formatter = ConertToExcelFormat(formatter);
+                            formatter = ConvertToExcelFormat(formatter);
                             m_StyleHelper.SetCellStyleForFormatter(ncell, flowData.FieldsDetailsList[i].GetDataType(), formatter);    
                         }
                     }
                 }
-                if (formuLasInFirstColumn)
+                if (formulasInFirstColumn)
                 {
                     CellChanged = true;
                 }
@@ -4217,7 +4206,7 @@ namespace Solvelin.Ace.UI
             }
         }
 
-        private string ConertToExcelFormat(string fmt)
+        private string ConvertToExcelFormat(string fmt)
         {
             if (string.IsNullOrEmpty(fmt))
             {
@@ -4273,7 +4262,6 @@ namespace Solvelin.Ace.UI
         
         private string GetFlowRecFormula(BondFlowDragData flowData, string rowLabel, string Flowfld)
         {
-            string flowbond = string.Empty;
             string sItem = "0";
 
             if (flowData.ItemCluster != null)
@@ -4495,7 +4483,7 @@ namespace Solvelin.Ace.UI
 
         public bool SaveAs()
         {
-            if (!AllowSaveToChangetDofiOrderSource())
+            if (!AllowSaveToChangeDofiOrderSource())
                 return false;
             SuspendUpdates();
             SaveFileDialog dlg = new SaveFileDialog();
@@ -4533,13 +4521,13 @@ namespace Solvelin.Ace.UI
 
             if (AceFile.Instance.IsSysPath(fileName))
             {
-                string c = "לא ניתן לשמור קובץ מערכת! שמור קובץ בשם אחר.";
+                string message = "לא ניתן לשמור קובץ מערכת! שמור קובץ בשם אחר.";
                 if (silentMode)
                 {
-                    Logger.WriteError(c);
+                    Logger.WriteError(message);
                     return false;
                 }
-                AceMessageBox.Show("שמירת קובץ", c);
+                AceMessageBox.Show("שמירת קובץ", message);
                 return SaveAs();
             }
 
@@ -4601,12 +4589,12 @@ namespace Solvelin.Ace.UI
                 m_SpreadCtrl.UserUpdatedCell -= new CellsChangeEventHandler(m_SpreadCtrl_UserUpdatedCell);
                 m_SpreadCtrl.ActiveSheetChanged -= M_SpreadCtrl_ActiveSheetChanged;
 
-                var z = LoadFromFile0(localFile);
+                var error = InternalLoadFromFile(localFile);
 
-                if (!string.IsNullOrEmpty(z))
+                if (!string.IsNullOrEmpty(error))
                 {
-                    Logger.WriteError("בעיה בפתיחת קובץ אקסל" + localFile + ": " + z);
-                    AceMessageBox.Show("פתיחת קובץ אקסל", z);
+                    Logger.WriteError("בעיה בפתיחת קובץ אקסל" + localFile + ": " + error);
+                    AceMessageBox.Show("פתיחת קובץ אקסל", error);
                     return false;
                 }
                 return true;
@@ -4767,7 +4755,7 @@ namespace Solvelin.Ace.UI
 
         #region external excel file worker
 
-        private void EditWithExcel0()
+        private void InternalEditWithExcel()
         {
 
             if (!ExcelAddInUtil.ChechkAndInstallAddin())
@@ -4906,21 +4894,21 @@ namespace Solvelin.Ace.UI
 
         private void FileWatcher_Changed(object sender, FileSystemEventArgs e)
         {
-            StartLoadFromFileFile(e.FullPath);
+            StartLoadFromFile(e.FullPath);
         }
 
         private void FileWatcher_Renamed(object sender, RenamedEventArgs e)
         {
-            StartLoadFromFileFile(e.FullPath);
+            StartLoadFromFile(e.FullPath);
         }
 
         Timer m_LoadFromFileTimer = null;
         volatile bool m_OnFileWatcherChange = false;
-        private void StartLoadFromFileFile(string filename)
+        private void StartLoadFromFile(string filename)
         {
             if (MziGui.Application.AceBar.InvokeRequired)
             {
-                System.Action a = () => {StartLoadFromFileFile(filename);};
+                System.Action a = () => {StartLoadFromFile(filename);};
                 MziGui.Application.AceBar.BeginInvoke(a);
                 return;
             }

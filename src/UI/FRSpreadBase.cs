@@ -279,11 +279,11 @@ namespace Solvelin.Ace.UI
 
         // Uses the short 100 ms interval when asked, or while the executer reports that not all
         // data has arrived yet; otherwise it waits 1000 ms.
-        bool bContinueChecking2 = nextImmediate || (m_FuncsExecuter != null && m_FuncsExecuter.NotAllArrived);
+        bool bContinueChecking = nextImmediate || (m_FuncsExecuter != null && m_FuncsExecuter.NotAllArrived);
         if (m_NextRecalcAt == DateTime.MinValue)
           m_NextRecalcAt = DateTime.Now;
 
-        double extraInterval = bContinueChecking2 ? 100 : 1000;
+        double extraInterval = bContinueChecking ? 100 : 1000;
         // A fixed interval above zero replaces both defaults.
         if (m_ForceRecalcInterval > 0)
           extraInterval = m_ForceRecalcInterval;
@@ -292,7 +292,7 @@ namespace Solvelin.Ace.UI
         // ms while data is still arriving and 500*10=5000 ms otherwise. The result is never
         // shorter than the interval chosen above.
         if (m_LastDoRecalcTook > 200)
-          extraInterval = Math.Max(Math.Min(m_LastDoRecalcTook * (bContinueChecking2 ? 2 : 10), 30000), extraInterval);
+          extraInterval = Math.Max(Math.Min(m_LastDoRecalcTook * (bContinueChecking ? 2 : 10), 30000), extraInterval);
 
         m_NextRecalcAt = DateTime.Now.AddMilliseconds(extraInterval);
       }
@@ -494,11 +494,11 @@ namespace Solvelin.Ace.UI
     {
       try
       {
-        string x = LoadFromFile0(filename);
+        string error = InternalLoadFromFile(filename);
 
-        if (!string.IsNullOrEmpty(x))
+        if (!string.IsNullOrEmpty(error))
         {
-          Logger.WriteError(x);
+          Logger.WriteError(error);
           // A non-empty message is a warning or error text that has been logged; the load is
           // reported as failed, as FRSpread.LoadFromFile does.
           return false;
@@ -513,7 +513,7 @@ namespace Solvelin.Ace.UI
       return false;
     }
 
-    protected string LoadFromFile0(string filename)
+    protected string InternalLoadFromFile(string filename)
     {
       // Failures come back as message text rather than exceptions. The returned strings are
       // user-facing.
@@ -550,16 +550,16 @@ namespace Solvelin.Ace.UI
           // Layout files that still name the old control assembly have it rewritten so the spread
           // can resolve its types.
           FixOldLayout(spread);
-          string xn = spread.OuterXml;
+          string xml = spread.OuterXml;
 
 
-          if (string.IsNullOrEmpty(xn))
+          if (string.IsNullOrEmpty(xml))
             return "שגיאה בפתיחת קובץ - קובץ לא מכיל חלון אקסל???";
 
           MemoryStream ms = new MemoryStream();
-          StreamWriter t = new StreamWriter(ms);
-          t.Write(xn);
-          t.Flush();
+          StreamWriter writer = new StreamWriter(ms);
+          writer.Write(xml);
+          writer.Flush();
 
           ms.Seek(0, SeekOrigin.Begin);
           if (!m_FpSpread.Open(ms))
@@ -705,7 +705,7 @@ namespace Solvelin.Ace.UI
     /// Every sheet gets at least 100 rows and columns, plus one spare past the data. Automatic
     /// calculation is turned off because recalcs are driven only by the throttle in this class.
     /// </summary>
-    protected virtual void InitAfterLoad(bool isExcellFile)
+    protected virtual void InitAfterLoad(bool isExcelFile)
     {
       foreach (SheetView sv in FpSpread.Sheets)
       {
@@ -1021,8 +1021,8 @@ namespace Solvelin.Ace.UI
 
     int PasteColumn()
     {
-      XmlElement x, y;
-      var result = GetPasteColumnData(out x, out y);
+      XmlElement columnEl, itemsEl;
+      var result = GetPasteColumnData(out columnEl, out itemsEl);
       // Any valid column payload is still mapped to -1, so such pastes are reported as failed and
       // nothing is pasted.
       if (result <= 0)
@@ -1047,14 +1047,14 @@ namespace Solvelin.Ace.UI
       if (!data.Contains("<") || !data.Contains(typeof(Lanralin.Core.FieldInfo).FullName))
         return 0;
 
-      var t = data.Split(new string[] { m_ClipSeparator }, StringSplitOptions.RemoveEmptyEntries);
+      var sections = data.Split(new string[] { m_ClipSeparator }, StringSplitOptions.RemoveEmptyEntries);
       XmlDocument xmlDoc = new XmlDocument();
       xmlDoc.XmlResolver = null;
       try
       {
-        if (t.Length < 2)
+        if (sections.Length < 2)
           throw new Lanralin.AceException("Paste data should contain two sections, separated by " + m_ClipSeparator);
-        xmlDoc.LoadXml(t[0]);
+        xmlDoc.LoadXml(sections[0]);
       }
       catch (Exception x)
       {
@@ -1067,7 +1067,7 @@ namespace Solvelin.Ace.UI
 
       try
       {
-        xmlDoc.LoadXml(t[1]);
+        xmlDoc.LoadXml(sections[1]);
       }
       catch
       {
